@@ -1,0 +1,7 @@
+namespace Drasania.ICSharpCode.SharpZipLib.Tar
+{
+	/// <summary>
+	/// Used to report progress of tar archive operations.
+	/// </summary>
+	public delegate void ProgressMessageHandler(TarArchive archive, TarEntry entry, string message);
+}

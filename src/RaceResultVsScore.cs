@@ -1,0 +1,19 @@
+using UnityEngine;
+
+/// <summary>
+/// Widget references for one row of the ranked results list.
+/// </summary>
+public class RaceResultVsScore : MonoBehaviour
+{
+    public UILabel rank;
+    public UISprite rankBG;
+
+    public UILabel name;
+    public UILabel time;
+
+    public Transform offset;
+    public UISprite bg;
+
+    public UISprite pic;
+    public MenuButton profileButton;
+}
