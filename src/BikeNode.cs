@@ -45,13 +45,13 @@ public class BikeNode
 		atlasOrigin.y = -plateOffset.y * textureScale - (bikeInAtlas.height - plateTexture.height) / 2f;
 
 		ColorUtil.AlphaBlend(
-			alphaMultiplier: 1f,
-			srcColors: plateColors,
-			srcRect: new Rect(0f, 0f, plateTexture.width, plateTexture.height),
-			dstColors: bikeColors,
+			alpha: 1f,
+			overlay: plateColors,
+			overlayRect: new Rect(0f, 0f, plateTexture.width, plateTexture.height),
+			dst: bikeColors,
 			dstRect: new Rect(0f, 0f, bikeTexture.width, bikeTexture.height),
-			dstX: Mathf.RoundToInt(atlasOrigin.x),
-			dstY: Mathf.RoundToInt(atlasOrigin.y));
+			offset_x: Mathf.RoundToInt(atlasOrigin.x),
+			offset_y: Mathf.RoundToInt(atlasOrigin.y));
 
 		bikeTexture.SetPixels32(bikeColors);
 		// After this the texture is no longer readable, so the plate must be blended only once.

@@ -629,7 +629,7 @@ public partial class CustomizeCharacter : Menu
             PublicProfile pub = PublicProfile.GetMe();
             UseColor(primary, secondary, part);
 
-            bike.SetSkin(pub.playerSkin.bikeSkin);
+            bike.SetSkin(pub.playerSkin.bikeSkin, false);
 
             pub.UpdateModificationDateAndSave();
             SetupBike();
@@ -660,7 +660,7 @@ public partial class CustomizeCharacter : Menu
 		
 		pub.UpdateModificationDateAndSave();
 		
-		bike.SetSkin(pSkin.bikeSkin);
+		bike.SetSkin(pSkin.bikeSkin, false);
 		
 		SetupBike();
 	}
@@ -700,7 +700,7 @@ public partial class CustomizeCharacter : Menu
 		
 		pub.UpdateModificationDateAndSave();
 		
-		bike.SetSkin(pSkin.bikeSkin);
+		bike.SetSkin(pSkin.bikeSkin, false);
 		
 		SetupBike();
 	}

@@ -177,8 +177,7 @@ public class DivisionSelect : Menu {
 				Alert.ShowError(
 					Language.GetTranslatedText("DIVISIONSELECT_UNABLETODOWNLOADTRACKS"),
 					msg,
-					Alert.Type.Ok,
-					null
+					Alert.Type.Ok
 				);
 			},
 			delegate() {}

@@ -90,7 +90,7 @@ public class DownloadTrackPopup : Popup
 				if (this.errors >= 10)
 				{
 					this.DoBack();
-					Alert.ShowError(Language.GetTranslatedText("DOWNLOADTRACKSPOPUP_UNABLETODOWNLOAD"), msg, Alert.Type.Ok, null);
+					Alert.ShowError(Language.GetTranslatedText("DOWNLOADTRACKSPOPUP_UNABLETODOWNLOAD"), msg, Alert.Type.Ok);
 				}
 			});
 		}

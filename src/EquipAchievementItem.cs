@@ -309,7 +309,7 @@ public class EquipAchievementItem : PitsItem
         CustomizeCharacter menu = MonoSingleton<MenuSystem>.instance.CreateMenu<CustomizeCharacter>("CustomizeCharacter");
         menu.Init();
 
-        menu.OpenCategory(e.arguments[0], initialSelect: false);
+        menu.OpenCategory(e.arguments[0], false);
 
         MonoSingleton<MenuSystem>.instance.Push(menu);
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Remoting.Services;
 using Drasania.Net;
 using System.IO;
 using Drasania.Utility;

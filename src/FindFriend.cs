@@ -193,7 +193,7 @@ public class FindFriend : Popup
 				this.didModifyFollowings = true;
 			}, delegate(ResponseStatus status, string msg)
 			{
-				Alert.ShowError(Language.GetTranslatedText("FINDFRIENDPOPUP_FAILED"), msg, Alert.Type.Ok, null);
+				Alert.ShowError(Language.GetTranslatedText("FINDFRIENDPOPUP_FAILED"), msg, Alert.Type.Ok);
 				this.followSpinner.SetActive(false);
 				this.followButton.gameObject.SetActive(true);
 			});
@@ -219,7 +219,7 @@ public class FindFriend : Popup
 				}
 			}, delegate(ResponseStatus status, string msg)
 			{
-				Alert.ShowError(Language.GetTranslatedText("FINDFRIENDPOPUP_FAILED"), msg, Alert.Type.Ok, null);
+				Alert.ShowError(Language.GetTranslatedText("FINDFRIENDPOPUP_FAILED"), msg, Alert.Type.Ok);
 				this.followSpinner.SetActive(false);
 				this.followButton.gameObject.SetActive(true);
 			}, new string[]

@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using Controls;
+using static Controls;
 using Random = UnityEngine.Random;
 
 public class HUD : MonoBehaviour

@@ -1,4 +1,4 @@
-using Controls;
+using static Controls;
 using UnityEngine;
 
 public class HUDButton : MonoBehaviour

@@ -23,7 +23,7 @@ public class HighResBundleDownload
 	/// </summary>
 	public IEnumerator Enumerator()
 	{
-		while(download.status == AssetBundleDownload.Status.Download || download.status == AssetBundleDownload.Status.Created)
+		while(download.status == AssetBundleDownload.Status.Download || download.status == AssetBundleDownload.Status.Idle)
 		{
 			Call(Response.Downloading, 0.99f * download.progress, "About 20 MB of data");
 			download.Poll();

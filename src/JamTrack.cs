@@ -214,7 +214,7 @@ public class JamTrack : JamMenu
 	private void OnClickDesigner()
 	{
 		Debug.Log("Designer");
-		Alert.Show(Language.GetTranslatedText("JAMTRACK_DESIGNER"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok, null);
+		Alert.Show(Language.GetTranslatedText("JAMTRACK_DESIGNER"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok);
 	}
 
 	public void OnClickGumblerPlay()
@@ -247,7 +247,7 @@ public class JamTrack : JamMenu
 	private void OnClickNemesis()
 	{
 		Debug.Log("Nemesis");
-		Alert.Show(Language.GetTranslatedText("JAMTRACK_NEMESIS"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok, null);
+		Alert.Show(Language.GetTranslatedText("JAMTRACK_NEMESIS"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok);
 	}
 
 	private void OnClickOpponentCountCycle()
@@ -314,7 +314,7 @@ public class JamTrack : JamMenu
 				}, (string errorMessage) => {
 					this.trackDownloader = null;
 					MonoSingleton<PopupSystem>.instance.Pop(null);
-					Alert.ShowError(Language.GetTranslatedText("JAMTRACK_FAILEDTODOWNLOADTRACK"), errorMessage, Alert.Type.Ok, null);
+					Alert.ShowError(Language.GetTranslatedText("JAMTRACK_FAILEDTODOWNLOADTRACK"), errorMessage, Alert.Type.Ok);
 				});
 			}
 			else
@@ -355,7 +355,7 @@ public class JamTrack : JamMenu
 	private void OnClickRateIt()
 	{
 		Debug.Log("Rate It");
-		Alert.Show(Language.GetTranslatedText("JAMTRACK_RATETRACK"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok, null);
+		Alert.Show(Language.GetTranslatedText("JAMTRACK_RATETRACK"), Language.GetTranslatedText("JAMTRACK_NOTYETAVAILABLE"), Alert.Type.Ok);
 	}
 
 	private void OnJamPhaseChanged(JamRound.Phase phase)
@@ -535,7 +535,7 @@ public class JamTrack : JamMenu
 			}, (string errorMessage) => {
 				this.trackDownloader = null;
 				MonoSingleton<PopupSystem>.instance.Pop(null);
-				Alert.ShowError(Language.GetTranslatedText("JAMTRACK_FAILEDTODOWNLOADTRACK"), errorMessage, Alert.Type.Ok, null);
+				Alert.ShowError(Language.GetTranslatedText("JAMTRACK_FAILEDTODOWNLOADTRACK"), errorMessage, Alert.Type.Ok);
 			});
 		}
 	}

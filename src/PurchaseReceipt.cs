@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using JSON = MiniJSON.Json;
 
 using Drasania.Net;
 

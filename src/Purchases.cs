@@ -248,18 +248,18 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
 		PurchasableItem item = Unibiller.GetPurchasableItemById(purchasableId);
 
 		if(purchaseStatus == PurchaseStatus.Initializing) {
-			Alert.Show(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), Alert.Type.Ok, null);
+			Alert.Show(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), Alert.Type.Ok);
 			NotifyListeners(purchaseFailedListener, item, false);
 			return;
 		} else if(purchaseStatus == PurchaseStatus.CriticalError) {
 			string s = ArrayUtil.ToString(Unibiller.Errors, null);
-			Alert.ShowError(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), s, Alert.Type.Ok, null);
+			Alert.ShowError(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), s, Alert.Type.Ok);
 			NotifyListeners(purchaseFailedListener, item, false);
 			return;
 		}
 
 		if(item == null) {
-			Alert.ShowError(Language.GetTranslatedText("PURCHASES_ITEMNOTINSTORE"), Language.GetTranslatedText("PURCHASES_NOITEM", purchasableId), Alert.Type.Ok, null);
+			Alert.ShowError(Language.GetTranslatedText("PURCHASES_ITEMNOTINSTORE"), Language.GetTranslatedText("PURCHASES_NOITEM", purchasableId), Alert.Type.Ok);
 			NotifyListeners(purchaseFailedListener, item, false);
 			return;
 		}
@@ -275,12 +275,12 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
 		Debug.Log("Restoring purchases.");
 
 		if(purchaseStatus == PurchaseStatus.Initializing) {
-			Alert.Show(Language.GetTranslatedText("PURCHASES_NEEDINTERNETCONNECTION"), Alert.Type.Ok, null);
+			Alert.Show(Language.GetTranslatedText("PURCHASES_NEEDINTERNETCONNECTION"), Alert.Type.Ok);
 			onRestore(false);
 			return;
 		} else if(purchaseStatus == PurchaseStatus.CriticalError) {
 			string s = ArrayUtil.ToString(Unibiller.Errors, null);
-			Alert.ShowError(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), s, Alert.Type.Ok, null);
+			Alert.ShowError(Language.GetTranslatedText("PURCHASES_COULDNOTCONTACTSTORE", storeName), s, Alert.Type.Ok);
 			onRestore(false);
 			return;
 		}
@@ -299,7 +299,7 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
 			MonoSingleton<AchievementSystem>.instance.SaveIfDirty();
 		} else {
 			string s = ArrayUtil.ToString(Unibiller.Errors, null);
-			Alert.ShowError(Language.GetTranslatedText("PURCHASES_PURCHASESNOTRESTORED"), Language.GetTranslatedText("PURCHASES_ERRORSCOLON") + s, Alert.Type.Ok, null);
+			Alert.ShowError(Language.GetTranslatedText("PURCHASES_PURCHASESNOTRESTORED"), Language.GetTranslatedText("PURCHASES_ERRORSCOLON") + s, Alert.Type.Ok);
 		}
 
 		Action<bool> tmp = onRestorePurchases;
@@ -395,9 +395,9 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
         }
 
 		if(string.IsNullOrEmpty(errorMessage)) {
-			Alert.Show(GetPurchaseFailedMessage(), Alert.Type.Ok, null);
+			Alert.Show(GetPurchaseFailedMessage(), Alert.Type.Ok);
 		} else {
-			Alert.ShowError(GetPurchaseFailedMessage(), errorMessage, Alert.Type.Ok, null);
+			Alert.ShowError(GetPurchaseFailedMessage(), errorMessage, Alert.Type.Ok);
 		}
 	}
 

@@ -143,7 +143,7 @@ public class PushNotificationListener : ISwrvePushNotificationListener
 			{
 				return false;
 			}
-			AnimatedPopup animatedPopup = popupSystem.Peek();
+			Popup animatedPopup = popupSystem.Peek();
 			if ((object)animatedPopup is ActivityPopup)
 			{
 				return false;

@@ -860,7 +860,7 @@ public class RaceResultVS : Menu
             {
                 analytics.TrackOnlySwrve("social.tweet.race_results.connect.fail");
                 popupSystem.Pop();
-                Alert.ShowError(Language.GetTranslatedText("RACERESULTVS_COULDNOTLOGINTWITTER"), error, Alert.Type.Ok, null);
+                Alert.ShowError(Language.GetTranslatedText("RACERESULTVS_COULDNOTLOGINTWITTER"), error, Alert.Type.Ok);
             });
         }
         tweetSpeechBubble.gameObject.SetActive(false);

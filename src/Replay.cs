@@ -231,7 +231,7 @@ public class Replay
 
                 // The unpacked size presizes the buffer; when it is zero or negative the stream
                 // starts at 4096 bytes and grows.
-                int dataLen = (int)ZipUtil.GetFileSize(replay + ".replay", zipStream, caseInsensitive: true);
+                int dataLen = (int)ZipUtil.GetFileSize(replay + ".replay", zipStream, true);
                 // GetFileSize reads the archive, so the stream is rewound before unpacking.
                 zipStream.Seek(0, SeekOrigin.Begin);
                 Stream replayData = new MemoryStream(dataLen > 0 ? dataLen : ( 4096));
@@ -307,13 +307,13 @@ public class Replay
         try
         {
             string data = reader.ReadString();
-            skin = new BikeSkin(new MutableDictionary(JSON.DeserializeString(data)));
+            skin = new BikeSkin(new MutableDictionary(JSON.DeserializeString(data)), null, null);
         }
         catch (System.Exception e)
         {
             Debug.LogException(e);
             Debug.LogWarning("using default skin instead...");
-            skin = new BikeSkin();
+            skin = new BikeSkin(0, 0, null);
         }
     }
 

@@ -47,7 +47,7 @@ public class ReplayBike: Bike
                 {
                     try
                     {
-                        skin = new BikeSkin(new MutableDictionary(memStream));
+                        skin = new BikeSkin(new MutableDictionary(memStream), null, null);
                     }
                     catch (System.Exception)
                     {

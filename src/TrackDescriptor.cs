@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Drasania.Net.JamRound;
+using static Drasania.Net.JamRound;
 using UnityEngine;
 
 

@@ -308,7 +308,7 @@ public class TrackEditor : MonoBehaviour {
 			TrackMesh oldTrackMesh = trackMesh;
 
 			// Mountain is always requested here; a debug environment still takes precedence.
-			trackMesh = trackLayer.LoadEditableTrack(f, LoadEnvironmentInfo("mountain"));
+			trackMesh = trackLayer.LoadEditableTrack(f, LoadEnvironmentInfo("mountain"), 0);
 
 			if (trackMesh != null) {
 				// Destroy previous track mesh only after a new one has been created (menus pick up these events every frame)

@@ -1,4 +1,4 @@
-using GameSystem;
+using static GameSystem;
 using System;
 using System.Collections.Generic;
 using Drasania.Net;
@@ -142,7 +142,7 @@ public class TrackLeaderboard : Menu
     {
         this.track = track;
         this.boardId = track.boardId;
-        if (GameMode.chosenMode == GameMode.Career || GameMode.chosenMode == GameMode.ReplayAttack)
+        if (GameMode.chosenMode == GameSystem.GameMode.Career || GameMode.chosenMode == GameSystem.GameMode.ReplayAttack)
         {
             this.boardName = Language.GetTranslatedText(track.name);
         }
@@ -631,7 +631,7 @@ public class TrackLeaderboard : Menu
 
         if (string.IsNullOrEmpty(name))
         {
-            if (type == LeaderboardItem.ItemType.Self)
+            if (type == LeaderboardItem.ItemType.MYSELF)
                 name = Language.GetTranslatedText("TRACKLEADERBOARD_YOURSELF");
             else
                 name = Language.GetTranslatedText("TRACKLEADERBOARD_MISSINGNICKNAME");

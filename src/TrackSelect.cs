@@ -113,7 +113,7 @@ public class TrackSelect : Menu
 		var divisions = Divisions.instance;
 		{
 			// Runs before the buttons are filled so they reflect the current division.
-			divisions.CheckDivisionUnlocked(null, false);
+			divisions.CheckDivisionUnlocked(null, false, false, false, false);
 			foreach (TrackDescriptor trackDesc in divisions.currentDivision.tracks)
 			{
 				this.SetTrackButton(trackDesc.trackNumber, trackDesc);

@@ -30,7 +30,7 @@ public class UnlockedBike : Menu
 
 		BikeSkin newBikeSkin = me.playerSkin.bikeSkin;
 		// New skin for the unlocked bike that copies colours and plate text from the current one.
-		BikeSkin bikeSkin = new BikeSkin(bikeNumber);
+		BikeSkin bikeSkin = new BikeSkin(bikeNumber, 0, null);
 
 		bikeSkin.CopyColorsFromSkin(newBikeSkin);
 		bikeSkin.numberPlateText = newBikeSkin.numberPlateText;

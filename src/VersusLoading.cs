@@ -1,4 +1,4 @@
-using Drasania.Net.Challenge;
+using static Drasania.Net.Challenge;
 using UnityEngine;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using MutableDictionary;
+using static MutableDictionary;
 
 namespace Achievements
 {
@@ -77,7 +77,7 @@ namespace Achievements
 			case "bool":
 				// The default operator is equality for bool and string, and greater-or-equal for
 				// int and float.
-				if (op == Operator.Default)
+				if (op == Operator.Invalid)
 				{
 					op = Operator.Equals;
 				}
@@ -85,7 +85,7 @@ namespace Achievements
 				requirement.type = type;
 				break;
 			case "int":
-				if (op == Operator.Default)
+				if (op == Operator.Invalid)
 				{
 					op = Operator.GreaterOrEquals;
 				}
@@ -93,7 +93,7 @@ namespace Achievements
 				requirement.type = type;
 				break;
 			case "float":
-				if (op == Operator.Default)
+				if (op == Operator.Invalid)
 				{
 					op = Operator.GreaterOrEquals;
 				}
@@ -101,7 +101,7 @@ namespace Achievements
 				requirement.type = type;
 				break;
 			case "string":
-				if (op == Operator.Default)
+				if (op == Operator.Invalid)
 				{
 					op = Operator.Equals;
 				}

@@ -55,7 +55,8 @@ namespace Drasania.Net
         {
             WAITING_TO_OPEN,
             OPEN,
-            CLOSED
+            CLOSED,
+            NotAvailable
         }
         public Phase GetPhaseFromCurrentTime()
         {
