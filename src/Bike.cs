@@ -49,7 +49,7 @@ public abstract class Bike : MonoBehaviour {
 	}
 
 	public bool isReplay { get; protected set; }
-	public bool isThrottling { get; protected set; }
+	public bool isThrottling { get; set; }
 
 	public bool hasCrashed { get; set; }
 
@@ -152,6 +152,14 @@ public abstract class Bike : MonoBehaviour {
 			// Reduce dust effect with transparency.
 			dust.enabled = color.Value.a > 0;
 		}
+	}
+
+	public void PlayFenceSound() { PlaySound("fence"); }
+	public void PlayFlipSound() { PlaySound("flip"); }
+	void PlaySound(string name) {
+		GameSoundManager sounds = MonoSingleton<GameSoundManager>.instance;
+		GameSoundManager.Sound sound = null;
+		if(sounds.isRaceSoundEnabled) sounds.PreloadEffect(name, ref sound, s => sounds.PlayEffect(GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>(), s, 1f, 0, 1f));
 	}
 
 	public void CameraFocusHasChanged() {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Drasania.Net;
-using Drasania.Net.Client;
+using static Drasania.Net.Client;
 using UnityEngine;
 
 /// <summary>

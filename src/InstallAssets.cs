@@ -4,7 +4,7 @@ using System.Linq;
 using System.IO;
 using InteractiveBuffers;
 using UnityEngine;
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 public class InstallAssets : MonoBehaviour
 {

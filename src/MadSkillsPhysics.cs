@@ -45,7 +45,7 @@ public class MadSkillsPhysics : MonoSingleton<MadSkillsPhysics> {
 	/// Four entries of the particle position buffer that UpdatePhysics checks after every step.
 	/// Each index must stay below the buffer length of 48.
 	/// </summary>
-	private static readonly int[] testBikeIndices = new int[] { 92, 93, 94, 95 };
+	private static readonly int[] testBikeIndices = new int[] { 0, 1, 3, 4 };
 	/// <summary>
 	/// Holds the last sampled value for each test index. ResetBike seeds it so the first step after
 	/// a reset is compared against the reset pose.

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using System.IO;
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -460,7 +460,7 @@ public static class ZipUtil
 	/// <summary>
 	/// Hands SharpZipLib the same stream instance on every call and never disposes it.
 	/// </summary>
-	public class StreamSource: Drasania.ICSharpCode.SharpZipLib.Zip.IStaticDataSource
+	public class StreamSource: ICSharpCode.SharpZipLib.Zip.IStaticDataSource
 	{
 		private Stream stream;
 

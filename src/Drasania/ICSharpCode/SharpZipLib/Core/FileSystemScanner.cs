@@ -1,4 +1,4 @@
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Core;
 
 namespace Drasania.ICSharpCode.SharpZipLib.Core
 {

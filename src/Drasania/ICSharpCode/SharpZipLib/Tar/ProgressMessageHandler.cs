@@ -1,3 +1,5 @@
+using ICSharpCode.SharpZipLib.Tar;
+
 namespace Drasania.ICSharpCode.SharpZipLib.Tar
 {
 	/// <summary>

@@ -1,0 +1,151 @@
+// Stand-in for the Unity engine's AudioClip, AudioSource and AudioListener (silent; keeps what is played and for how long).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public class AudioClip : Object
+	{
+		public AudioClip()
+		{
+			name = "";
+		}
+
+		public int samples { get; private set; }
+		public int channels { get; private set; } = 1;
+		public int frequency { get; private set; } = 44100;
+
+		/// <summary>Seconds: samples over frequency (0 for a blank clip).</summary>
+		public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
+		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+	}
+
+	/// <summary>Playback position runs with Time.time times pitch; a clip that is not looped ends after its length.</summary>
+	public class AudioSource : Behaviour
+	{
+		/// <summary>Names of the clips played (Play and PlayOneShot), in order, by every source.</summary>
+		public static readonly List<string> played = new List<string>();
+
+		[SerializeField] AudioClip current;
+		bool playing, paused;
+		float offset, startTime;
+
+		public float volume { get; set; } = 1f;
+		public float pitch { get; set; } = 1f;
+		public bool loop { get; set; }
+		public bool mute { get; set; }
+		public float panStereo { get; set; }
+		public float spatialBlend { get; set; }
+		public int priority { get; set; } = 128;
+
+		/// <summary>Changing the clip stops the source.</summary>
+		public AudioClip clip
+		{
+			get { return current; }
+			set
+			{
+				if (value != current)
+				{
+					playing = false;
+					offset = 0f;
+				}
+				current = value;
+			}
+		}
+
+		float Elapsed()
+		{
+			return paused ? offset : offset + (Time.time - startTime) * pitch;
+		}
+
+		public float time
+		{
+			get
+			{
+				if (!playing || current == null)
+				{
+					return offset;
+				}
+				float t = Elapsed();
+				float len = current.length;
+				return loop && len > 0f ? t % len : Mathf.Min(t, len);
+			}
+			set
+			{
+				offset = value;
+				startTime = Time.time;
+			}
+		}
+
+		public bool isPlaying
+		{
+			get
+			{
+				if (!playing || paused || current == null)
+				{
+					return false;
+				}
+				if (!loop && Elapsed() >= current.length)
+				{
+					playing = false;
+					offset = 0f;
+				}
+				return playing;
+			}
+		}
+
+		/// <summary>Starts the clip from the set time; without a clip nothing plays.</summary>
+		public void Play()
+		{
+			if (current == null)
+			{
+				return;
+			}
+			if (playing && !paused)
+			{
+				offset = 0f;
+			}
+			played.Add(current.name);
+			playing = true;
+			paused = false;
+			startTime = Time.time;
+		}
+
+		public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+		{
+			if (clip != null)
+			{
+				played.Add(clip.name);
+			}
+		}
+
+		public void Stop()
+		{
+			playing = paused = false;
+			offset = 0f;
+		}
+
+		public void Pause()
+		{
+			if (playing && !paused)
+			{
+				offset = Elapsed();
+				paused = true;
+			}
+		}
+
+		public void UnPause()
+		{
+			if (paused)
+			{
+				paused = false;
+				startTime = Time.time;
+			}
+		}
+	}
+
+	public class AudioListener : Behaviour
+	{
+		public static float volume { get; set; } = 1f;
+		public static bool pause { get; set; }
+	}
+}

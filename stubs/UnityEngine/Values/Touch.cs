@@ -1,0 +1,13 @@
+// Stand-in for the Unity engine's Touch (one finger on the screen, filled in by the host).
+namespace UnityEngine
+{
+	public struct Touch
+	{
+		public int fingerId { get; set; }
+		public Vector2 position { get; set; }
+		public Vector2 deltaPosition { get; set; }
+		public float deltaTime { get; set; }
+		public int tapCount { get; set; }
+		public TouchPhase phase { get; set; }
+	}
+}
