@@ -73,7 +73,7 @@ public static class Alert {
 	public static MessagePopup Show(Exception exception) {
 		// Marked obsolete as an error, so any call fails to compile.
 		string errorDetails = exception.ToString();
-		return Show(Language.GetTranslatedText("ALERT_ERRORPLEASEREPORTTHISMESSAGE"), errorDetails, Type.Ok, null);
+		return Show(Language.GetTranslatedText("ALERT_ERRORPLEASEREPORTTHISMESSAGE"), errorDetails, Type.Ok);
 	}
 
 	/// <summary>

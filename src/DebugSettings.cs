@@ -63,6 +63,12 @@ public class DebugSettings : MonoBehaviour
 	public bool downloadOpponentsOnCompletedTracks = false;
 
 	[DebugSettings.Group( "Career" )]
+	public bool normalHumanOpponent = false;
+
+	[DebugSettings.Group( "Career" )]
+	public bool aceHumanOpponent = false;
+
+	[DebugSettings.Group( "Career" )]
 	public float myNormalizedRank = -1f;
 
 	[DebugSettings.Group( "Debug" )]

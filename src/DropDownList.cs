@@ -53,11 +53,7 @@ public class DropDownList : ClickTarget
 			entry.dropDownList = this;
 			entry.label = go.AddComponent<UILabel>();
 			entry.label.text = values[i];
-			MenuButton button = go.AddComponent<MenuButton>();
-			button.functionName = "DropDownEntry";
-			button.SetArgument(0, i.ToString());
-			button.clickTarget = this;
-			button.redirectInput = new MenuButton.RedirectInput();
+			AddButton(go, "DropDownEntry", i.ToString());
 			entries.Add(entry);
 		}
 		list.SetActive(false);

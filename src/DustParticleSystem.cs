@@ -4,6 +4,7 @@ using UnityEngine;
 /// Throws dust (or lumps) from a wheel: particles per second scale with the strength, flying back
 /// from the wheel's motion and up. Bikes the camera does not follow throw a third as much.
 /// </summary>
+[RequireComponent(typeof(ParticleSystem), typeof(MeshRenderer))]
 public class DustParticleSystem : MonoBehaviour
 {
 	[SerializeField]
@@ -26,7 +27,7 @@ public class DustParticleSystem : MonoBehaviour
 
 	private void Awake()
 	{
-		particles = GetComponent<ParticleSystem>() ?? gameObject.AddComponent<ParticleSystem>();
+		particles = GetComponent<ParticleSystem>();
 	}
 
 	public void SetHasCameraFocus(bool hasCameraFocus)

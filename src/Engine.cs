@@ -34,7 +34,7 @@ public class Engine : MonoBehaviour
 		this.curveVariance = Mathf.Clamp(curveVariance, -1f, 1f);
 		if (source != null)
 		{
-			// An octave up from idle to the limiter; louder under load.
+			// Pitch rises with the revs from half at idle; louder under load.
 			source.pitch = RPM / minRPM * 0.5f;
 			source.volume = this.volume * (0.6f + 0.4f * this.load);
 			source.panStereo = this.curveVariance;

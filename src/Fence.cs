@@ -7,6 +7,7 @@ using CameraExtensionMethods;
 /// random pick among the environment's fence sprites. Only the panels in the camera's view are
 /// kept in the mesh.
 /// </summary>
+[RequireComponent(typeof(MeshFilter), typeof(MeshRenderer))]
 public class Fence : MonoBehaviour
 {
 	public enum Type
@@ -57,11 +58,10 @@ public class Fence : MonoBehaviour
 		}
 		mesh = new Mesh();
 		mesh.name = name;
-		(GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>()).sharedMesh = mesh;
-		MeshRenderer meshRenderer = GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+		GetComponent<MeshFilter>().sharedMesh = mesh;
 		if (atlas != null && atlas.spriteMaterial != null)
 		{
-			meshRenderer.sharedMaterial = atlas.spriteMaterial;
+			GetComponent<MeshRenderer>().sharedMaterial = atlas.spriteMaterial;
 		}
 		Build(0, panelSprite.Length - 1);
 	}

@@ -132,7 +132,7 @@ public class FindFriend : Popup
 			{
 				FindFriend.minLength,
 				FindFriend.maxLength
-			}), Alert.Type.Ok, null);
+			}), Alert.Type.Ok);
 			return;
 		}
 		if (this.isFirstSearch)

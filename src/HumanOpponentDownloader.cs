@@ -100,18 +100,18 @@ public class HumanOpponentDownloader
         if (track == null)
             return;
 
-        Divisions.Division trackDivision = Divisions.instance.GetDivision(track);
+        DivisionDescriptor trackDivision = track.division;
 
         if (trackDivision == null)
             return;
 
-        int optimalTrackNumber = Mathf.Min(Divisions.instance.GetTrackIdOnDivision(track), trackDivision.tracks.Length - 1);
-        DivisionDescriptor optimalDivision = Divisions.instance.GetDivisionNumber(Divisions.instance.GetDivisionIdOnCampaign(trackDivision));
+        int optimalTrackNumber = Mathf.Min(track.trackNumber, trackDivision.tracks.Count - 1);
+        DivisionDescriptor optimalDivision = trackDivision;
 
         // See if track's rank should be used
 
         if (optimalDivision == null
-            || optimalDivision.tracks.Length <= optimalTrackNumber
+            || optimalDivision.tracks.Count <= optimalTrackNumber
             || track != optimalDivision.tracks[optimalTrackNumber])
         {
             return;
@@ -120,7 +120,7 @@ public class HumanOpponentDownloader
         long scoreNoDecimals = (long)(time * 100000.0);
 
         if (myRankBoardId == null)
-            DownloadMyRank(optimalDivision.boardId.id, scoreNoDecimals);
+            DownloadMyRank(track.boardId.id, scoreNoDecimals);
         else
         {
             if (myRankDownloadFailed)
@@ -210,14 +210,14 @@ public class HumanOpponentDownloader
 
         Divisions divisions = Divisions.instance;
 
-        bool firstLoss = Game.instance.history.GetStatistics(false).bestLossFactor >= 0.5f;
-        bool ace = IronMan.Utils.IsAceTime();
+        bool firstLoss = false; // this program keeps no history of lost races
+        bool ace = MonoSingleton<GameSystem>.hasInstance && MonoSingleton<GameSystem>.instance.isRacingAce;
 
-        for (int i = 0, end = divisions.divisions.Length; i < end; i++)
+        for (int i = 0, end = divisions.divisions.Count; i < end; i++)
         {
             DivisionDescriptor division = divisions.divisions[i];
 
-            for (int k = 0, end2 = division.tracks.Length; k < end2; k++)
+            for (int k = 0, end2 = division.tracks.Count; k < end2; k++)
             {
                 TrackDescriptor track = division.tracks[k];
 
@@ -232,11 +232,11 @@ public class HumanOpponentDownloader
 
         if (firstLoss)
         {
-            for (int i = 0, end = divisions.divisions.Length; i < end; i++)
+            for (int i = 0, end = divisions.divisions.Count; i < end; i++)
             {
                 DivisionDescriptor division = divisions.divisions[i];
 
-                for (int k = 0, end2 = division.tracks.Length; k < end2; k++)
+                for (int k = 0, end2 = division.tracks.Count; k < end2; k++)
                 {
                     TrackDescriptor track = division.tracks[k];
 

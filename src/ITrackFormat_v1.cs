@@ -28,4 +28,14 @@ public class ITrackFormat_v1 : TrackFormat
 
         return td;
     }
+
+    public override Stream Save(TrackData data, Stream outputStream = null)
+    {
+        // Load's layout, each Int32 high byte first as LittleEndianBinaryReader reads it.
+        BinaryWriter w = new BinaryWriter(outputStream ?? new MemoryStream());
+        w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(data.heights.Length));
+        foreach (int h in data.heights)
+            w.Write(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(h));
+        return w.BaseStream;
+    }
 }

@@ -96,7 +96,7 @@ public class LoadingScreen : MonoBehaviour
 				float randomVersusScreen = UnityEngine.Random.value;
                 bool hasBoughtAnything = MonoSingleton<Purchases>.instance.HasBoughtAnything();
 
-                Drasania.Net.Challenge.Challenge challenge = MonoSingleton<ChallengeController>.instance.currentChallenge;
+                Drasania.Net.Challenge challenge = MonoSingleton<ChallengeController>.instance.currentChallenge;
                 // Once the challenge has at least one game played, players who bought nothing see
                 // remove-ads 20% of the time (roll below 0.2); everyone else sees the versus
                 // panel.

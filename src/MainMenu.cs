@@ -1,3 +1,4 @@
+using Drasania.Net;
 using UnityEngine;
 
 /// <summary>
@@ -78,7 +79,7 @@ public class MainMenu : Menu
 
 		MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
 		JamEventManager jamEventManager = turboNet.jamEventManager;
-		Drasania.Net.JamEvent evnt = jamEventManager.hasCurrentEvent ? jamEventManager.cachedCurrentEvent.Get() : null;
+		JamEvent evnt = jamEventManager.hasCurrentEvent ? jamEventManager.cachedCurrentEvent.Get() : null;
 		bool needsEventIntro = evnt != null && evnt.exists && jamEventManager.GetCurrentAtlas() != null
 			&& JamEventIntro.IsMenuNeeded(evnt) && PlayerPrefs.GetString("lastSeenJamEventIntro", string.Empty) != evnt.id;
 		if (needsEventIntro)

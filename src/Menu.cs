@@ -30,22 +30,23 @@ public abstract class Menu : ClickTarget
 	{
 		if (addBackButton && backButton == null)
 		{
-			GameObject prefab = GameResources.LoadPrefab("BackButton");
-			backButton = prefab != null ? (GameObject)Instantiate(prefab) : new GameObject();
-			backButton.name = "BackButton";
-			GameObjectTools.AddChild(transform, backButton.transform);
-			MenuButton button = backButton.GetComponentInChildren<MenuButton>(true) ?? backButton.AddComponent<MenuButton>();
-			button.functionName = "Back";
-			button.clickTarget = this;
-			if (button.redirectInput == null)
-			{
-				button.redirectInput = new MenuButton.RedirectInput();
-			}
+			CreateBackButton();
 		}
 		if (addDynamicPerspectiveAdjustment && GetComponentInChildren<AdjustDynamicPerspective>(true) == null)
 		{
 			gameObject.AddComponent<AdjustDynamicPerspective>();
 		}
+	}
+
+	/// <summary>The "BackButton" prefab (else a bare object) with its MenuButton calling OnClickBack.</summary>
+	protected void CreateBackButton()
+	{
+		GameObject prefab = GameResources.LoadPrefab("BackButton");
+		backButton = prefab != null ? (GameObject)Instantiate(prefab) : new GameObject();
+		backButton.name = "BackButton";
+		GameObjectTools.AddChild(transform, backButton.transform);
+		MenuButton button = backButton.GetComponentInChildren<MenuButton>(true);
+		AddButton(button != null ? button.gameObject : backButton, "Back");
 	}
 
 	protected virtual void Update()

@@ -213,7 +213,7 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		}
 		if (menu == null)
 		{
-			menu = Array.Find(FindObjectsOfType<Menu>(), m => !(m is Popup) && !m.transform.IsChildOf(transform) && m.GetComponentInParent<PopupSystem>() == null);
+			menu = Array.Find(FindObjectsOfType<Menu>(), m => !(m is Popup) && !IsUnder(m.transform, transform));
 			if (menu == null)
 			{
 				Debug.LogWarning("No menu to start the menu stack with.");
@@ -223,6 +223,18 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		}
 		menuStack.StartWithExistingMenu(menu);
 		UpdateInputEnabledState();
+	}
+
+	private static bool IsUnder(Transform t, Transform ancestor)
+	{
+		for (; t != null; t = t.parent)
+		{
+			if (t == ancestor)
+			{
+				return true;
+			}
+		}
+		return false;
 	}
 
 	public bool IsTransitioning()

@@ -28,9 +28,12 @@ public static class Paths
 		get { return CreateIfMissing(Application.temporaryCachePath); }
 	}
 
+	/// <summary>
+	/// The content that InstallAssets extracts from the package's assets/ folder.
+	/// </summary>
 	public static string AppContentDataPath
 	{
-		get { return Application.streamingAssetsPath; }
+		get { return Combine(AppTemporaryDataPath, "assets"); }
 	}
 
 	public static Uri AppContentDataUri

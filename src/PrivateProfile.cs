@@ -21,6 +21,8 @@ public class PrivateProfile : MonoSingleton<PrivateProfile>, Synchronizable
 	public bool gameCompleted;
 	public long totalJamAttempts;
 	public long numPlayedJamRounds;
+	public long premiumRoundsBought;
+	public long premiumRoundsFree;
 	public long? lastPlayedJamRound;
 	public string lastOptedEvent;
 	public string eventEmail;
@@ -157,7 +159,7 @@ public class PrivateProfile : MonoSingleton<PrivateProfile>, Synchronizable
 	void Reset()
 	{
 		hasChosenAvatar = gotFacebookRockets = gotTwitterRockets = gotGameCenterRockets = gotGooglePlayRockets = gotGameCircleRockets = gameCompleted = false;
-		totalJamAttempts = numPlayedJamRounds = 0;
+		totalJamAttempts = numPlayedJamRounds = premiumRoundsBought = premiumRoundsFree = 0;
 		lastPlayedJamRound = null;
 		lastOptedEvent = eventEmail = eventSMS = null;
 		seen.Clear();
@@ -222,7 +224,7 @@ public class PrivateProfile : MonoSingleton<PrivateProfile>, Synchronizable
 			{ "hasChosenAvatar", hasChosenAvatar }, { "gotFacebookRockets", gotFacebookRockets }, { "gotTwitterRockets", gotTwitterRockets },
 			{ "gotGameCenterRockets", gotGameCenterRockets }, { "gotGooglePlayRockets", gotGooglePlayRockets }, { "gotGameCircleRockets", gotGameCircleRockets },
 			{ "gameCompleted", gameCompleted }, { "totalJamAttempts", totalJamAttempts }, { "numPlayedJamRounds", numPlayedJamRounds },
-			{ "lastPlayedJamRound", lastPlayedJamRound }, { "lastOptedEvent", lastOptedEvent }, { "eventEmail", eventEmail }, { "eventSMS", eventSMS },
+			{ "premiumRoundsBought", premiumRoundsBought }, { "premiumRoundsFree", premiumRoundsFree }, { "lastPlayedJamRound", lastPlayedJamRound }, { "lastOptedEvent", lastOptedEvent }, { "eventEmail", eventEmail }, { "eventSMS", eventSMS },
 			{ "seen", seen.OrderBy(s => s, StringComparer.Ordinal).Cast<object>().ToList() }, { "modification date", modificationDate.Ticks }
 		};
 	}
@@ -239,6 +241,8 @@ public class PrivateProfile : MonoSingleton<PrivateProfile>, Synchronizable
 		gameCompleted = data["gameCompleted"].WithDefault(false);
 		totalJamAttempts = data["totalJamAttempts"].WithDefault(0L);
 		numPlayedJamRounds = data["numPlayedJamRounds"].WithDefault(0L);
+		premiumRoundsBought = data["premiumRoundsBought"].WithDefault(0L);
+		premiumRoundsFree = data["premiumRoundsFree"].WithDefault(0L);
 		lastPlayedJamRound = data["lastPlayedJamRound"].WithDefault<long?>(null);
 		lastOptedEvent = data["lastOptedEvent"];
 		eventEmail = data["eventEmail"];

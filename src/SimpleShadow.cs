@@ -4,6 +4,7 @@ using UnityEngine;
 /// A soft dark strip on the ground under a bike or rider: `segments` quads that follow the track
 /// surface across `width`, fading out as the object rises towards `fadeHeight` above the ground.
 /// </summary>
+[RequireComponent(typeof(MeshFilter), typeof(MeshRenderer))]
 public class SimpleShadow : MonoBehaviour
 {
 	public Vector3 offset;
@@ -25,13 +26,12 @@ public class SimpleShadow : MonoBehaviour
 		this.fadeHeight = fadeHeight;
 		this.segments = Mathf.Max(1, segments);
 		this.strength = strength;
-		MeshFilter filter = GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
-		MeshRenderer meshRenderer = GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+		MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
 		meshRenderer.sharedMaterial = new Material(Shader.Find("Drasania/Alpha Blend"));
 		meshRenderer.sharedMaterial.color = ColorUtil.HexToColor(environmentInfo["shadowColor"].WithDefault("000000"));
 		mesh = new Mesh();
 		mesh.name = name;
-		filter.sharedMesh = mesh;
+		GetComponent<MeshFilter>().sharedMesh = mesh;
 	}
 
 	/// <summary>

@@ -61,10 +61,8 @@ public class Sprite : MonoBehaviour
 	/// </summary>
 	public static Sprite Create(string name, Material material, Rect uv)
 	{
-		GameObject go = new GameObject(name);
-		go.AddComponent<MeshFilter>();
-		go.AddComponent<MeshRenderer>().sharedMaterial = material ?? new Material(Shader.Find(""));
-		Sprite sprite = go.AddComponent<Sprite>();
+		Sprite sprite = new GameObject(name).AddComponent<Sprite>();
+		sprite.GetComponent<MeshRenderer>().sharedMaterial = material ?? new Material(Shader.Find(""));
 		sprite.uvRect = uv;
 		sprite.ReMesh();
 		return sprite;

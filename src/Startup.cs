@@ -54,7 +54,7 @@ public class Startup : MonoBehaviour {
 			
 			MonoSingleton<PrivateProfile>.EnsureExistance ();
 			
-			MonoSingleton<Analytics>.instance.Track("Startup");
+			MonoSingleton<Analytics>.instance.Track("Startup", null);
             GameAnalytics.Init();
 
 			MonoSingleton<AdManager>.instance.Startup();

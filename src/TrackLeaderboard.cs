@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Drasania.Net;
 using UnityEngine;
-using Language = Drasania.Language;
 
 public class TrackLeaderboard : Menu
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Drasania.Net;
 using UnityEngine;
 
@@ -44,7 +45,7 @@ public class TurboNet : MonoSingleton<TurboNet>
 	public JamEventManager jamEventManager { get; private set; }
 	public FacebookFriendManager facebookFriendManager { get; private set; }
 	public TwitterFriendManager twitterFriendManager { get; private set; }
-	public DummyFriendManager googlePlayFriendManager { get; private set; }
+	DummyFriendManager googlePlayFriendManager;
 
 	bool authenticationIntact;
 	bool initialized;
@@ -317,15 +318,16 @@ public class TurboNet : MonoSingleton<TurboNet>
 	/// Records a finished race's score: uploaded with its replay when upload is asked and a
 	/// player is signed in, else kept among the local scores only.
 	/// </summary>
-	public void AddScore(string[] boardIds, string[] boardNames, string blobFilePath, long score, long? secondaryScore, string[] playedUserIds, Dictionary<string, string> properties, bool upload)
+	public void AddScore(string[] boardIds, string[] boardNames, string blobFilePath, long score, long? secondaryScore, IList<string> playedUserIds, Dictionary<string, string> properties, bool upload)
 	{
+		string[] played = playedUserIds == null ? null : playedUserIds.ToArray();
 		if (upload && IsAuthenticated())
 		{
-			leaderboardManager.AddScore(boardIds, boardNames, blobFilePath, score, secondaryScore, playedUserIds, properties);
+			leaderboardManager.AddScore(boardIds, boardNames, blobFilePath, score, secondaryScore, played, properties);
 		}
 		else
 		{
-			GetLocalScores().AddScore(boardIds, boardNames, blobFilePath, score, secondaryScore, playedUserIds, properties);
+			GetLocalScores().AddScore(boardIds, boardNames, blobFilePath, score, secondaryScore, played, properties);
 		}
 	}
 

@@ -31,6 +31,8 @@ public class SharpUnitSuites
 		Type type = game.GetType(test.Substring(0, dot), true);
 		UnityEngine.Host.Start(Path.Combine(Path.GetTempPath(), "sharpunit-" + Guid.NewGuid().ToString("N")));
 		var suite = (SharpUnit.TestCase)Activator.CreateInstance(type);
+		// The purchase suite checks what a paid purchase grants; the store stand-in answers unpaid unless a test pays.
+		Unibiller.payForTest = type == typeof(Purchases_Test);
 		suite.SetUp();
 		try
 		{
@@ -39,6 +41,7 @@ public class SharpUnitSuites
 		finally
 		{
 			suite.TearDown();
+			Unibiller.payForTest = false;
 		}
 	}
 }

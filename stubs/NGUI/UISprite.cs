@@ -21,6 +21,7 @@ public class UIAtlas : MonoBehaviour
 {
 	public Material spriteMaterial { get; set; }
 	public List<UISpriteData> spriteList { get; set; } = new List<UISpriteData>();
+	public float pixelSize { get; set; } = 1f;
 
 	public Texture texture
 	{

@@ -78,6 +78,25 @@ public class WaitUntil : Wait
 	}
 }
 
+/// <summary>Runs the action once a frame while the condition holds, up to the timeout.</summary>
+public class DoWhile : WaitUntil
+{
+	readonly Action action;
+
+	public DoWhile(Action action, Func<bool> condition, float timeout) : base(() => !condition(), timeout)
+	{
+		this.action = action;
+	}
+
+	public override bool MoveNext()
+	{
+		bool more = base.MoveNext();
+		if (more)
+			action();
+		return more;
+	}
+}
+
 // The game imports this namespace for the helpers above.
 namespace InteractiveBuffers
 {

@@ -25,6 +25,9 @@ public static class Unibiller
 	static int transactionCount;
 	static Answerer answerer;
 
+	// Set only by a test's own code: each purchase is then paid at once, as CompletePurchaseForTest does.
+	public static bool payForTest;
+
 	public static UnibillError[] Errors
 	{
 		get { return errors.ToArray(); }
@@ -81,6 +84,11 @@ public static class Unibiller
 		{
 			errors.Add(UnibillError.ITEM_UNAVAILABLE);
 			Debug.LogError("Unibill: unknown purchasable item " + id);
+			return;
+		}
+		if (payForTest)
+		{
+			CompletePurchaseForTest(id);
 			return;
 		}
 		pendingPurchases.Add(id);

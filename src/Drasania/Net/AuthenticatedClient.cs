@@ -34,22 +34,25 @@ namespace Drasania.Net
 			this.user = user;
 		}
 
+		/// <summary>
+		/// Without a player the requests go unsigned, and the server refuses them.
+		/// </summary>
 		protected override string signerId
 		{
-			get { return user.userId; }
+			get { return user == null ? null : user.userId; }
 		}
 
 		protected override string signerKey
 		{
-			get { return user.password; }
+			get { return user == null ? null : user.password; }
 		}
 
-		bool areFriendsUpdated
+		bool isUpdatingFriends
 		{
 			get
 			{
-				return (facebookFriendManager == null || facebookFriendManager.isUpdated)
-					&& (twitterFriendManager == null || twitterFriendManager.isUpdated);
+				return (facebookFriendManager != null && facebookFriendManager.isUpdating)
+					|| (twitterFriendManager != null && twitterFriendManager.isUpdating);
 			}
 		}
 
@@ -68,7 +71,7 @@ namespace Drasania.Net
 				{
 					twitterFriendManager.Poll();
 				}
-				if (areFriendsUpdated)
+				if (!isUpdatingFriends)
 				{
 					Action[] waiting = waitingForFriends.ToArray();
 					waitingForFriends.Clear();
@@ -187,7 +190,7 @@ namespace Drasania.Net
 
 		/// <summary>
 		/// The scores of the player and the player's Facebook and Twitter friends on a board. The
-		/// request waits until the friend lists are fetched.
+		/// request waits for the friend lists to be fetched; a failed fetch leaves the friends out.
 		/// </summary>
 		public void GetFriendLeaderboard(string boardId, Action<Leaderboard> onSuccess, RequestFailedDelegate onFailure)
 		{
@@ -195,20 +198,22 @@ namespace Drasania.Net
 				facebookFriendManager == null ? null : facebookFriendManager.facebookIds,
 				twitterFriendManager == null ? null : twitterFriendManager.twitterIds,
 				new List<string> { user.userId }, null, onSuccess, onFailure);
-			if (areFriendsUpdated)
-			{
-				send();
-				return;
-			}
-			if (facebookFriendManager != null && !facebookFriendManager.isUpdated)
+			if (facebookFriendManager != null && !facebookFriendManager.isUpdated && !facebookFriendManager.isUpdating)
 			{
 				facebookFriendManager.Update();
 			}
-			if (twitterFriendManager != null && !twitterFriendManager.isUpdated)
+			if (twitterFriendManager != null && !twitterFriendManager.isUpdated && !twitterFriendManager.isUpdating)
 			{
 				twitterFriendManager.Update();
 			}
-			waitingForFriends.Add(send);
+			if (isUpdatingFriends)
+			{
+				waitingForFriends.Add(send);
+			}
+			else
+			{
+				send();
+			}
 		}
 
 		/// <summary>

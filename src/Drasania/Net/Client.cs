@@ -49,11 +49,6 @@ namespace Drasania.Net
 			this.protocolVersion = protocolVersion;
 		}
 
-		public bool isBusy
-		{
-			get { return requests.Count > 0; }
-		}
-
 		public virtual void Poll()
 		{
 			foreach (HTTPRequestHandler request in requests.ToArray())
@@ -93,7 +88,7 @@ namespace Drasania.Net
 			}
 			if (signerId != null)
 			{
-				parameters["userId"] = signerId;
+				parameters["authUserId"] = signerId;
 			}
 			var headers = new Dictionary<string, string>();
 			string json = JSON.Serialize(parameters);
@@ -119,7 +114,7 @@ namespace Drasania.Net
 		}
 
 		/// <summary>
-		/// Who signs the requests (sent as "userId") and the key of the signature over the sent
+		/// Who signs the requests (sent as "authUserId") and the key of the signature over the sent
 		/// JSON; a plain client sends anonymously.
 		/// </summary>
 		protected virtual string signerId

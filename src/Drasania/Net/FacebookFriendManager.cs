@@ -5,12 +5,11 @@ namespace Drasania.Net
 {
 	/// <summary>
 	/// The player's Facebook friends (id to name). The list is null until fetched; Update asks for
-	/// it and the next Poll takes it from the Facebook SDK.
+	/// it and the next Poll takes it from the Facebook SDK, or fails.
 	/// </summary>
 	public class FacebookFriendManager : Pollable
 	{
 		readonly User user;
-		bool updateRequested;
 
 		public Dictionary<string, string> friends { get; private set; }
 
@@ -24,6 +23,8 @@ namespace Drasania.Net
 		{
 			get { return friends != null; }
 		}
+
+		public bool isUpdating { get; private set; }
 
 		/// <summary>
 		/// The player's own Facebook id followed by the friends' ids.
@@ -48,7 +49,7 @@ namespace Drasania.Net
 
 		public void Update()
 		{
-			updateRequested = true;
+			isUpdating = true;
 		}
 
 		/// <summary>
@@ -57,16 +58,16 @@ namespace Drasania.Net
 		/// </summary>
 		public void Poll()
 		{
-			if (!updateRequested)
+			if (!isUpdating)
 			{
 				return;
 			}
-			updateRequested = false;
+			isUpdating = false;
 			if (FacebookSDK.IsLoggedIn())
 			{
 				CompleteUpdate(new Dictionary<string, string>());
 			}
-			else if (friends == null)
+			else
 			{
 				UnityEngine.Debug.LogWarning("Facebook friends not fetched: not signed in to Facebook");
 			}

@@ -14,7 +14,7 @@ namespace Drasania.Net
 		/// <summary>
 		/// Keys every request carries (identity and signing), which the checks leave aside.
 		/// </summary>
-		static readonly string[] envelopeKeys = { "game", "version", "platform", "protocolVersion", "userId" };
+		static readonly string[] envelopeKeys = { "game", "version", "platform", "protocolVersion", "authUserId" };
 
 		/// <summary>
 		/// Each expected key must be sent with an equal value (numbers compare by value, lists

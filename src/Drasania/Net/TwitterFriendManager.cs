@@ -4,7 +4,7 @@ namespace Drasania.Net
 {
 	/// <summary>
 	/// The Twitter accounts the player follows (id to handle), fetched with the Twitter API on
-	/// Update; null until a fetch succeeds.
+	/// Update (answered on a later Poll); null until a fetch succeeds.
 	/// </summary>
 	public class TwitterFriendManager : Pollable
 	{
@@ -23,6 +23,8 @@ namespace Drasania.Net
 		{
 			get { return friends != null; }
 		}
+
+		public bool isUpdating { get; private set; }
 
 		/// <summary>
 		/// The player's own Twitter id followed by the friends' ids.
@@ -47,8 +49,10 @@ namespace Drasania.Net
 
 		public void Update()
 		{
+			isUpdating = true;
 			requests.SendRequest(HTTPRequestHandler.Method.GET, "friends/list.json", new Dictionary<string, string> { { "count", "200" } }, (success, dictionary, list, error, errorCode) =>
 			{
+				isUpdating = false;
 				if (!success || dictionary == null)
 				{
 					UnityEngine.Debug.LogWarning("Twitter friends not fetched: " + error);

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's Animation, AnimationState, AnimationClip and Animator (timing and state only, no poses).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -26,30 +25,26 @@ namespace UnityEngine
 		public AnimationClip clip { get; internal set; }
 		public float length { get { return clip != null ? clip.length : 0f; } }
 		public float time { get { owner.Advance(); return t; } set { owner.Advance(); t = value; } }
-		public float normalizedTime { get { return length > 0f ? time / length : 0f; } set { time = value * length; } }
 		public float speed { get { return spd; } set { owner.Advance(); spd = value; } }
-		public bool enabled { get { owner.Advance(); return playing; } set { owner.Advance(); playing = value; } }
-		public float weight { get; set; } = 1f;
 	}
 
 	/// <summary>
 	/// Time runs with Time.time while the component is enabled on an active object; a state that
-	/// reaches its clip's length stops and rewinds (at once when the length is unknown, 0).
+	/// reaches its clip's length stops and rewinds (on the next step of time when the length is unknown, 0).
 	/// </summary>
-	public class Animation : Behaviour, IEnumerable
+	public class Animation : Behaviour
 	{
 		readonly List<AnimationState> states = new List<AnimationState>();
 		float lastTime = float.NaN;
 
 		public AnimationClip clip { get; set; }
-		public bool playAutomatically { get; set; } = true;
 
 		internal void Advance()
 		{
 			float now = Time.time;
 			float dt = float.IsNaN(lastTime) ? 0f : now - lastTime;
 			lastTime = now;
-			if (!isActiveAndEnabled)
+			if (dt <= 0f || !isActiveAndEnabled)
 			{
 				return;
 			}
@@ -100,8 +95,6 @@ namespace UnityEngine
 			AnimationState s = Find(name);
 			return s != null ? s.clip : null;
 		}
-
-		public int GetClipCount() => states.FindAll(s => s.clip != null).Count;
 
 		public bool isPlaying
 		{
@@ -154,8 +147,6 @@ namespace UnityEngine
 			return true;
 		}
 
-		public void CrossFade(string animation, float fadeLength = 0.3f) => Play(animation);
-
 		public void Stop()
 		{
 			Advance();
@@ -165,47 +156,13 @@ namespace UnityEngine
 				s.t = 0f;
 			}
 		}
-
-		public void Stop(string name)
-		{
-			Advance();
-			AnimationState s = Find(name);
-			if (s != null)
-			{
-				s.playing = false;
-				s.t = 0f;
-			}
-		}
-
-		/// <summary>Poses are not computed here, so sampling has nothing to apply.</summary>
-		public void Sample()
-		{
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			Advance();
-			return states.ToArray().GetEnumerator();
-		}
 	}
 
 	public class Animator : Behaviour
 	{
-		readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+		readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
 
-		T Get<T>(string name)
-		{
-			object v;
-			return parameters.TryGetValue(name, out v) && v is T ? (T)v : default(T);
-		}
-
-		public void SetBool(string name, bool value) => parameters[name] = value;
-		public bool GetBool(string name) => Get<bool>(name);
-		public void SetFloat(string name, float value) => parameters[name] = value;
-		public float GetFloat(string name) => Get<float>(name);
-		public void SetInteger(string name, int value) => parameters[name] = value;
-		public int GetInteger(string name) => Get<int>(name);
-		public void SetTrigger(string name) => parameters[name] = true;
-		public void ResetTrigger(string name) => parameters[name] = false;
+		public void SetBool(string name, bool value) => bools[name] = value;
+		public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
 	}
 }

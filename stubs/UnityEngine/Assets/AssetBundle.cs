@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -12,10 +13,6 @@ namespace UnityEngine
 		readonly byte[] data;
 
 		public TextAsset() : this(new byte[0])
-		{
-		}
-
-		public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text ?? ""))
 		{
 		}
 
@@ -44,94 +41,90 @@ namespace UnityEngine
 	/// </summary>
 	public class AssetBundle : Object
 	{
-		readonly Dictionary<string, Func<byte[]>> files = new Dictionary<string, Func<byte[]>>(StringComparer.OrdinalIgnoreCase);
+		// Lookup key to the file's path inside the bundle.
+		readonly Dictionary<string, string> files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		string folder;
 		ZipArchive zip;
 
 		AssetBundle()
 		{
 		}
 
-		void Add(string path, Func<byte[]> read)
-		{
-			path = path.Replace('\\', '/');
-			string file = Path.GetFileName(path);
-			foreach (string key in new[] { path, Path.ChangeExtension(path, null), file, Path.GetFileNameWithoutExtension(file) })
-			{
-				if (!files.ContainsKey(key))
-				{
-					files[key] = read;
-				}
-			}
-		}
-
 		/// <summary>Null when the path is neither a folder nor a readable zip file.</summary>
 		public static AssetBundle LoadFromFile(string path)
 		{
 			AssetBundle bundle = new AssetBundle { name = Path.GetFileNameWithoutExtension(path) };
+			IEnumerable<string> paths;
 			if (Directory.Exists(path))
 			{
-				foreach (string f in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+				bundle.folder = path;
+				paths = Array.ConvertAll(Directory.GetFiles(path, "*", SearchOption.AllDirectories), f => Path.GetRelativePath(path, f).Replace('\\', '/'));
+			}
+			else
+			{
+				try
 				{
-					string full = f;
-					bundle.Add(Path.GetRelativePath(path, f), () => File.ReadAllBytes(full));
+					bundle.zip = ZipFile.OpenRead(path);
 				}
-				return bundle;
-			}
-			try
-			{
-				bundle.zip = ZipFile.OpenRead(path);
-			}
-			catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException)
-			{
-				Debug.LogError("Unable to read header from archive file: " + path);
-				return null;
-			}
-			foreach (ZipArchiveEntry entry in bundle.zip.Entries)
-			{
-				if (entry.Name.Length == 0)
+				catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException)
 				{
-					continue;
+					Debug.LogError("Unable to read header from archive file: " + path);
+					return null;
 				}
-				ZipArchiveEntry e = entry;
-				bundle.Add(e.FullName, () =>
+				paths = bundle.zip.Entries.Where(e => e.Name.Length > 0).Select(e => e.FullName);
+			}
+			foreach (string p in paths)
+			{
+				foreach (string key in new[] { p, Path.ChangeExtension(p, null), Path.GetFileName(p), Path.GetFileNameWithoutExtension(p) })
 				{
-					using (Stream s = e.Open())
-					{
-						MemoryStream m = new MemoryStream();
-						s.CopyTo(m);
-						return m.ToArray();
-					}
-				});
+					bundle.files.TryAdd(key, p);
+				}
 			}
 			return bundle;
 		}
 
-		public bool Contains(string name) => files.ContainsKey(name);
 		public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-		public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
+		/// <summary>Asked as Object, the kind follows the file's extension.</summary>
 		public Object LoadAsset(string name, Type type)
 		{
-			Func<byte[]> read;
-			if (!files.TryGetValue(name, out read))
+			string path;
+			if (!files.TryGetValue(name, out path))
 			{
 				return null;
 			}
-			string assetName = Path.GetFileNameWithoutExtension(name);
-			byte[] data = read();
+			string ext = Path.GetExtension(path).ToLowerInvariant();
+			if (type == typeof(Object))
+			{
+				type = ext == ".png" || ext == ".jpg" ? typeof(Texture2D) : ext == ".wav" || ext == ".ogg" || ext == ".mp3" ? typeof(AudioClip) : typeof(TextAsset);
+			}
+			string assetName = Path.GetFileNameWithoutExtension(path);
+			if (type.IsAssignableFrom(typeof(AudioClip)))
+			{
+				return new AudioClip { name = assetName };
+			}
+			byte[] data;
+			if (zip != null)
+			{
+				MemoryStream m = new MemoryStream();
+				using (Stream s = zip.GetEntry(path).Open())
+				{
+					s.CopyTo(m);
+				}
+				data = m.ToArray();
+			}
+			else
+			{
+				data = File.ReadAllBytes(Path.Combine(folder, path));
+			}
 			if (type.IsAssignableFrom(typeof(TextAsset)))
 			{
 				return new TextAsset(data) { name = assetName };
 			}
 			if (type.IsAssignableFrom(typeof(Texture2D)))
 			{
-				Texture2D tex = new Texture2D(2, 2);
-				tex.name = assetName;
+				Texture2D tex = new Texture2D(2, 2) { name = assetName };
 				return tex.LoadImage(data) ? tex : null;
-			}
-			if (type.IsAssignableFrom(typeof(AudioClip)))
-			{
-				return new AudioClip { name = assetName };
 			}
 			return null;
 		}

@@ -22,11 +22,11 @@ namespace UnityEngine
 	/// <summary>Playback position runs with Time.time times pitch; a clip that is not looped ends after its length.</summary>
 	public class AudioSource : Behaviour
 	{
-		/// <summary>Names of the clips played (Play and PlayOneShot), in order, by every source.</summary>
+		/// <summary>Names of the clips played, in order, by every source.</summary>
 		public static readonly List<string> played = new List<string>();
 
 		[SerializeField] AudioClip current;
-		bool playing, paused;
+		bool playing;
 		float offset, startTime;
 
 		public float volume { get; set; } = 1f;
@@ -54,7 +54,7 @@ namespace UnityEngine
 
 		float Elapsed()
 		{
-			return paused ? offset : offset + (Time.time - startTime) * pitch;
+			return offset + (Time.time - startTime) * pitch;
 		}
 
 		public float time
@@ -80,7 +80,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (!playing || paused || current == null)
+				if (!playing || current == null)
 				{
 					return false;
 				}
@@ -100,52 +100,24 @@ namespace UnityEngine
 			{
 				return;
 			}
-			if (playing && !paused)
+			if (playing)
 			{
 				offset = 0f;
 			}
 			played.Add(current.name);
 			playing = true;
-			paused = false;
 			startTime = Time.time;
-		}
-
-		public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-		{
-			if (clip != null)
-			{
-				played.Add(clip.name);
-			}
 		}
 
 		public void Stop()
 		{
-			playing = paused = false;
+			playing = false;
 			offset = 0f;
 		}
 
-		public void Pause()
-		{
-			if (playing && !paused)
-			{
-				offset = Elapsed();
-				paused = true;
-			}
-		}
-
-		public void UnPause()
-		{
-			if (paused)
-			{
-				paused = false;
-				startTime = Time.time;
-			}
-		}
 	}
 
 	public class AudioListener : Behaviour
 	{
-		public static float volume { get; set; } = 1f;
-		public static bool pause { get; set; }
 	}
 }

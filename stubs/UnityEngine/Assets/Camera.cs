@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine's Camera, Canvas, Light and RenderSettings (projection maths, no drawing).
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
 	public class Camera : Behaviour
@@ -17,37 +15,19 @@ namespace UnityEngine
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 		public RenderTexture targetTexture { get; set; }
 
-		/// <summary>The enabled camera tagged MainCamera.</summary>
+		/// <summary>The first enabled camera, on an active object, tagged MainCamera.</summary>
 		public static Camera main
 		{
 			get
 			{
-				foreach (Camera c in allCameras)
+				foreach (Camera c in FindObjectsOfType<Camera>())
 				{
-					if (c.gameObject.tag == "MainCamera")
+					if (c.isActiveAndEnabled && c.gameObject.tag == "MainCamera")
 					{
 						return c;
 					}
 				}
 				return null;
-			}
-		}
-
-		/// <summary>Enabled cameras on active objects, lowest depth first.</summary>
-		public static Camera[] allCameras
-		{
-			get
-			{
-				List<Camera> list = new List<Camera>();
-				foreach (Camera c in FindObjectsOfType<Camera>())
-				{
-					if (c.isActiveAndEnabled)
-					{
-						list.Add(c);
-					}
-				}
-				list.Sort((a, b) => a.depth.CompareTo(b.depth));
-				return list.ToArray();
 			}
 		}
 
@@ -61,7 +41,6 @@ namespace UnityEngine
 				return new Rect(r.x * sw, r.y * sh, r.width * sw, r.height * sh);
 			}
 		}
-
 
 		/// <summary>Width over height of the view; follows the pixel rect until set.</summary>
 		public float aspect

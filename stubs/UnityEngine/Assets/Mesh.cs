@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine's Mesh and MeshFilter (vertex data kept, bounds and normals computed).
-using System;
-
 namespace UnityEngine
 {
 	public class Mesh : Object

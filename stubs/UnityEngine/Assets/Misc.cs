@@ -62,8 +62,6 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			AudioSource.played.Clear();
-			AudioListener.volume = 1f;
-			AudioListener.pause = false;
 			RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f, 1f);
 			RenderTexture.active = null;
 			QualitySettings.level = 2;

@@ -80,10 +80,10 @@ namespace UnityEngine
 	{
 		Vector3[] points = new Vector3[0];
 
-		public Color startColor { get; private set; } = Color.white;
-		public Color endColor { get; private set; } = Color.white;
-		public float startWidth { get; private set; } = 1f;
-		public float endWidth { get; private set; } = 1f;
+		public Color startColor { get; set; } = Color.white;
+		public Color endColor { get; set; } = Color.white;
+		public float startWidth { get; set; } = 1f;
+		public float endWidth { get; set; } = 1f;
 		public void SetVertexCount(int count) => System.Array.Resize(ref points, count);
 		public void SetPosition(int index, Vector3 position) => points[index] = position;
 

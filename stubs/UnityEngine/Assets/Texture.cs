@@ -50,6 +50,7 @@ namespace UnityEngine
 		}
 
 		public Color32[] GetPixels32() => (Color32[])Readable().Clone();
+
 		public void SetPixels32(Color32[] colors)
 		{
 			Readable();

@@ -79,6 +79,7 @@ namespace UnityEngine
 			Application.loadedLevelName = "";
 			Application.loadedLevel = -1;
 			Random.seed = 0;
+			EngineAssets.Reset();
 		}
 
 		/// <summary>Packs the content folder as the installed package holds it (entries under assets/), so the game extracts it as it does on a device.</summary>

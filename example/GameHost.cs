@@ -1,0 +1,157 @@
+// The host's part of the device: the scene table, the prefab table, the boot and the input steps.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static class GameHost
+{
+	/// <summary>Scene name to its objects, each "name:Component,Component".</summary>
+	static readonly Dictionary<string, string[]> scenes = new Dictionary<string, string[]>
+	{
+		{ "InstallAssets", new[] { "Camera:Camera,UICamera", "InstallAssets:InstallAssets" } },
+		{ "MenuScene", new[] { "Camera:Camera,UICamera", "UI Root:UIRoot,MenuRoot" } },
+		{ "GameScene", new[] { "Camera:Camera,UICamera", "GameSystem:GameSystem" } },
+		{ "TrackEditor", new[] { "Camera:Camera,UICamera", "TrackEditor:TrackEditor", "TrackEditorMenu:TrackEditorMenu" } },
+		{ "TrackPreview", new[] { "Camera:Camera,UICamera", "TrackPreview:TrackPreview" } },
+		{ "BailoutScene", new[] { "Camera:Camera,UICamera", "Bailout:Bailout" } },
+	};
+
+	/// <summary>Resources path of each menu, popup and system prefab to the components on its root; a name alone carries the class of that name.</summary>
+	static readonly string[] prefabs =
+	{
+		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect", "TrackLeaderboard",
+		"JamMain", "JamTrack", "JamEventIntro", "AccountSettingsMenu", "AcedCongrats", "UnlockedDivision", "UnlockedBike", "RaceResults",
+		"RaceResultVS", "GameOver", "PVPMegaShowdown", "PVPPauseMenu", "PVPEndRace", "PVPChooseOpponent", "PVPCollect",
+		"PvPChallenges:PvPChallengesMenu", "Options:OptionsMenu", "Pause:PauseMenu", "Pits", "CustomizeCharacter:UIPanel,CustomizeCharacter",
+		"ActivityPopup", "BuyCustomizeItemPopup", "BuyTimePopup", "DownloadTrackPopup", "FindFriend", "JamDivisionUpdate", "LoginFlowAttach",
+		"LoginFlowFirst", "LoginFlowNation", "LoginFlowUsername", "PVPResultsPopup", "PVPShareTauntPopup", "PVPTrackSelect", "PVPUseOneClockPopup",
+		"PlayerProfilePopup", "PremiumJamPopup", "PremiumTrackPreviewNag", "SendToServerPopup", "SubscribePopup", "TrackEditorTrackOptionsPopup",
+		"TweetPopup", "BonusTrackLockedPopup", "PremiumJamNagTeaser", "BuyRockets:BuyRocketsPopup", "FindingOpponent:FindingOpponentPopup",
+		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
+		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
+		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
+		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+	};
+
+	public static Type Find(string name)
+	{
+		return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+	}
+
+	static Type[] Types(string list)
+	{
+		return list.Split(',').Select(Find).Where(t => t != null).ToArray();
+	}
+
+	/// <summary>Starts the engine on a data folder (null: the setting, else a fresh one) and loads the boot scene.</summary>
+	public static void Boot(string dataFolder = null)
+	{
+		Host.Start(dataFolder);
+		foreach (var scene in scenes)
+		{
+			var objects = scene.Value;
+			Host.Scenes[scene.Key] = () =>
+			{
+				foreach (var spec in objects)
+				{
+					var go = new GameObject(spec.Split(':')[0]);
+					foreach (var t in Types(spec.Split(':')[1]))
+						Host.Fill(go.GetComponent(t) ?? go.AddComponent(t));
+				}
+			};
+		}
+		foreach (var spec in prefabs)
+		{
+			var parts = spec.Split(':');
+			Host.Prefabs[parts[0]] = Types(parts.Length > 1 ? parts[1] : parts[0]);
+		}
+		Application.LoadLevel("InstallAssets");
+		Host.RunFrames(3);
+	}
+
+	/// <summary>Runs the steps (see README); returns false on an unknown step.</summary>
+	public static bool Run(IList<string> args)
+	{
+		for (int i = 0; i < args.Count; i++)
+		{
+			switch (args[i])
+			{
+				case "frames": Host.RunFrames(int.Parse(args[++i])); break;
+				case "click": Click(args[++i], i + 1 < args.Count && !steps.Contains(args[i + 1]) ? args[++i] : null); break;
+				case "hold":
+					string button = args[++i];
+					Input.SetButton(button, true);
+					Host.RunFrames(int.Parse(args[++i]));
+					Input.SetButton(button, false);
+					Host.RunFrame();
+					break;
+				case "key":
+					var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[++i]);
+					Input.SetKey(key, true);
+					Host.RunFrame();
+					Input.SetKey(key, false);
+					Host.RunFrame();
+					break;
+				case "type": UIInput.TypeIntoSelected(args[++i]); Host.RunFrame(); break;
+				case "dump": Console.Write(Dump()); break;
+				default: Console.Error.WriteLine("unknown step " + args[i]); return false;
+			}
+		}
+		return true;
+	}
+
+	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump" };
+
+	/// <summary>
+	/// Taps the active button whose handler is function (and whose arguments hold arg). The prefabs
+	/// here carry no buttons, so a click target that has the handler gets its button as the prefab
+	/// would hold it.
+	/// </summary>
+	public static bool Click(string function, string arg = null)
+	{
+		Type buttonType = Find("MenuButton"), targetType = Find("ClickTarget");
+		var active = Host.AllObjects.Where(g => g.activeInHierarchy).Reverse().ToList();
+		var button = active.SelectMany(g => g.GetComponents(buttonType)).FirstOrDefault(b =>
+			"OnClick" + buttonType.GetField("functionName").GetValue(b) == function
+			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg)));
+		if (button == null)
+		{
+			var target = active.SelectMany(g => g.GetComponents(targetType))
+				.FirstOrDefault(t => t.GetType().GetMethod(function, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null);
+			if (target == null)
+			{
+				Console.WriteLine("no active button for " + function);
+				return false;
+			}
+			var go = new GameObject("Button " + function);
+			go.transform.parent = target.transform;
+			button = go.AddComponent(buttonType);
+			buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
+			buttonType.GetField("clickTarget").SetValue(button, target);
+			if (arg != null)
+				((List<string>)buttonType.GetField("arguments").GetValue(button)).Add(arg);
+		}
+		bool tapped = UICamera.Tap(button.gameObject);
+		Host.RunFrame();
+		return tapped;
+	}
+
+	/// <summary>The scene, the menu and popup stacks (bottom first) and the text of every active label.</summary>
+	public static string Dump()
+	{
+		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
+		Type stackType = Find("MenuStack");
+		foreach (var system in new[] { "MenuSystem", "PopupSystem" })
+		{
+			var owner = UnityEngine.Object.FindObjectOfType(Find(system)) as Component;
+			var stack = owner == null ? null : owner.GetComponent(stackType);
+			var menus = stack == null ? null : stackType.GetField("menuStack", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(stack) as System.Collections.IEnumerable;
+			text.Append(system + ": " + (menus == null ? "-" : string.Join(" > ", menus.Cast<UnityEngine.Object>().Reverse().Select(m => m.name))) + "\n");
+		}
+		foreach (var label in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UILabel>()))
+			if (!string.IsNullOrEmpty(label.text))
+				text.Append("label " + label.gameObject.name + ": " + label.text + "\n");
+		return text.ToString();
+	}
+}
