@@ -44,7 +44,7 @@ public static class GameHost
 		return list.Split(',').Select(Find).Where(t => t != null).ToArray();
 	}
 
-	/// <summary>Starts the engine on a data folder (null: the setting, else a fresh one) and loads the boot scene.</summary>
+	/// <summary>Starts the engine on a data folder (null: the setting, else a fresh one), loads the boot scene and runs frames until the game leaves it.</summary>
 	public static void Boot(string dataFolder = null)
 	{
 		Host.Start(dataFolder);
@@ -67,7 +67,9 @@ public static class GameHost
 			Host.Prefabs[parts[0]] = Types(parts.Length > 1 ? parts[1] : parts[0]);
 		}
 		Application.LoadLevel("InstallAssets");
-		Host.RunFrames(3);
+		for (int i = 0; i < 600 && Application.loadedLevelName == "InstallAssets"; i++)
+			Host.RunFrame();
+		Host.RunFrames(10);
 	}
 
 	/// <summary>Runs the steps (see README); returns false on an unknown step.</summary>

@@ -5,7 +5,7 @@ using System;
 public class AssetBundleDownload
 {
 	const float retrySeconds = 10f;
-	const string bundleBaseUri = "http://bundles.example";
+	static readonly string bundleBaseUri = Drasania.Net.HTTPRequestHandler.serverUrl + "files";
 	string name;
 	string version;
 	WWW www;

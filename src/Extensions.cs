@@ -85,12 +85,14 @@ public static class Extensions
 	}
 
 	/// <summary>
-	/// Throws if the key is missing or the value is null; Convert.ChangeType handles widening, for
-	/// example a long stored for an int.
+	/// The default of T if the key is missing or the value is null; Convert.ChangeType handles
+	/// widening, for example a long stored for an int.
 	/// </summary>
 	public static T GetValue<T>(this IDictionary<string, object> dict, string key)
 	{
-		object value = dict[key];
+		object value;
+		if (!dict.TryGetValue(key, out value) || value == null)
+			return default(T);
 
 		Type type = value.GetType();
 

@@ -8,7 +8,7 @@ using UnityEngine;
 /// </summary>
 public class TrackDownloader : Pollable
 {
-  static readonly string urlBase = "https://tracks-cdn.example";
+  static readonly string urlBase = HTTPRequestHandler.serverUrl + "files";
   static readonly string urlTracks = urlBase + "/dlc/tracks/";
   Client client;
   WWW wwwTrack;

@@ -12,11 +12,11 @@ using System.Text.RegularExpressions;
 // Wire format (the game's Drasania.Net.Client): POST /{command} with a JSON object; a signed-in player adds "authUserId" and the header X-Signature, the
 // hex HMAC-SHA256 of the JSON with the player's password as key. Uploads (the uploadUrl a reply gives, /setuseravatar) carry the data as the body and
 // the JSON in the header X-Request. Every reply is a JSON object with "result" (a ResponseStatus name), "errorMessage" on failure, and "serverTime"
-// (Unix milliseconds). GET /files/{path} serves the files folder (GAME_SERVER_FILES, default ./content/Server), /blobs/{boardId}/{userId} replays and
+// (Unix milliseconds). GET /files/{path} serves the files folder (GAME_SERVER_FILES, default stubs/GameServer/files), /blobs/{boardId}/{userId} replays and
 // /avatars/{userId}/... avatar pictures. The port is GAME_SERVER_PORT (default 8642). Requests are handled one at a time, in arrival order.
 static class Program
 {
-	internal static readonly string filesRoot = Path.GetFullPath(Environment.GetEnvironmentVariable("GAME_SERVER_FILES") ?? Path.Combine("content", "Server"));
+	internal static readonly string filesRoot = Path.GetFullPath(Environment.GetEnvironmentVariable("GAME_SERVER_FILES") ?? Path.Combine("stubs", "GameServer", "files"));
 
 	static void Main()
 	{
