@@ -129,6 +129,7 @@ public static class GameHost
 			var go = new GameObject("Button " + function);
 			go.transform.parent = target.transform;
 			button = go.AddComponent(buttonType);
+			Host.Fill(button);
 			buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
 			buttonType.GetField("clickTarget").SetValue(button, target);
 			if (arg != null)

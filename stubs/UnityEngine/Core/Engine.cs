@@ -955,12 +955,18 @@ namespace UnityEngine
 				{
 					value = Activator.CreateInstance(ft);
 				}
-				else if (ft == typeof(GameObject) || ft == typeof(Transform) || IsStandIn(ft))
+				else if (ft == typeof(GameObject) || ft == typeof(Transform) || IsStandIn(ft) || IsPart(ft))
 				{
-					if (depth < 2)
+					// A component's own fields hold its parts; a nested settings class only points at objects found elsewhere.
+					if (depth < 2 && target is Component)
 					{
 						GameObject child = new GameObject(f.Name.StartsWith("<") ? f.Name.Substring(1, f.Name.IndexOf('>') - 1) : f.Name);
 						child.tr.SetParent(owner.tr, false);
+						// A prefab or template the game instantiates itself waits inactive, as such an asset does.
+						if (IsPart(ft) && (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0))
+						{
+							child.SetActive(false);
+						}
 						value = ft == typeof(GameObject) ? child : ft == typeof(Transform) ? (object)child.tr : child.AddComponent(ft);
 						if (value is Component && !(value is Transform))
 						{
@@ -978,6 +984,25 @@ namespace UnityEngine
 					f.SetValue(target, value);
 				}
 			}
+		}
+
+		// The game's own components that a prefab holds as its parts: not singletons or click targets, which it finds or is given,
+		// nor those it builds with a factory of their own.
+		private static bool IsPart(Type t)
+		{
+			if (!typeof(MonoBehaviour).IsAssignableFrom(t) || t.IsAbstract || !string.IsNullOrEmpty(t.Namespace) || IsStandIn(t)
+				|| t.GetMethods(BindingFlags.Public | BindingFlags.Static).Any(m => m.ReturnType == t))
+			{
+				return false;
+			}
+			for (Type b = t; b != null; b = b.BaseType)
+			{
+				if (b.Name == "MonoSingleton`1" || b.Name == "ClickTarget")
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		// Engine components (namespace UnityEngine) and the UI toolkit's (NGUI's UI*, Tween*, ActiveAnimation, SpringPanel).
