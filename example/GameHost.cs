@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public static class GameHost
+public static partial class GameHost
 {
 	/// <summary>Scene name to its objects, each "name:Component,Component".</summary>
 	static readonly Dictionary<string, string[]> scenes = new Dictionary<string, string[]>
@@ -33,6 +33,29 @@ public static class GameHost
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
 		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
 	};
+
+	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
+	static bool Parts(string prefab, Action<GameObject> parts)
+	{
+		Host.PrefabParts[prefab] = parts;
+		return true;
+	}
+
+	/// <summary>Adds a child holding the components (each filled as a prefab part) and returns it.</summary>
+	static GameObject Child(GameObject parent, string name, params string[] components)
+	{
+		var go = new GameObject(name);
+		go.transform.parent = parent.transform;
+		foreach (var t in components.Select(Find))
+			Host.Fill(go.AddComponent(t));
+		return go;
+	}
+
+	/// <summary>Sets a field, public or serialized, of a component by name.</summary>
+	static void Set(Component c, string field, object value)
+	{
+		c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
+	}
 
 	public static Type Find(string name)
 	{

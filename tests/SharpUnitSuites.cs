@@ -29,7 +29,7 @@ public class SharpUnitSuites
 	{
 		int dot = test.LastIndexOf('.');
 		Type type = game.GetType(test.Substring(0, dot), true);
-		Device.BootToMenu();
+		Device.Boot();
 		var suite = (SharpUnit.TestCase)Activator.CreateInstance(type);
 		// The purchase suite checks what a paid purchase grants; the store stand-in answers unpaid unless a test pays.
 		Unibiller.payForTest = type == typeof(Purchases_Test);

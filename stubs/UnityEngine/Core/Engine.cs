@@ -907,7 +907,7 @@ namespace UnityEngine
 
 		// ---- prefabs ----
 
-		internal static GameObject BuildTemplate(string name, IEnumerable<Type> types)
+		internal static GameObject BuildTemplate(string name, IEnumerable<Type> types, Action<GameObject> parts = null)
 		{
 			assetBuild++;
 			try
@@ -919,6 +919,10 @@ namespace UnityEngine
 					{
 						g.AddComponent(t);
 					}
+				}
+				if (parts != null)
+				{
+					parts(g);
 				}
 				foreach (Component c in g.components.ToArray())
 				{

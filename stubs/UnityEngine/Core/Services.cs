@@ -21,6 +21,9 @@ namespace UnityEngine
 		/// <summary>Resources path to the component types on the prefab's root.</summary>
 		public static Dictionary<string, Type[]> Prefabs = new Dictionary<string, Type[]>();
 
+		/// <summary>Resources path to the code that adds the parts a prefab holds by name (children the game finds), run on its template.</summary>
+		public static Dictionary<string, Action<GameObject>> PrefabParts = new Dictionary<string, Action<GameObject>>();
+
 		/// <summary>Every URL passed to Application.OpenURL since Start.</summary>
 		public static readonly List<string> OpenedURLs = new List<string>();
 
@@ -215,7 +218,9 @@ namespace UnityEngine
 			{
 				return null;
 			}
-			return templates[path] = Engine.BuildTemplate(Path.GetFileName(path), types);
+			Action<GameObject> parts;
+			Host.PrefabParts.TryGetValue(path, out parts);
+			return templates[path] = Engine.BuildTemplate(Path.GetFileName(path), types, parts);
 		}
 
 		// A placeholder asset, or the content file under Resources/ with that path (any extension).
