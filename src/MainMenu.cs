@@ -30,6 +30,7 @@ public class MainMenu : Menu
 			SelectLanguagePopup.ShowPopup();
 		}
 		MonoSingleton<Analytics>.instance.TrackOnlySwrve("feature.main_menu.enter");
+		FreeRocketManager.TryGetDailyFreeRocket();
 	}
 
 	protected override void Update()
