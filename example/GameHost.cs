@@ -20,7 +20,7 @@ public static partial class GameHost
 	/// <summary>Resources path of each menu, popup and system prefab to the components on its root; a name alone carries the class of that name.</summary>
 	static readonly string[] prefabs =
 	{
-		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect", "TrackLeaderboard",
+		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect:TrackSelect,UIPanel", "TrackLeaderboard",
 		"JamMain", "JamTrack", "JamEventIntro", "AccountSettingsMenu", "AcedCongrats", "UnlockedDivision", "UnlockedBike", "RaceResults",
 		"RaceResultVS", "GameOver", "PVPMegaShowdown", "PVPPauseMenu", "PVPEndRace", "PVPChooseOpponent", "PVPCollect",
 		"PvPChallenges:PvPChallengesMenu", "Options:OptionsMenu", "Pause:PauseMenu", "Pits", "CustomizeCharacter:UIPanel,CustomizeCharacter",
@@ -163,7 +163,7 @@ public static partial class GameHost
 		return tapped;
 	}
 
-	/// <summary>The scene, the menu and popup stacks (bottom first) and the text of every active label.</summary>
+	/// <summary>The scene, the menu and popup stacks (bottom first) and the text of every shown label and the name of every shown sprite.</summary>
 	public static string Dump()
 	{
 		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
@@ -175,9 +175,12 @@ public static partial class GameHost
 			var menus = stack == null ? null : stackType.GetField("menuStack", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(stack) as System.Collections.IEnumerable;
 			text.Append(system + ": " + (menus == null ? "-" : string.Join(" > ", menus.Cast<UnityEngine.Object>().Reverse().Select(m => m.name))) + "\n");
 		}
-		foreach (var label in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UILabel>()))
-			if (!string.IsNullOrEmpty(label.text))
-				text.Append("label " + label.gameObject.name + ": " + label.text + "\n");
+		foreach (var widget in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UIWidget>()).Where(w => w.enabled))
+		{
+			string shown = widget is UILabel ? ((UILabel)widget).text : widget is UISprite ? ((UISprite)widget).spriteName : null;
+			if (!string.IsNullOrEmpty(shown))
+				text.Append((widget is UILabel ? "label " : "sprite ") + widget.gameObject.name + ": " + shown + "\n");
+		}
 		return text.ToString();
 	}
 }

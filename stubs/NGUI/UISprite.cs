@@ -48,7 +48,7 @@ public class UIAtlas : MonoBehaviour
 public class UISprite : UIWidget
 {
 	UIAtlas mAtlas;
-	string mSpriteName;
+	[SerializeField] string mSpriteName;
 	float mFillAmount = 1f;
 	bool mInvert = false;
 
