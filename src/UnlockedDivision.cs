@@ -35,7 +35,7 @@ public class UnlockedDivision : Menu
 	{
 		if(!SceneLoader.isLoading && !MonoSingleton<MenuSystem>.instance.IsTransitioning() && Drasania.Input.GetButtonUp("Accelerate"))
 		{
-			this.DoBack();
+			this.OnClickBack();
 		}
 		
 		base.Update();
