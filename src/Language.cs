@@ -121,7 +121,7 @@ public class Language
 
 	private static string Lookup(string key, LanguageCode code)
 	{
-		if (table == null || table.Count == 0)
+		if (table == null)
 		{
 			table = LoadTable();
 		}
