@@ -10,7 +10,7 @@ public class UILabel : UIWidget
 {
 	public enum Effect { None, Shadow, Outline, Outline8 }
 
-	string mText = "";
+	[SerializeField] string mText = "";
 	int mFontSize = 16;
 
 	public Font trueTypeFont { get; set; }
