@@ -32,6 +32,7 @@ public static partial class GameHost
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
 		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"EquipAchievementItem",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
@@ -59,7 +60,7 @@ public static partial class GameHost
 
 	public static Type Find(string name)
 	{
-		return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+		return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("UnityEngine." + name)).FirstOrDefault(t => t != null);
 	}
 
 	static Type[] Types(string list)
@@ -118,7 +119,13 @@ public static partial class GameHost
 					Input.SetKey(key, false);
 					Host.RunFrame();
 					break;
-				case "type": UIInput.TypeIntoSelected(args[++i]); Host.RunFrame(); break;
+				case "type":
+					// Typing goes to the field last tapped, else to the newest field on the screen, as a tap on it would choose.
+					if (UIInput.selection == null)
+						UICamera.Tap(Host.AllObjects.Where(g => g.activeInHierarchy && g.GetComponent<UIInput>() != null).LastOrDefault());
+					UIInput.TypeIntoSelected(args[++i]);
+					Host.RunFrame();
+					break;
 				case "dump": Console.Write(Dump()); break;
 				default: Console.Error.WriteLine("unknown step " + args[i]); return false;
 			}
@@ -129,7 +136,8 @@ public static partial class GameHost
 	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump" };
 
 	/// <summary>
-	/// Taps the active button whose handler is function (and whose arguments hold arg). The prefabs
+	/// Taps the active button whose handler is function (and whose arguments hold arg, or whose
+	/// item, the button's parent, is named arg). The prefabs
 	/// here carry no buttons, so a click target that has the handler gets its button as the prefab
 	/// would hold it.
 	/// </summary>
@@ -139,7 +147,7 @@ public static partial class GameHost
 		var active = Host.AllObjects.Where(g => g.activeInHierarchy).Reverse().ToList();
 		var button = active.SelectMany(g => g.GetComponents(buttonType)).FirstOrDefault(b =>
 			"OnClick" + buttonType.GetField("functionName").GetValue(b) == function
-			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg)));
+			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg) || b.transform.parent.name == arg));
 		if (button == null)
 		{
 			var target = active.SelectMany(g => g.GetComponents(targetType))
@@ -163,7 +171,7 @@ public static partial class GameHost
 		return tapped;
 	}
 
-	/// <summary>The scene, the menu and popup stacks (bottom first) and the text of every active label.</summary>
+	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every active label and the menu bikes.</summary>
 	public static string Dump()
 	{
 		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
@@ -178,6 +186,12 @@ public static partial class GameHost
 		foreach (var label in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UILabel>()))
 			if (!string.IsNullOrEmpty(label.text))
 				text.Append("label " + label.gameObject.name + ": " + label.text + "\n");
+		// A bike shown in a menu: the first colour of its drawn parts and its plate.
+		foreach (var bike in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MenuBike>()))
+		{
+			var parts = new[] { BikePart.Bike, BikePart.Body, BikePart.FrontWheel, BikePart.RearWheel }.Where(p => bike.bikeNode[p] != null && bike.bikeNode[p].skinPart.colors != null);
+			text.Append("bike: " + string.Join(", ", parts.Select(p => p + " " + ColorUtil.ColorToHex(bike.bikeNode[p].skinPart.colors[0].color))) + ", plate " + bike.bikeNode.skin.numberPlateText + "\n");
+		}
 		return text.ToString();
 	}
 }

@@ -2,8 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// The setup half of the customize menu: the bike pose, the categories and their buttons, the
-/// plate and emoji pickers and the back button's animations. The parts the menu's prefab lacks
-/// (panels, plate picker, emoji and category button templates) are made here.
+/// plate and emoji pickers and the back button's animations.
 /// </summary>
 public partial class CustomizeCharacter
 {
@@ -25,8 +24,6 @@ public partial class CustomizeCharacter
 		bikePose = new BikePose();
 		bikePose.ReadFromFile(Paths.Combine(Paths.AppContentDataPath, "Menus", "PitsBikePose.data"));
 		bikePose.CenterBikeAt(0f, 0f);
-
-		AddMissingParts();
 
 		categories.Clear();
 		categories.Add(ColorCategory(standardColorsCategoryId, "CUSTOMIZECHARACTER_STANDARDCOLORS", colorCategoryLabels, ButtonIcon.None, standardColors));
@@ -80,45 +77,5 @@ public partial class CustomizeCharacter
 			category.items.Add(new Category.ColorItem(parts[0], ColorUtil.HexToColor(parts[0]), ColorUtil.HexToColor(parts.Length > 1 ? parts[1] : "000000")));
 		}
 		return category;
-	}
-
-	private void AddMissingParts()
-	{
-		categoryPanel = categoryPanel ?? NewPart(transform, "CategoryPanel").AddComponent<MenuAnimation>();
-		pickerPanel = pickerPanel ?? NewPart(transform, "PickerPanel").AddComponent<MenuAnimation>();
-		pickerPlatePanel = pickerPlatePanel ?? NewPart(transform, "PickerPlatePanel").AddComponent<MenuAnimation>();
-		emojiPlatePanel = emojiPlatePanel ?? NewPart(transform, "EmojiPlatePanel").AddComponent<MenuAnimation>();
-		if (platePicker == null)
-		{
-			platePicker = NewPart(pickerPlatePanel.transform, "PlatePicker").AddComponent<CustomizeCharacterPlateNumber>();
-			platePicker.input = NewPart(platePicker.transform, "Input").AddComponent<UIInput>();
-		}
-		if (emojiButtonTemplate == null)
-		{
-			emojiButtonTemplate = NewPart(emojiPlatePanel.transform, "EmojiButton").AddComponent<CustomizeCharacterEmojiItem>();
-			emojiButtonTemplate.texture = NewPart(emojiButtonTemplate.transform, "Texture").AddComponent<UITexture>();
-			emojiButtonTemplate.selected = NewPart(emojiButtonTemplate.transform, "Selected");
-			emojiButtonTemplate.button = AddButton(emojiButtonTemplate.gameObject, "EmojiEquip");
-		}
-		if (categoryButtonTemplate.GetComponent<CustomizeCategoryButton>() == null)
-		{
-			Transform template = categoryButtonTemplate.transform;
-			GameObjectTools.AddChild(categoryPanel.transform, template);
-			NewPart(template, "Label").AddComponent<UILabel>();
-			CustomizeCategoryButton icons = categoryButtonTemplate.AddComponent<CustomizeCategoryButton>();
-			icons.iconProColors = NewPart(template, "IconProColors");
-			icons.iconBikeNumbers = NewPart(template, "IconBikeNumbers");
-			icons.iconEmojiPlate = NewPart(template, "IconEmojiPlate");
-			icons.iconTireColors = NewPart(template, "IconTireColors");
-			AddButton(categoryButtonTemplate, "CategoryButton");
-		}
-	}
-
-	private static GameObject NewPart(Transform parent, string name)
-	{
-		GameObject part = new GameObject(name);
-		GameObjectTools.AddChild(parent, part.transform);
-		part.layer = parent.gameObject.layer;
-		return part;
 	}
 }
