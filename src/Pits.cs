@@ -1,12 +1,17 @@
 using System.Collections.Generic;
+using System.Linq;
+using Achievements;
 using UnityEngine;
 
 /// <summary>
 /// The shop and garage: a bike for each bike number (from the "PitsBikeItem" prefab) beside the
-/// items the menu already holds (rewards to equip), and the way to customizing.
+/// rewards to wear or open (from the "EquipAchievementItem" prefab), and the way to customizing.
 /// </summary>
 public class Pits : Menu
 {
+	/// <summary>Rewards shown after the PvP ones, earned in the career and the jam.</summary>
+	private static readonly string[] rewardIds = { "golden_bike_frame", "redbull_helmet" };
+
 	[SerializeField]
 	private UIScrollView scrollView;
 	[SerializeField]
@@ -31,6 +36,21 @@ public class Pits : Menu
 			go.name = "Bike" + bike;
 			GameObjectTools.AddChild(grid.transform, go.transform);
 			go.GetComponent<PitsBikeItem>().Init(bike);
+		}
+		// A row for each reward to wear or open; buying a PvP reward offers the next one.
+		prefab = GameResources.LoadPrefab("EquipAchievementItem");
+		EquipAchievementItem previous = null;
+		foreach (Achievement reward in GameAchievements.GetPvpRewardAchievements().Concat(rewardIds.Select(MonoSingleton<AchievementSystem>.instance.GetAchievement)))
+		{
+			EquipAchievementItem row = GameObjectTools.Instantiate<EquipAchievementItem>(prefab);
+			row.name = reward.id;
+			GameObjectTools.AddChild(grid.transform, row.transform);
+			row.Init(reward, string.IsNullOrEmpty(reward.purchaseKey) ? null : GameABTests.pvp.GetRewardPurchaseId(reward.purchaseKey), true, reward.title);
+			if (previous != null && reward.purchaseKey != null)
+			{
+				previous.nextItem = row;
+			}
+			previous = row;
 		}
 		grid.Reposition();
 
