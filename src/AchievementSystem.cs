@@ -146,35 +146,7 @@ public class AchievementSystem : MonoSingleton<AchievementSystem>, Synchronizabl
 		{
 			return;
 		}
-		MutableDictionary saved = DebugSettings.instance.useRawUserFiles ? new MutableDictionary(path, true) : new MutableDictionary(ZipUtil.LoadJSONEncrypted(path, true));
-		MutableDictionary savedVariables = (MutableDictionary)saved["variables"];
-		if (savedVariables != null)
-		{
-			foreach (KeyValuePair<string, object> pair in savedVariables.hashtable)
-			{
-				variables[pair.Key] = pair.Value;
-			}
-		}
-		MutableDictionary operators = (MutableDictionary)saved["persisting"];
-		MutableDictionary times = (MutableDictionary)saved["times"];
-		foreach (string name in operators != null ? operators.Keys : new string[0])
-		{
-			MergeOperator op;
-			if (Enum.TryParse((string)operators[name], out op))
-			{
-				persisting[name] = op;
-			}
-			changeTimes[name] = times != null ? times[name].WithDefault(0L) : 0L;
-		}
-		MutableDictionary.Array unlocked = (MutableDictionary.Array)saved["unlocked"];
-		for (int i = 0; unlocked != null && i < unlocked.Count; i++)
-		{
-			Achievement achievement = GetAchievement((string)unlocked[i]);
-			if (achievement != null)
-			{
-				achievement.unlocked = true;
-			}
-		}
+		FromDictionary(DebugSettings.instance.useRawUserFiles ? JSON.LoadFromFile(path, true) : ZipUtil.LoadJSONEncrypted(path, true));
 	}
 
 	public Achievement GetAchievement(string id)
@@ -366,8 +338,40 @@ public class AchievementSystem : MonoSingleton<AchievementSystem>, Synchronizabl
 		return ToDictionary(true);
 	}
 
+	/// <summary>
+	/// Takes the variables, their merge operators and change times, and the unlocks, as Save wrote them.
+	/// </summary>
 	public void FromDictionary(Dictionary<string, object> dict)
 	{
+		MutableDictionary saved = new MutableDictionary(dict);
+		MutableDictionary savedVariables = (MutableDictionary)saved["variables"];
+		if (savedVariables != null)
+		{
+			foreach (KeyValuePair<string, object> pair in savedVariables.hashtable)
+			{
+				variables[pair.Key] = pair.Value;
+			}
+		}
+		MutableDictionary operators = (MutableDictionary)saved["persisting"];
+		MutableDictionary times = (MutableDictionary)saved["times"];
+		foreach (string name in operators != null ? operators.Keys : new string[0])
+		{
+			MergeOperator op;
+			if (Enum.TryParse((string)operators[name], out op))
+			{
+				persisting[name] = op;
+			}
+			changeTimes[name] = times != null ? times[name].WithDefault(0L) : 0L;
+		}
+		MutableDictionary.Array unlocked = (MutableDictionary.Array)saved["unlocked"];
+		for (int i = 0; unlocked != null && i < unlocked.Count; i++)
+		{
+			Achievement achievement = GetAchievement((string)unlocked[i]);
+			if (achievement != null)
+			{
+				achievement.unlocked = true;
+			}
+		}
 	}
 
 	/// <summary>
