@@ -8,14 +8,6 @@ public static partial class GameHost
 
 	static readonly bool buyTimeParts = Parts("BuyTimePopup", go => Packs(go, "BuyTimePopup", "packageNumTimeExtenders"));
 
-	static readonly bool buyCustomizeItemParts = Parts("BuyCustomizeItemPopup", go =>
-	{
-		var categories = new List<GameObject>();
-		foreach (string id in new[] { "pro colors", "bike numbers", "emoji plate", "tire colors" })
-			categories.Add(Child(go, id));
-		Set(go.GetComponent(Find("BuyCustomizeItemPopup")), "categories", categories);
-	});
-
 	static void Packs(GameObject go, string popup, string countField)
 	{
 		var counts = new UILabel[3];
