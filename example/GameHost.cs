@@ -11,7 +11,7 @@ public static partial class GameHost
 	{
 		{ "InstallAssets", new[] { "Camera:Camera,UICamera", "InstallAssets:InstallAssets" } },
 		{ "MenuScene", new[] { "Camera:Camera,UICamera", "UI Root:UIRoot,MenuRoot" } },
-		{ "GameScene", new[] { "Camera:Camera,UICamera", "GameSystem:GameSystem" } },
+		{ "GameScene", new[] { "Camera:Camera,UICamera", "LogicSystem:LogicSystem", "MadSkillsPhysics:MadSkillsPhysics", "GameSystem:GameSystem" } },
 		{ "TrackEditor", new[] { "Camera:Camera,UICamera", "TrackEditor:TrackEditor", "TrackEditorMenu:TrackEditorMenu" } },
 		{ "TrackPreview", new[] { "Camera:Camera,UICamera", "TrackPreview:TrackPreview" } },
 		{ "BailoutScene", new[] { "Camera:Camera,UICamera", "Bailout:Bailout" } },
@@ -31,7 +31,8 @@ public static partial class GameHost
 		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
-		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo", "Engine_4Stroke:Engine", "RenderPlate",
+		"Lights/MountainLight:UnityEngine.Light,TrackLight", "Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
@@ -54,7 +55,10 @@ public static partial class GameHost
 	/// <summary>Sets a field, public or serialized, of a component by name.</summary>
 	static void Set(Component c, string field, object value)
 	{
-		c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
+		var t = c.GetType();
+		while (t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) == null)
+			t = t.BaseType;
+		t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
 	}
 
 	public static Type Find(string name)
@@ -80,7 +84,11 @@ public static partial class GameHost
 				{
 					var go = new GameObject(spec.Split(':')[0]);
 					foreach (var t in Types(spec.Split(':')[1]))
-						Host.Fill(go.GetComponent(t) ?? go.AddComponent(t));
+						if (go.GetComponent(t) == null) go.AddComponent(t);
+					if (Host.PrefabParts.TryGetValue(go.name, out var parts))
+						parts(go);
+					foreach (var t in Types(spec.Split(':')[1]))
+						Host.Fill(go.GetComponent(t));
 				}
 			};
 		}

@@ -1,4 +1,5 @@
 #define SUPPORT_CONTROL_ICADE
+#define SUPPORT_CONTROL_KEYBOARD
 
 using UnityEngine;
 using System.Diagnostics;
@@ -118,6 +119,7 @@ public class Controls
 	public void Update()
 	{
 		hud.ProcessTouches();
+		ReadKeyboardControls();
 		ReadICadeControls();
 		ReadJoystickControls();
 		ReadAccelerometer();

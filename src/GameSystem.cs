@@ -1980,6 +1980,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 
 	public void OnFinishCountdown (bool isReplay)
 	{
+		hud.RaceStarted();
 	}
 
 	public void BikeResetInReplay (ReplayBike replayBike)

@@ -409,6 +409,11 @@ namespace UnityEngine
 				RunInvokes();
 				RunRoutines(false);
 				Tick("LateUpdate", false);
+				// Each enabled camera renders; the scripts beside it hear OnPostRender.
+				foreach (Component c in ticking.Where(c => c.started && Ready(c) && c.go.GetComponent<Camera>() is Camera cam && cam.enabled).ToArray())
+				{
+					Call(c, "OnPostRender");
+				}
 				RunRoutines(true);
 				RunDestroys();
 				ticking.RemoveAll(c => c.destroyed);
@@ -828,7 +833,13 @@ namespace UnityEngine
 		internal static IEnumerable<FieldInfo> SerializedFields(Type type)
 		{
 			return AllFields(type, typeof(object)).Where(f => !f.IsInitOnly && !f.IsLiteral && !f.IsDefined(typeof(NonSerializedAttribute), false) &&
-				(f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.Name.EndsWith(">k__BackingField")) && Serializable(f.FieldType));
+				(f.IsPublic || f.IsDefined(typeof(SerializeField), true) || PublicSetter(f)) && Serializable(f.FieldType));
+		}
+
+		// An auto-property's field counts when its setter is public, as the inspector would show it.
+		private static bool PublicSetter(FieldInfo f)
+		{
+			return f.Name.EndsWith(">k__BackingField") && f.DeclaringType.GetProperty(f.Name.Substring(1, f.Name.IndexOf('>') - 1), AnyInstance)?.GetSetMethod() != null;
 		}
 
 		private static bool Serializable(Type t)
@@ -962,7 +973,7 @@ namespace UnityEngine
 				else if (ft == typeof(GameObject) || ft == typeof(Transform) || IsStandIn(ft) || IsPart(ft))
 				{
 					// A component's own fields hold its parts; a nested settings class only points at objects found elsewhere.
-					if (depth < 2 && target is Component)
+					if (depth < 3 && target is Component)
 					{
 						GameObject child = new GameObject(f.Name.StartsWith("<") ? f.Name.Substring(1, f.Name.IndexOf('>') - 1) : f.Name);
 						child.tr.SetParent(owner.tr, false);
