@@ -6,12 +6,12 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-	/// <summary>Scene name to its objects, each "name:Component,Component".</summary>
+	/// <summary>Scene name to its objects, each "name:Component,Component"; an object gets the parts registered under its name.</summary>
 	static readonly Dictionary<string, string[]> scenes = new Dictionary<string, string[]>
 	{
 		{ "InstallAssets", new[] { "Camera:Camera,UICamera", "InstallAssets:InstallAssets" } },
 		{ "MenuScene", new[] { "Camera:Camera,UICamera", "UI Root:UIRoot,MenuRoot" } },
-		{ "GameScene", new[] { "Camera:Camera,UICamera", "LogicSystem:LogicSystem", "MadSkillsPhysics:MadSkillsPhysics", "GameSystem:GameSystem" } },
+		{ "GameScene", new[] { "Camera:Camera,UICamera", "GameSystem:GameSystem", "LogicSystem:LogicSystem", "MadSkillsPhysics:MadSkillsPhysics" } },
 		{ "TrackEditor", new[] { "Camera:Camera,UICamera", "TrackEditor:TrackEditor", "TrackEditorMenu:TrackEditorMenu" } },
 		{ "TrackPreview", new[] { "Camera:Camera,UICamera", "TrackPreview:TrackPreview" } },
 		{ "BailoutScene", new[] { "Camera:Camera,UICamera", "Bailout:Bailout" } },
@@ -31,8 +31,9 @@ public static partial class GameHost
 		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
-		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo", "Engine_4Stroke:Engine", "RenderPlate",
-		"Lights/MountainLight:UnityEngine.Light,TrackLight", "Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
+		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"Engine_4Stroke:Engine", "RenderPlate", "Atlases/mountain:UIAtlas", "Atlases/desert:UIAtlas", "Lights/MountainLight:UnityEngine.Light,TrackLight",
+		"Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
@@ -52,13 +53,14 @@ public static partial class GameHost
 		return go;
 	}
 
-	/// <summary>Sets a field, public or serialized, of a component by name.</summary>
+	/// <summary>Sets a field, public or serialized, of a component (or of its base class) by name.</summary>
 	static void Set(Component c, string field, object value)
 	{
+		const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 		var t = c.GetType();
-		while (t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) == null)
+		while (t.GetField(field, any) == null)
 			t = t.BaseType;
-		t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
+		t.GetField(field, any).SetValue(c, value);
 	}
 
 	public static Type Find(string name)
@@ -84,7 +86,8 @@ public static partial class GameHost
 				{
 					var go = new GameObject(spec.Split(':')[0]);
 					foreach (var t in Types(spec.Split(':')[1]))
-						if (go.GetComponent(t) == null) go.AddComponent(t);
+						if (go.GetComponent(t) == null)
+							go.AddComponent(t);
 					if (Host.PrefabParts.TryGetValue(go.name, out var parts))
 						parts(go);
 					foreach (var t in Types(spec.Split(':')[1]))

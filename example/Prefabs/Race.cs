@@ -1,4 +1,4 @@
-// The race scene's parts: the game system's bike, replay and track templates, the camera and the HUD.
+// The race scene's parts: the game system's bike, replay and track prefabs, camera and HUD; the results screen, plate renderer, lights and atlases.
 using System.Linq;
 using UnityEngine;
 
@@ -122,7 +122,7 @@ public static partial class GameHost
 		});
 	}
 
-	// Each environment's atlas: the track side, fence and rock sprites its environment file and the track layer name.
+	// Each environment's atlas: the track side, fence and rock sprites that its environment file and the track layer name.
 	static readonly bool atlasParts = Atlas("mountain", "mountain_side_back_00", "mountain_side_back_01", "mountain_side_front_00", "mountain_side_front_01",
 			"mountain_fence_near_00", "mountain_fence_far_00", "mountain_rock_back_00", "mountain_rock_back_01", "mountain_rock_back_02",
 			"mountain_rock_front_00", "mountain_rock_front_01")
@@ -131,7 +131,6 @@ public static partial class GameHost
 
 	static bool Atlas(string environment, params string[] sprites)
 	{
-		Host.Prefabs["Atlases/" + environment] = new[] { typeof(UIAtlas) };
 		return Parts("Atlases/" + environment, go =>
 		{
 			var atlas = go.GetComponent<UIAtlas>();
