@@ -20,7 +20,7 @@ public static partial class GameHost
 	/// <summary>Resources path of each menu, popup and system prefab to the components on its root; a name alone carries the class of that name.</summary>
 	static readonly string[] prefabs =
 	{
-		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect", "TrackLeaderboard",
+		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect:UIPanel,TrackSelect", "TrackLeaderboard",
 		"JamMain", "JamTrack", "JamEventIntro", "AccountSettingsMenu", "AcedCongrats", "UnlockedDivision", "UnlockedBike", "RaceResults",
 		"RaceResultVS", "GameOver", "PVPMegaShowdown", "PVPPauseMenu", "PVPEndRace", "PVPChooseOpponent", "PVPCollect",
 		"PvPChallenges:PvPChallengesMenu", "Options:OptionsMenu", "Pause:PauseMenu", "Pits", "CustomizeCharacter:UIPanel,CustomizeCharacter",
