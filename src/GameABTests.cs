@@ -464,7 +464,7 @@ public static class GameABTests
 					purchaseId = PurchaseId.AddPrefix(purchaseId);
 					if (IsValidPurchaseId(purchaseId))
 					{
-						pvp.rewardPurchaseIds.Add(rewardId, purchaseId);
+						pvp.rewardPurchaseIds[rewardId] = purchaseId;
 					}
 				}
 			}
@@ -490,7 +490,7 @@ public static class GameABTests
 					purchaseId = PurchaseId.AddPrefix(purchaseId);
 					if (IsValidPurchaseId(purchaseId))
 					{
-						premiumItemPurchaseIds.Add(name, purchaseId);
+						premiumItemPurchaseIds[name] = purchaseId;
 					}
 				}
 			}

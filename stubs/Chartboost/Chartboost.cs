@@ -33,6 +33,8 @@ namespace ChartboostSDK
 		const int RewardedVideoReward = 1;
 
 		public static bool fillForTest;
+		// The viewer closes a rewarded video before its end, so it does not complete.
+		public static bool closeEarlyForTest;
 
 		public static event Action<CBLocation> didDisplayInterstitial;
 		public static event Action<CBLocation> didDismissInterstitial;
@@ -147,7 +149,7 @@ namespace ChartboostSDK
 				}
 				return;
 			}
-			if (didCompleteRewardedVideo != null)
+			if (!closeEarlyForTest && didCompleteRewardedVideo != null)
 			{
 				didCompleteRewardedVideo(location, RewardedVideoReward);
 			}
