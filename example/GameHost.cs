@@ -31,7 +31,7 @@ public static partial class GameHost
 		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
-		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"AchievementNotification:UnityEngine.Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
@@ -52,7 +52,7 @@ public static partial class GameHost
 	}
 
 	/// <summary>Sets a field, public or serialized, of a component by name.</summary>
-	static void Set(Component c, string field, object value)
+	static void Set(object c, string field, object value)
 	{
 		c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
 	}
@@ -118,7 +118,14 @@ public static partial class GameHost
 					Input.SetKey(key, false);
 					Host.RunFrame();
 					break;
-				case "type": UIInput.TypeIntoSelected(args[++i]); Host.RunFrame(); break;
+				case "type":
+					// Typing goes to the selected field; with none selected, the player taps the active one first.
+					var field = Host.AllObjects.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<UIInput>()).LastOrDefault(f => f != null);
+					if (UIInput.selection == null && field != null)
+						UICamera.Tap(field.gameObject);
+					UIInput.TypeIntoSelected(args[++i]);
+					Host.RunFrame();
+					break;
 				case "dump": Console.Write(Dump()); break;
 				default: Console.Error.WriteLine("unknown step " + args[i]); return false;
 			}

@@ -121,7 +121,7 @@ public class Language
 
 	private static string Lookup(string key, LanguageCode code)
 	{
-		if (table == null)
+		if (table == null || table.Count == 0)
 		{
 			table = LoadTable();
 		}

@@ -82,8 +82,8 @@ public class LoginFlowUsername : Popup
 
     override protected void Update()
     {
-        // While the keyboard is hidden, the field is reset every frame to storedUsername.
-        if(!TouchScreenKeyboard.visible)
+        // While the keyboard is hidden, the field is put back to what was typed on it.
+        if(!TouchScreenKeyboard.visible && storedUsername != null)
         {
             inputField.value = storedUsername;
         }

@@ -90,9 +90,10 @@ public abstract class Menu : ClickTarget
 		MonoSingleton<MenuSystem>.instance.Pop();
 	}
 
+	/// <summary>The back key's: leaves this menu too (subclasses call either base from the other's override).</summary>
 	protected virtual void DoBack()
 	{
-		OnClickBack();
+		MonoSingleton<MenuSystem>.instance.Pop();
 	}
 
 	protected virtual void DoContextMenu()

@@ -11,10 +11,10 @@ public static class FacebookSDK
 		return userId != null;
 	}
 
-	/// <summary>Signs the local test identity in and calls onSuccess; there is no dialog to cancel or fail.</summary>
+	/// <summary>Signs the local test identity ($FACEBOOK_USER, else fb-local-user) in and calls onSuccess; there is no dialog to cancel or fail.</summary>
 	public static void Login(Action onSuccess, Action onCancel, Action<string> onFailure)
 	{
-		userId = "fb-local-user";
+		userId = Environment.GetEnvironmentVariable("FACEBOOK_USER") ?? "fb-local-user";
 		accessToken = "fb-token-" + Guid.NewGuid().ToString("N");
 		if (onSuccess != null)
 			onSuccess();

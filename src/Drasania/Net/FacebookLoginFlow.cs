@@ -15,7 +15,7 @@ namespace Drasania.Net
 		{
 			FacebookSDK.Login(() =>
 			{
-				var credentials = new FacebookCredentials(FacebookSDK.userId, FacebookSDK.userId, FacebookSDK.accessToken, null);
+				var credentials = new FacebookCredentials(FacebookSDK.userId, FacebookSDK.userId, FacebookSDK.accessToken, FacebookSDK.userId);
 				LoginRequest.Send(attachee, activityPopup, credentials, user => onSuccess(user, new FacebookFriendManager(user, null)), onFailure, onCancel);
 			}, () =>
 			{
