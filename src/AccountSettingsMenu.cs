@@ -465,6 +465,7 @@ public class AccountSettingsMenu : Menu {
     /// </summary>
     private void OnLogoutSyncSuccess() {
         forcedSync = null;
+        MonoSingleton<PopupSystem>.instance.Pop();
         
         MonoSingleton<TurboNet>.instance.DisconnectUser();
     }

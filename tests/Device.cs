@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 /// <summary>
 /// The game as a device runs it. The game keeps its start-up state in statics, so one test process
@@ -21,6 +24,49 @@ public static class Device
 	public static string NewDataFolder()
 	{
 		return Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+	}
+
+	static Process server;
+
+	/// <summary>
+	/// Gives the game (and the programs Start runs) the game server stand-in at GAME_SERVER_URL: the
+	/// one already there when it answers (CI starts one), else one started here on a free port.
+	/// </summary>
+	public static void StartServer()
+	{
+		string url = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
+		if (server != null || (url != null && Answers(new Uri(url))))
+			return;
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		var root = new DirectoryInfo(AppContext.BaseDirectory);
+		while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "GameServer")))
+			root = root.Parent;
+		var info = new ProcessStartInfo("dotnet") { WorkingDirectory = root.FullName, RedirectStandardOutput = true };
+		info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameServer.dll"));
+		info.Environment["GAME_SERVER_PORT"] = port.ToString();
+		server = Process.Start(info);
+		server.BeginOutputReadLine();
+		AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
+		url = "http://127.0.0.1:" + port + "/";
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", url);
+		for (int i = 0; i < 100 && !Answers(new Uri(url)); i++)
+			Thread.Sleep(100);
+	}
+
+	static bool Answers(Uri url)
+	{
+		try
+		{
+			using (new TcpClient(url.Host, url.Port))
+				return true;
+		}
+		catch (SocketException)
+		{
+			return false;
+		}
 	}
 
 	/// <summary>Runs the start command on the data folder with the steps and returns what it printed.</summary>

@@ -45,4 +45,16 @@ public static partial class GameHost
 		Child(button, "label", "UILabel");
 		Set(go.GetComponent(Find("LoginFlowAttach")), "vendorSpecificButton", button.GetComponent<UIButton>());
 	});
+
+	static readonly bool findFriendParts = Parts("FindFriend", go =>
+	{
+		var popup = go.GetComponent(Find("FindFriend"));
+		var profile = Child(go, "profileButton", "MenuButton").GetComponent(Find("MenuButton"));
+		Set(profile, "functionName", "Profile");
+		Set(profile, "clickTarget", popup);
+		Set(popup, "profileButton", profile);
+		var input = Child(go, "inputField", "UIInput").GetComponent<UIInput>();
+		input.onSubmit.Add(new EventDelegate((MonoBehaviour)popup, "OnSubmit"));
+		Set(popup, "inputField", input);
+	});
 }
