@@ -31,7 +31,7 @@ public static partial class GameHost
 		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
-		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"AchievementNotification:UnityEngine.Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
 		"EquipAchievementItem", "Engine_4Stroke:Engine", "RenderPlate", "Atlases/mountain:UIAtlas", "Atlases/desert:UIAtlas", "Lights/MountainLight:UnityEngine.Light,TrackLight",
 		"Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
 	};
@@ -53,8 +53,8 @@ public static partial class GameHost
 		return go;
 	}
 
-	/// <summary>Sets a field, public or serialized, of a component (or of its base class) by name.</summary>
-	static void Set(Component c, string field, object value)
+	/// <summary>Sets a field, public or serialized, of a component or other object (or of its base class) by name.</summary>
+	static void Set(object c, string field, object value)
 	{
 		const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 		var t = c.GetType();

@@ -80,6 +80,8 @@ public class CareerTests
 		GameHost.Run(new[] { "hold", "Accelerate", "2", "frames", "60", "hold", "Accelerate", "2", "frames", "60" });
 		Assert.Equal(1, PublicProfile.GetMe().bikeClass);
 		Assert.DoesNotContain("Unlocked", GameHost.Dump());
+		// The other tests of this process race on the first bike.
+		PublicProfile.GetMe().playerSkin.bikeId = PublicProfile.GetMe().bikeClass = 0;
 	}
 
 	[Fact]

@@ -7,6 +7,7 @@ using Xunit;
 
 // The stand-in engine is one static world, so no two tests may run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("InProcessOrder", "Tests")]
 
 /// <summary>Runs each [UnitTest] method of the game's SharpUnit suites as one case, on a fresh engine.</summary>
 public class SharpUnitSuites
