@@ -28,6 +28,7 @@ public static class Device
 	}
 
 	static Process server;
+	static bool serverChecked;
 
 	/// <summary>
 	/// Gives the game (and the programs Start runs) the game server stand-in at GAME_SERVER_URL: the
@@ -36,7 +37,10 @@ public static class Device
 	public static void StartServer()
 	{
 		string url = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
-		if (server != null || (url != null && Answers(new Uri(url))))
+		if (serverChecked)
+			return;
+		serverChecked = true;
+		if (url != null && Answers(new Uri(url)))
 			return;
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
