@@ -32,6 +32,7 @@ public static partial class GameHost
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
 		"AchievementNotification:Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
+		"Lights/MountainLight:UnityEngine.Light,TrackLight", "Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>
@@ -80,7 +81,11 @@ public static partial class GameHost
 				{
 					var go = new GameObject(spec.Split(':')[0]);
 					foreach (var t in Types(spec.Split(':')[1]))
-						Host.Fill(go.GetComponent(t) ?? go.AddComponent(t));
+						if (go.GetComponent(t) == null) go.AddComponent(t);
+					if (Host.PrefabParts.TryGetValue(go.name, out var parts))
+						parts(go);
+					foreach (var t in Types(spec.Split(':')[1]))
+						Host.Fill(go.GetComponent(t));
 				}
 			};
 		}

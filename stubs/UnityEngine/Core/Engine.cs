@@ -828,7 +828,13 @@ namespace UnityEngine
 		internal static IEnumerable<FieldInfo> SerializedFields(Type type)
 		{
 			return AllFields(type, typeof(object)).Where(f => !f.IsInitOnly && !f.IsLiteral && !f.IsDefined(typeof(NonSerializedAttribute), false) &&
-				(f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.Name.EndsWith(">k__BackingField")) && Serializable(f.FieldType));
+				(f.IsPublic || f.IsDefined(typeof(SerializeField), true) || PublicSetter(f)) && Serializable(f.FieldType));
+		}
+
+		// An auto-property's field counts when its setter is public, as the inspector would show it.
+		private static bool PublicSetter(FieldInfo f)
+		{
+			return f.Name.EndsWith(">k__BackingField") && f.DeclaringType.GetProperty(f.Name.Substring(1, f.Name.IndexOf('>') - 1), AnyInstance)?.GetSetMethod() != null;
 		}
 
 		private static bool Serializable(Type t)
