@@ -60,7 +60,7 @@ public static partial class GameHost
 
 	public static Type Find(string name)
 	{
-		return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+		return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("UnityEngine." + name)).FirstOrDefault(t => t != null);
 	}
 
 	static Type[] Types(string list)
@@ -147,8 +147,8 @@ public static partial class GameHost
 			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg)));
 		if (button == null)
 		{
-			var target = active.SelectMany(g => g.GetComponents(targetType))
-				.FirstOrDefault(t => t.GetType().GetMethod(function, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null);
+			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+			var target = active.SelectMany(g => g.GetComponents<MonoBehaviour>()).FirstOrDefault(t => t.GetType().GetMethod(function, flags) != null);
 			if (target == null)
 			{
 				Console.WriteLine("no active button for " + function);
@@ -156,12 +156,22 @@ public static partial class GameHost
 			}
 			var go = new GameObject("Button " + function);
 			go.transform.parent = target.transform;
-			button = go.AddComponent(buttonType);
-			Host.Fill(button);
-			buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
-			buttonType.GetField("clickTarget").SetValue(button, target);
-			if (arg != null)
-				((List<string>)buttonType.GetField("arguments").GetValue(button)).Add(arg);
+			if (targetType.IsInstanceOfType(target))
+			{
+				button = go.AddComponent(buttonType);
+				Host.Fill(button);
+				buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
+				buttonType.GetField("clickTarget").SetValue(button, target);
+				if (arg != null)
+					((List<string>)buttonType.GetField("arguments").GetValue(button)).Add(arg);
+			}
+			else
+			{
+				// A plain UI button whose click runs the handler, as NGUI's inspector wires it.
+				var method = target.GetType().GetMethod(function, flags);
+				button = go.AddComponent<UIButton>();
+				((UIButton)button).onClick.Add(new EventDelegate(() => method.Invoke(target, null)));
+			}
 		}
 		bool tapped = UICamera.Tap(button.gameObject);
 		Host.RunFrame();
