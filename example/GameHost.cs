@@ -52,10 +52,14 @@ public static partial class GameHost
 		return go;
 	}
 
-	/// <summary>Sets a field, public or serialized, of a component by name.</summary>
+	/// <summary>Sets a field, public or serialized, of a component (or of its base class) by name.</summary>
 	static void Set(Component c, string field, object value)
 	{
-		c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(c, value);
+		const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+		var t = c.GetType();
+		while (t.GetField(field, any) == null)
+			t = t.BaseType;
+		t.GetField(field, any).SetValue(c, value);
 	}
 
 	public static Type Find(string name)
@@ -117,10 +121,25 @@ public static partial class GameHost
 					Host.RunFrame();
 					break;
 				case "key":
-					var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[++i]);
-					Input.SetKey(key, true);
+					var keys = args[++i].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k)).ToList();
+					keys.ForEach(k => Input.SetKey(k, true));
 					Host.RunFrame();
-					Input.SetKey(key, false);
+					for (int k = keys.Count - 1; k >= 0; k--)
+					{
+						Input.SetKey(keys[k], false);
+						Host.RunFrame();
+					}
+					break;
+				case "drag":
+					var from = new Vector3(int.Parse(args[++i]), int.Parse(args[++i]));
+					var to = new Vector3(int.Parse(args[++i]), int.Parse(args[++i]));
+					Input.SetMouseButton(0, true);
+					for (int f = 0; f <= 10; f++)
+					{
+						Input.SetMousePosition(Vector3.Lerp(from, to, f / 10f));
+						Host.RunFrame();
+					}
+					Input.SetMouseButton(0, false);
 					Host.RunFrame();
 					break;
 				case "type": UIInput.TypeIntoSelected(args[++i]); Host.RunFrame(); break;
@@ -131,7 +150,7 @@ public static partial class GameHost
 		return true;
 	}
 
-	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump" };
+	static readonly string[] steps = { "frames", "click", "hold", "key", "drag", "type", "dump" };
 
 	/// <summary>
 	/// Taps the active button whose handler is function (and whose arguments hold arg). The prefabs

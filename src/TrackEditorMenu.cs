@@ -136,6 +136,7 @@ public class TrackEditorMenu : Menu {
             isLevelLoadedFromDisk = true;
 
             trackEditor.ChangeTool(lastTool);
+            trackEditor.TryLoadCurrentTool();
         } else {
             trackEditor.CreateTrack();
             SetTitle("new track");
@@ -419,7 +420,7 @@ public class TrackEditorMenu : Menu {
             }
             // Saving first guarantees that savePath points to a file holding the current heights
             // before the level opens it.
-            GameSystem.StartLevel(GameSystem.GameMode.Editor, new TrackDescriptor(File.OpenRead(savePath), title.text, trackEditor.trackSettings.environment, trackEditor.trackSettings.laps), new GameSystemSettings(), opponents.ToArray());
+            GameSystem.StartLevel(GameSystem.GameMode.Editor, new TrackDescriptor(File.OpenRead(savePath), title.text, trackEditor.trackSettings.environment, trackEditor.trackSettings.laps) { boardId = new BoardId(null) }, new GameSystemSettings(), opponents.ToArray());
         });
     }
 
@@ -686,7 +687,6 @@ public class TrackEditorMenu : Menu {
         // selection only marks the insert point and is not deleted.
         if (selection.length > 1) {
             var deleteSelectionEditEvent = new DeleteSelectionEditEvent("Deleted " + selection.length + " segments");
-            MonoSingleton<EventHistory>.instance.AddEvent(deleteSelectionEditEvent);
             deleteSelectionEditEvent.Delete(selection.leftIndex, selection.rightIndex);
             deleteSelectionEditEvent.EndEdit();
             combinedEvent.Add(deleteSelectionEditEvent);

@@ -1,15 +1,20 @@
-// The track editor scene's parts: the editor's track layer and the menu's title field, tooltip and prefab buttons.
+// The track editor's and the track preview's parts: their track layer, the editor menu's title field and prefab buttons, its popups' lists.
 using UnityEngine;
 
 public static partial class GameHost
 {
-	static readonly bool editorParts = Parts("TrackEditor", go =>
+	static readonly bool editorParts = Parts("TrackEditor", go => Set(go.GetComponent(Find("TrackEditor")), "trackLayer", TrackLayer(go)));
+
+	static readonly bool previewParts = Parts("TrackPreview", go => Set(go.GetComponent(Find("TrackPreview")), "trackLayer", TrackLayer(go)));
+
+	/// <summary>A track layer whose track template has its renderer and whose near side its skirt material.</summary>
+	static Component TrackLayer(GameObject parent)
 	{
-		var layer = Child(go, "TrackLayer", "TrackLayer").GetComponent(Find("TrackLayer"));
+		var layer = Child(parent, "TrackLayer", "TrackLayer").GetComponent(Find("TrackLayer"));
 		((Component)Field(layer, "trackPrefab")).gameObject.AddComponent<MeshRenderer>();
 		Set((Component)Field(layer, "trackSideNearPrefab"), "skirtBaseMaterial", new Material(Shader.Find("Unlit/Color")));
-		Set(go.GetComponent(Find("TrackEditor")), "trackLayer", layer);
-	});
+		return layer;
+	}
 
 	static readonly bool editorMenuParts = Parts("TrackEditorMenu", go =>
 	{
@@ -23,6 +28,9 @@ public static partial class GameHost
 		for (int i = 0; i < buttons.Length; i++)
 			buttons.SetValue(Child(go, "Prefab" + i, "UnityEngine.LineRenderer", "UIButton", "TrackPrefabButton").GetComponent(Find("TrackPrefabButton")), i);
 		Set(menu, "prefabButtons", buttons);
+		Host.Prefabs["Editor/ReplayBike"] = Types("ReplayBike");
+		Parts("Editor/ReplayBike", bike => Set(bike.GetComponent(Find("ReplayBike")), "dustPrefab", Resources.Load("Editor/Dust", Find("DustEmitter"))));
+		Set(menu, "replayBikePrefab", Resources.Load("Editor/ReplayBike", Find("ReplayBike")));
 		Set((Component)Object.FindObjectOfType(Find("TrackEditor")), "menu", menu);
 	});
 
@@ -34,6 +42,26 @@ public static partial class GameHost
 		foreach (var name in new[] { "mountain_side_back_00", "mountain_side_back_01", "mountain_side_front_00", "mountain_side_front_01" })
 			atlas.spriteList.Add(new UISpriteData { name = name, x = atlas.spriteList.Count * 256, width = 256, height = 128 });
 	});
+
+	// The load popup's list: rows of 60 under a 300 high panel, each row an entry with its name, highlight and select button.
+	static readonly bool fileSelectParts = Parts("TrackEditorFileSelectPopup", go =>
+	{
+		var row = new GameObject("Row");
+		var entry = Child(row, "Entry", "TrackEditorFileSelectEntry").GetComponent(Find("TrackEditorFileSelectEntry"));
+		Set((Component)Field(entry, "button"), "functionName", "SelectEntry");
+		var list = Child(go, "List", "UIPanel");
+		list.GetComponent<UIPanel>().baseClipRegion = new Vector4(0, 0, 400, 300);
+		var scroll = list.AddComponent(Find("InfiniteScroll"));
+		Set(scroll, "cellSize", new Vector2(400, 60));
+		Set(scroll, "arrangement", UIGrid.Arrangement.Vertical);
+		Set(scroll, "itemTemplate", row);
+		row.transform.parent = list.transform;
+		Set(go.GetComponent(Find("TrackEditorFileSelect")), "infiniteScroll", scroll);
+	});
+
+	// The track options' environment drop-down list.
+	static readonly bool trackOptionsParts = Parts("TrackEditorTrackOptionsPopup", go =>
+		Set(go.GetComponent(Find("TrackEditorTrackOptionsPopup")), "envDropDownList", Child(go, "Environment", "DropDownList").GetComponent(Find("DropDownList"))));
 
 	static object Field(Component c, string field)
 	{

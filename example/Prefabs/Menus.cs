@@ -23,6 +23,7 @@ public static partial class GameHost
 		Set(template.GetComponent(Find("MessagePopupButton")), "functionName", "Button");
 		template.SetActive(false);
 		Set(popup, "buttonTemplate", template.GetComponent(Find("MessagePopupButton")));
+		Set(go.GetComponent(Find("MenuAnimation")), "popOutAnimation", new AnimationClip());
 	});
 
 	static readonly bool tutorialParts = Parts("JamTutorialPopup", go =>
