@@ -6,7 +6,7 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-	/// <summary>Scene name to its objects, each "name:Component,Component".</summary>
+	/// <summary>Scene name to its objects, each "name:Component,Component"; an object gets the parts registered under its name.</summary>
 	static readonly Dictionary<string, string[]> scenes = new Dictionary<string, string[]>
 	{
 		{ "InstallAssets", new[] { "Camera:Camera,UICamera", "InstallAssets:InstallAssets" } },
@@ -85,7 +85,8 @@ public static partial class GameHost
 				{
 					var go = new GameObject(spec.Split(':')[0]);
 					foreach (var t in Types(spec.Split(':')[1]))
-						if (go.GetComponent(t) == null) go.AddComponent(t);
+						if (go.GetComponent(t) == null)
+							go.AddComponent(t);
 					if (Host.PrefabParts.TryGetValue(go.name, out var parts))
 						parts(go);
 					foreach (var t in Types(spec.Split(':')[1]))
@@ -166,8 +167,8 @@ public static partial class GameHost
 			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg)));
 		if (button == null)
 		{
-			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-			var target = active.SelectMany(g => g.GetComponents<MonoBehaviour>()).FirstOrDefault(t => t.GetType().GetMethod(function, flags) != null);
+			var target = active.SelectMany(g => g.GetComponents(targetType))
+				.FirstOrDefault(t => t.GetType().GetMethod(function, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null);
 			if (target == null)
 			{
 				Console.WriteLine("no active button for " + function);
@@ -175,22 +176,12 @@ public static partial class GameHost
 			}
 			var go = new GameObject("Button " + function);
 			go.transform.parent = target.transform;
-			if (targetType.IsInstanceOfType(target))
-			{
-				button = go.AddComponent(buttonType);
-				Host.Fill(button);
-				buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
-				buttonType.GetField("clickTarget").SetValue(button, target);
-				if (arg != null)
-					((List<string>)buttonType.GetField("arguments").GetValue(button)).Add(arg);
-			}
-			else
-			{
-				// A plain UI button whose click runs the handler, as NGUI's inspector wires it.
-				var method = target.GetType().GetMethod(function, flags);
-				button = go.AddComponent<UIButton>();
-				((UIButton)button).onClick.Add(new EventDelegate(() => method.Invoke(target, null)));
-			}
+			button = go.AddComponent(buttonType);
+			Host.Fill(button);
+			buttonType.GetField("functionName").SetValue(button, function.Substring("OnClick".Length));
+			buttonType.GetField("clickTarget").SetValue(button, target);
+			if (arg != null)
+				((List<string>)buttonType.GetField("arguments").GetValue(button)).Add(arg);
 		}
 		bool tapped = UICamera.Tap(button.gameObject);
 		Host.RunFrame();

@@ -126,7 +126,7 @@ public class Language
 			table = LoadTable();
 		}
 		string[] texts;
-		if (table == null || !table.TryGetValue(key, out texts))
+		if (!table.TryGetValue(key, out texts))
 		{
 			return null;
 		}
@@ -172,9 +172,7 @@ public class Language
 		}
 		catch (Exception e)
 		{
-			// Not kept, so the table is read again once the assets are installed.
-			Debug.LogWarning("Could not read the translation table " + tablePath + ": " + e.Message);
-			return null;
+			Debug.LogError("Could not read the translation table " + tablePath + ": " + e.Message);
 		}
 		return result;
 	}

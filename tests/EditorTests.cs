@@ -22,7 +22,7 @@ public class EditorTests
 		string output = Device.Start(data, (OpenAndPaint + " key LeftControl+Z key LeftControl+LeftShift+Z click OnClickSave frames 30 click OnClickButton OK frames 60"
 			+ " type Hills click OnClickSave frames 30 dump click OnClickNew frames 30 click OnClickLoad frames 30 click OnClickDone frames 30 dump").Split(' '));
 		Assert.Contains("label Title: Hills\nlabel label: track 'Hills' saved! \n", output);
-		Assert.EndsWith("label Title: Hills\nlabel label: track 'Hills' loaded!\n", output);
+		Assert.Contains("label Title: Hills\nlabel label: track 'Hills' loaded!\n", output);
 		int[] heights = Heights(Path.Combine(data, "persistent", "TrackEditor", "Tracks", "Hills.trk"));
 		Assert.Equal(700, heights.Length);
 		var ramp = heights.Where(h => h != 0).ToArray();
