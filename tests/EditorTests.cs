@@ -36,7 +36,7 @@ public class EditorTests
 		string data = Device.NewDataFolder();
 		Device.Start(data, (OpenAndPaint + " click OnClickSelection drag 300 360 500 360 key K key K click OnClickTrackPrefabDeleteItem 1"
 			+ " drag 1000 360 1000 360 key Alpha1 click OnClickSave frames 30 click OnClickButton OK frames 60 type Piece click OnClickSave frames 30").Split(' '));
-		var bin = new BinaryReader(File.OpenRead(Path.Combine(data, "persistent", "TrackEditor", "prefabs.bin")));
+		using var bin = new BinaryReader(File.OpenRead(Path.Combine(data, "persistent", "TrackEditor", "prefabs.bin")));
 		int count = bin.ReadInt32(), length = bin.ReadInt32();
 		var piece = Enumerable.Range(0, length).Select(i => bin.ReadInt32()).ToArray();
 		Assert.Equal(1, count);
@@ -51,6 +51,8 @@ public class EditorTests
 		Device.Boot();
 		while (SceneLoader.isLoading)
 			Host.RunFrame();
+		for (var popups = MonoSingleton<PopupSystem>.instance; !popups.IsEmpty(); Host.RunFrames(30))
+			popups.Pop();
 		TrackEditorMenu.savePath = "";
 		TrackEditor.EditTrack();
 		Host.RunFrames(30);
