@@ -123,10 +123,25 @@ public static partial class GameHost
 					Host.RunFrame();
 					break;
 				case "key":
-					var key = (KeyCode)Enum.Parse(typeof(KeyCode), args[++i]);
-					Input.SetKey(key, true);
+					var keys = args[++i].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k)).ToList();
+					keys.ForEach(k => Input.SetKey(k, true));
 					Host.RunFrame();
-					Input.SetKey(key, false);
+					for (int k = keys.Count - 1; k >= 0; k--)
+					{
+						Input.SetKey(keys[k], false);
+						Host.RunFrame();
+					}
+					break;
+				case "drag":
+					var from = new Vector3(int.Parse(args[++i]), int.Parse(args[++i]));
+					var to = new Vector3(int.Parse(args[++i]), int.Parse(args[++i]));
+					Input.SetMouseButton(0, true);
+					for (int f = 0; f <= 10; f++)
+					{
+						Input.SetMousePosition(Vector3.Lerp(from, to, f / 10f));
+						Host.RunFrame();
+					}
+					Input.SetMouseButton(0, false);
 					Host.RunFrame();
 					break;
 				case "type":
@@ -143,7 +158,7 @@ public static partial class GameHost
 		return true;
 	}
 
-	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump" };
+	static readonly string[] steps = { "frames", "click", "hold", "key", "drag", "type", "dump" };
 
 	/// <summary>
 	/// Taps the active button whose handler is function (and whose arguments hold arg, or whose
