@@ -73,10 +73,14 @@ public class RaceFixture : IDisposable
 			scoresKept.Add(kept != null && kept.score == RaceTimeUtil.TimeToScore(time));
 		}
 
-		// Restarted, the race is run again with a rocket used a second in.
+		// Restarted, the race is run again with a rocket used a second in. A win over the rival (as on a
+		// faster bike) restarts by loading the scene anew, with a new LogicSystem.
 		MonoSingleton<Purchases>.instance.AddFreeRockets(1, "test");
 		rocketsBefore = MonoSingleton<Purchases>.instance.GetNumberOfAvailableRockets();
 		RaceResults.RestartTrack();
+		while (SceneLoader.isLoading)
+			Host.RunFrame();
+		logic = MonoSingleton<LogicSystem>.instance;
 		Host.RunFrames(30);
 		Input.SetButton("Accelerate", true);
 		while (!logic.hasCrossedFinishLine)
