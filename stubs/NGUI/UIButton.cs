@@ -174,7 +174,6 @@ public class UIToggle : MonoBehaviour
 	/// <summary>Toggles of one non-zero group turn each other off.</summary>
 	public int group = 0;
 	public bool startsActive = false;
-	public bool optionCanBeNone = false;
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 
 	bool mIsActive = true;
@@ -186,7 +185,7 @@ public class UIToggle : MonoBehaviour
 		set
 		{
 			if (!mStarted) startsActive = value;
-			else if (group == 0 || value || optionCanBeNone) Set(value);
+			else if (group == 0 || value) Set(value);
 		}
 	}
 

@@ -8,30 +8,16 @@ public class UICamera : MonoBehaviour
 {
 	public class MouseOrTouch
 	{
-		public Vector2 pos;
 		public Vector2 delta;
-		public GameObject current;
-		public GameObject pressed;
 	}
 
 	static public List<UICamera> list = new List<UICamera>();
 	static public UICamera current;
-	static public Camera currentCamera;
 	static public MouseOrTouch currentTouch;
-	static public int currentTouchID = -1;
-	static public GameObject hoveredObject;
-	static public RaycastHit lastHit;
 	static GameObject mSelected;
 
 	public bool useMouse = true;
 	public bool useTouch = true;
-	/// <summary>Layers whose colliders receive events.</summary>
-	public int eventReceiverMask = -1;
-
-	public Camera cachedCamera
-	{
-		get { return GetComponent<Camera>(); }
-	}
 
 	void Awake()
 	{
@@ -92,15 +78,14 @@ public class UICamera : MonoBehaviour
 	{
 		foreach (UICamera cam in list.ToArray())
 		{
-			Camera c = cam != null ? cam.cachedCamera : null;
+			Camera c = cam != null ? cam.GetComponent<Camera>() : null;
 			if (c == null || !NGUITools.GetActive(cam))
 			{
 				continue;
 			}
-			currentCamera = c;
-			if (UnityEngine.Physics.Raycast(c.ScreenPointToRay(inPos), out hit, c.farClipPlane - c.nearClipPlane, cam.eventReceiverMask))
+			// Every layer receives events, as NGUI's event mask starts.
+			if (UnityEngine.Physics.Raycast(c.ScreenPointToRay(inPos), out hit, c.farClipPlane - c.nearClipPlane, -1))
 			{
-				lastHit = hit;
 				return true;
 			}
 		}
@@ -153,11 +138,7 @@ public class UICamera : MonoBehaviour
 			return false;
 		}
 		current = cam;
-		currentCamera = cam.cachedCamera;
-		currentTouchID = 0;
 		currentTouch = new MouseOrTouch();
-		currentTouch.current = currentTouch.pressed = target;
-		hoveredObject = target;
 
 		Notify(target, "OnPress", true);
 		selectedObject = target;
@@ -165,8 +146,6 @@ public class UICamera : MonoBehaviour
 		Notify(target, "OnClick", null);
 
 		currentTouch = null;
-		currentTouchID = -1;
-		hoveredObject = null;
 		current = null;
 		return true;
 	}

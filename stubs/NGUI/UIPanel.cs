@@ -6,16 +6,11 @@ public class UIRoot : MonoBehaviour
 	/// <summary>Height of the screen in UI units.</summary>
 	public int manualHeight = 720;
 
-	public int activeHeight
-	{
-		get { return manualHeight; }
-	}
-
 	/// <summary>UI units per screen pixel under the root that holds go (1 without one).</summary>
 	static public float GetPixelSizeAdjustment(GameObject go)
 	{
 		UIRoot root = go != null ? NGUITools.FindInParents<UIRoot>(go.transform) : null;
-		return root != null && Screen.height > 0 ? (float)root.activeHeight / Screen.height : 1f;
+		return root != null && Screen.height > 0 ? (float)root.manualHeight / Screen.height : 1f;
 	}
 }
 

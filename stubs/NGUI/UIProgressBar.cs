@@ -59,12 +59,8 @@ public class UIAnchor : MonoBehaviour
 	public enum Side { BottomLeft, Left, TopLeft, Top, TopRight, Right, BottomRight, Bottom, Center }
 
 	public Side side = Side.Center;
-	public bool runOnlyOnce = true;
-	/// <summary>Share of the screen size added to the position.</summary>
-	public Vector2 relativeOffset = Vector2.zero;
-	public Vector2 pixelOffset = Vector2.zero;
 
-	/// <summary>Places the object on its side of the screen, in UI units from the screen centre (where the root puts the UI origin).</summary>
+	/// <summary>Places the object on its side of the screen once, in UI units from the screen centre (where the root puts the UI origin).</summary>
 	void Update()
 	{
 		float adjust = UIRoot.GetPixelSizeAdjustment(gameObject);
@@ -72,9 +68,9 @@ public class UIAnchor : MonoBehaviour
 		float sx = side == Side.BottomLeft || side == Side.Left || side == Side.TopLeft ? -0.5f : side == Side.TopRight || side == Side.Right || side == Side.BottomRight ? 0.5f : 0f;
 		float sy = side == Side.BottomLeft || side == Side.Bottom || side == Side.BottomRight ? -0.5f : side == Side.TopLeft || side == Side.Top || side == Side.TopRight ? 0.5f : 0f;
 		Vector3 p = transform.localPosition;
-		p.x = Mathf.Round((sx + relativeOffset.x) * w + pixelOffset.x * adjust);
-		p.y = Mathf.Round((sy + relativeOffset.y) * h + pixelOffset.y * adjust);
+		p.x = Mathf.Round(sx * w);
+		p.y = Mathf.Round(sy * h);
 		transform.localPosition = p;
-		if (runOnlyOnce) enabled = false;
+		enabled = false;
 	}
 }

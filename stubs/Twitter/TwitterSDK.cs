@@ -1,4 +1,4 @@
-// Stand-in for the Twitter SDK wrapper: signs a local test identity in and keeps the statuses and requests it is sent.
+// Stand-in for the Twitter SDK wrapper: signs a local test identity in; statuses and requests reach no service.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,9 +8,6 @@ public static class TwitterSDK
 	public static string userId { get; private set; }
 	public static string screenName { get; private set; }
 	public static string accessToken { get; private set; }
-	/// <summary>Statuses posted and API requests made ("METHOD path?query"), oldest first.</summary>
-	public static readonly List<string> statuses = new List<string>();
-	public static readonly List<string> requests = new List<string>();
 
 	public static bool IsLoggedIn()
 	{
@@ -37,24 +34,14 @@ public static class TwitterSDK
 
 	public static void ForcePostStatusUpdate(string status)
 	{
-		if (IsLoggedIn())
-			statuses.Add(status);
-		else
+		if (!IsLoggedIn())
 			Debug.LogWarning("TwitterSDK: not logged in, status dropped");
 	}
 
 	public static void PerformRequest(string method, string path, Dictionary<string, string> parameters)
 	{
 		if (!IsLoggedIn())
-		{
 			Debug.LogWarning("TwitterSDK: not logged in, request dropped: " + path);
-			return;
-		}
-		var query = new List<string>();
-		if (parameters != null)
-			foreach (var p in parameters)
-				query.Add(Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
-		requests.Add(method.ToUpperInvariant() + " " + path + (query.Count > 0 ? "?" + string.Join("&", query) : ""));
 	}
 
 	/// <summary>The native composer exists on iOS only.</summary>
@@ -63,10 +50,9 @@ public static class TwitterSDK
 		return Application.platform == RuntimePlatform.IPhonePlayer;
 	}
 
-	/// <summary>The user sends the composed text as it is.</summary>
+	/// <summary>The user would send the composed text; no service receives it here.</summary>
 	public static void ShowIOSTweetComposer(string message)
 	{
-		statuses.Add(message);
 	}
 }
 

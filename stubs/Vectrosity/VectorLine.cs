@@ -1,4 +1,4 @@
-// Stand-in for Vectrosity's VectorLine: keeps the line's points and style; Draw has no renderer to draw to.
+// Stand-in for Vectrosity's VectorLine: keeps the line's name, canvas and colour; Draw has no renderer to draw to.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -12,19 +12,12 @@ namespace Vectrosity
 	public class VectorLine
 	{
 		public string name;
-		/// <summary>The caller's list, so later changes to it show on the next Draw.</summary>
-		public List<Vector3> points3;
-		public float lineWidth;
-		public LineType lineType;
 		public Canvas canvas;
 		public Color color = Color.white;
 
 		public VectorLine(string name, List<Vector3> points, float width, LineType lineType)
 		{
 			this.name = name;
-			points3 = points;
-			lineWidth = width;
-			this.lineType = lineType;
 		}
 
 		public void SetCanvas(Canvas canvas)
@@ -39,7 +32,7 @@ namespace Vectrosity
 
 		public void Draw()
 		{
-			// No renderer: the points and colour above are what a frame would show.
+			// No renderer: nothing is drawn.
 		}
 	}
 }

@@ -1,6 +1,5 @@
 // Stand-in for the WebViewObject native web view plugin: keeps the page, margins and visibility; there is no page renderer or script engine.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public class WebViewObject : MonoBehaviour
@@ -8,8 +7,6 @@ public class WebViewObject : MonoBehaviour
 	public string url;
 	public bool visible;
 	public int marginLeft, marginTop, marginRight, marginBottom;
-	/// <summary>Scripts handed to the page, oldest first; no script runs, so the page never calls back.</summary>
-	public readonly List<string> evaluatedScripts = new List<string>();
 	Action<string> callFromJS;
 
 	public void Init(Action<string> callback)
@@ -35,8 +32,8 @@ public class WebViewObject : MonoBehaviour
 		visible = visibility;
 	}
 
+	/// <summary>There is no script engine, so no script runs and the page never calls back.</summary>
 	public void EvaluateJS(string js)
 	{
-		evaluatedScripts.Add(js);
 	}
 }

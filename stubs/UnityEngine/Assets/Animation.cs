@@ -105,13 +105,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool IsPlaying(string name)
-		{
-			Advance();
-			AnimationState s = Find(name);
-			return s != null && s.playing;
-		}
-
 		/// <summary>Plays the default clip; false when there is none.</summary>
 		public bool Play()
 		{

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's AudioClip, AudioSource and AudioListener (silent; keeps what is played and for how long).
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,21 +9,13 @@ namespace UnityEngine
 			name = "";
 		}
 
-		public int samples { get; private set; }
-		public int channels { get; private set; } = 1;
-		public int frequency { get; private set; } = 44100;
-
-		/// <summary>Seconds: samples over frequency (0 for a blank clip).</summary>
-		public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+		/// <summary>Seconds; every clip here is a blank placeholder without samples.</summary>
+		public float length { get { return 0f; } }
 	}
 
 	/// <summary>Playback position runs with Time.time times pitch; a clip that is not looped ends after its length.</summary>
 	public class AudioSource : Behaviour
 	{
-		/// <summary>Names of the clips played, in order, by every source.</summary>
-		public static readonly List<string> played = new List<string>();
-
 		[SerializeField] AudioClip current;
 		bool playing;
 		float offset, startTime;
@@ -104,7 +95,6 @@ namespace UnityEngine
 			{
 				offset = 0f;
 			}
-			played.Add(current.name);
 			playing = true;
 			startTime = Time.time;
 		}

@@ -44,7 +44,6 @@ namespace UnityEngine
 		public int renderQueue { get { return queue >= 0 ? queue : (int)Rendering.RenderQueue.Geometry; } set { queue = value; } }
 		public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 		public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-		public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
 		public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
 
 		void Set(string key, object value)

@@ -27,12 +27,11 @@ namespace UnityEngine
 
 	public class GUIStyle
 	{
-		public string name { get; set; } = "";
 	}
 
 	public class GUISkin : Object
 	{
-		public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
+		public GUIStyle textArea { get; set; } = new GUIStyle();
 	}
 
 	/// <summary>Immediate-mode GUI: no one types into it here, so a text area gives back its text.</summary>
@@ -43,11 +42,10 @@ namespace UnityEngine
 
 	public static class QualitySettings
 	{
-		internal static int level = 2;
-
 		public static string[] names { get { return new[] { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" }; } }
-		public static int GetQualityLevel() => level;
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = Mathf.Clamp(index, 0, names.Length - 1);
+
+		/// <summary>Nothing here changes the level, so it stays the project's default, Simple.</summary>
+		public static int GetQualityLevel() => 2;
 	}
 
 	public class TouchScreenKeyboard
@@ -61,10 +59,8 @@ namespace UnityEngine
 	{
 		internal static void Reset()
 		{
-			AudioSource.played.Clear();
 			RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f, 1f);
 			RenderTexture.active = null;
-			QualitySettings.level = 2;
 		}
 	}
 }

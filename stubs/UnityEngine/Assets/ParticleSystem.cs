@@ -8,17 +8,13 @@ namespace UnityEngine
 		// Time.time at which each emitted particle dies.
 		readonly List<float> deaths = new List<float>();
 
-		public int particleCount
-		{
-			get
-			{
-				float now = Time.time;
-				deaths.RemoveAll(t => t <= now);
-				return deaths.Count;
-			}
-		}
-
 		public void Clear(bool withChildren = true) => deaths.Clear();
-		public void Emit(Vector3 position, Vector3 velocity, float size, float lifetime, Color32 color) => deaths.Add(Time.time + lifetime);
+
+		public void Emit(Vector3 position, Vector3 velocity, float size, float lifetime, Color32 color)
+		{
+			float now = Time.time;
+			deaths.RemoveAll(t => t <= now);
+			deaths.Add(now + lifetime);
+		}
 	}
 }

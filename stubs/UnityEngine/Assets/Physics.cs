@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine's Collider, BoxCollider, RaycastHit and Physics raycasts (boxes only, no simulation).
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
 	public class Collider : Component
@@ -95,29 +93,21 @@ namespace UnityEngine
 
 	public static class Physics
 	{
-		public const int DefaultRaycastLayers = ~(1 << 2);
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+		/// <summary>The nearest hit on an enabled collider of an active object whose layer is in the mask.</summary>
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
 		{
-			RaycastHit[] hits = RaycastAll(ray, maxDistance, layerMask);
-			hitInfo = hits.Length > 0 ? hits[0] : new RaycastHit();
-			return hits.Length > 0;
-		}
-
-		/// <summary>Hits on enabled colliders of active objects whose layer is in the mask, nearest first.</summary>
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-		{
-			List<RaycastHit> hits = new List<RaycastHit>();
+			bool found = false;
+			hitInfo = new RaycastHit();
 			foreach (Collider c in Object.FindObjectsOfType<Collider>())
 			{
 				RaycastHit hit;
-				if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && c.Raycast(ray, maxDistance, out hit))
+				if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && c.Raycast(ray, maxDistance, out hit) && (!found || hit.distance < hitInfo.distance))
 				{
-					hits.Add(hit);
+					hitInfo = hit;
+					found = true;
 				}
 			}
-			hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-			return hits.ToArray();
+			return found;
 		}
 	}
 }

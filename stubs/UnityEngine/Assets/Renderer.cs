@@ -80,23 +80,16 @@ namespace UnityEngine
 	{
 		Vector3[] points = new Vector3[0];
 
-		public Color startColor { get; set; } = Color.white;
-		public Color endColor { get; set; } = Color.white;
-		public float startWidth { get; set; } = 1f;
-		public float endWidth { get; set; } = 1f;
 		public void SetVertexCount(int count) => System.Array.Resize(ref points, count);
 		public void SetPosition(int index, Vector3 position) => points[index] = position;
 
+		/// <summary>Colours and widths only change how the line is drawn, and nothing is drawn here.</summary>
 		public void SetColors(Color start, Color end)
 		{
-			startColor = start;
-			endColor = end;
 		}
 
 		public void SetWidth(float start, float end)
 		{
-			startWidth = start;
-			endWidth = end;
 		}
 	}
 }

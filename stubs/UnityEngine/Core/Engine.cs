@@ -7,11 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	public class YieldInstruction
-	{
-	}
-
-	public sealed class WaitForSeconds : YieldInstruction
+	public sealed class WaitForSeconds
 	{
 		internal readonly float seconds;
 
@@ -21,14 +17,13 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class WaitForEndOfFrame : YieldInstruction
+	public sealed class WaitForEndOfFrame
 	{
 	}
 
-	public sealed class Coroutine : YieldInstruction
+	public sealed class Coroutine
 	{
 		internal MonoBehaviour owner;
-		internal IEnumerator root;
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		internal object wait;
 		internal int waitFrame;
@@ -39,11 +34,6 @@ namespace UnityEngine
 		internal Coroutine()
 		{
 		}
-
-		internal bool Runs(IEnumerator routine)
-		{
-			return ReferenceEquals(root, routine);
-		}
 	}
 
 	internal sealed class InvokeCall
@@ -51,7 +41,6 @@ namespace UnityEngine
 		public MonoBehaviour target;
 		public string method;
 		public float due;
-		public float rate;
 		public long order;
 	}
 
@@ -212,7 +201,7 @@ namespace UnityEngine
 				Disable(c);
 				if (c is MonoBehaviour)
 				{
-					StopRoutines((MonoBehaviour)c, co => true);
+					StopRoutines((MonoBehaviour)c);
 				}
 			}
 			foreach (Transform child in g.tr.children.ToArray())
@@ -429,9 +418,9 @@ namespace UnityEngine
 			}
 		}
 
-		internal static void AddInvoke(MonoBehaviour target, string method, float time, float rate)
+		internal static void AddInvoke(MonoBehaviour target, string method, float time)
 		{
-			invokes.Add(new InvokeCall { target = target, method = method, due = Time.time + time, rate = rate, order = invokeOrder++ });
+			invokes.Add(new InvokeCall { target = target, method = method, due = Time.time + time, order = invokeOrder++ });
 		}
 
 		private static void RunInvokes()
@@ -442,14 +431,7 @@ namespace UnityEngine
 				{
 					continue;
 				}
-				if (call.rate > 0f && !call.target.destroyed)
-				{
-					call.due += call.rate;
-				}
-				else
-				{
-					invokes.Remove(call);
-				}
+				invokes.Remove(call);
 				if (call.target.destroyed)
 				{
 					continue;
@@ -468,16 +450,16 @@ namespace UnityEngine
 
 		internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
 		{
-			Coroutine co = new Coroutine { owner = owner, root = routine };
+			Coroutine co = new Coroutine { owner = owner };
 			co.stack.Push(routine);
 			routines.Add(co);
 			Step(co);
 			return co;
 		}
 
-		internal static void StopRoutines(MonoBehaviour owner, Predicate<Coroutine> which)
+		internal static void StopRoutines(MonoBehaviour owner)
 		{
-			foreach (Coroutine co in routines.Where(c => ReferenceEquals(c.owner, owner) && which(c)).ToArray())
+			foreach (Coroutine co in routines.Where(c => ReferenceEquals(c.owner, owner)).ToArray())
 			{
 				co.done = true;
 				routines.Remove(co);
@@ -686,7 +668,7 @@ namespace UnityEngine
 			invokes.RemoveAll(i => ReferenceEquals(i.target, c));
 			if (c is MonoBehaviour)
 			{
-				StopRoutines((MonoBehaviour)c, co => true);
+				StopRoutines((MonoBehaviour)c);
 			}
 		}
 
@@ -1052,7 +1034,6 @@ namespace UnityEngine
 					DestroyNow(g);
 				}
 				Application.loadedLevelName = name;
-				Application.loadedLevel = Host.Scenes.Keys.ToList().IndexOf(name);
 				Suspend();
 				try
 				{
@@ -1062,7 +1043,6 @@ namespace UnityEngine
 				{
 					Resume();
 				}
-				SendToAll("OnLevelWasLoaded", Application.loadedLevel);
 			}
 			finally
 			{

@@ -60,7 +60,6 @@ namespace UnityEngine
 			touchesHeld = touchesHeld.Where(t => t.phase != TouchPhase.Ended && t.phase != TouchPhase.Canceled).Select(t =>
 			{
 				t.phase = TouchPhase.Stationary;
-				t.deltaPosition = Vector2.zero;
 				return t;
 			}).ToArray();
 		}

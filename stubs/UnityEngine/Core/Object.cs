@@ -49,11 +49,6 @@ namespace UnityEngine
 			}
 		}
 
-		public int GetInstanceID()
-		{
-			return id;
-		}
-
 		public override string ToString()
 		{
 			return name + " (" + GetType().FullName + ")";
@@ -291,11 +286,6 @@ namespace UnityEngine
 			set { go.tag = value; }
 		}
 
-		public bool CompareTag(string tag)
-		{
-			return go.tag == tag;
-		}
-
 		public T GetComponent<T>()
 		{
 			return go.GetComponent<T>();
@@ -360,29 +350,9 @@ namespace UnityEngine
 			return Engine.StartRoutine(this, routine);
 		}
 
-		public void StopCoroutine(IEnumerator routine)
-		{
-			Engine.StopRoutines(this, c => c.Runs(routine));
-		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			Engine.StopRoutines(this, c => c == routine);
-		}
-
-		public void StopAllCoroutines()
-		{
-			Engine.StopRoutines(this, c => true);
-		}
-
 		public void Invoke(string methodName, float time)
 		{
-			Engine.AddInvoke(this, methodName, time, -1f);
-		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			Engine.AddInvoke(this, methodName, time, repeatRate);
+			Engine.AddInvoke(this, methodName, time);
 		}
 
 		public void CancelInvoke()
@@ -393,11 +363,6 @@ namespace UnityEngine
 		public void CancelInvoke(string methodName)
 		{
 			Engine.invokes.RemoveAll(i => i.target == this && i.method == methodName);
-		}
-
-		public bool IsInvoking(string methodName)
-		{
-			return Engine.invokes.Exists(i => i.target == this && i.method == methodName);
 		}
 	}
 }

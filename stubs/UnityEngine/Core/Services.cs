@@ -24,9 +24,6 @@ namespace UnityEngine
 		/// <summary>Resources path to the code that adds the parts a prefab holds by name (children the game finds), run on its template.</summary>
 		public static Dictionary<string, Action<GameObject>> PrefabParts = new Dictionary<string, Action<GameObject>>();
 
-		/// <summary>Every URL passed to Application.OpenURL since Start.</summary>
-		public static readonly List<string> OpenedURLs = new List<string>();
-
 		public static string DataFolder
 		{
 			get
@@ -78,9 +75,7 @@ namespace UnityEngine
 			Resources.Reset();
 			WWW.pending.Clear();
 			PlayerPrefs.Load();
-			OpenedURLs.Clear();
 			Application.loadedLevelName = "";
-			Application.loadedLevel = -1;
 			Random.seed = 0;
 			EngineAssets.Reset();
 		}
@@ -143,8 +138,6 @@ namespace UnityEngine
 		/// <summary>The installed package (a zip of the content under assets/), as on the device.</summary>
 		public static string dataPath { get { return Path.Combine(Host.DataFolder, "package.apk"); } }
 
-		public static string streamingAssetsPath { get { return Host.ContentFolder; } }
-
 		public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
 
 		public static bool isEditor { get { return false; } }
@@ -170,8 +163,6 @@ namespace UnityEngine
 
 		public static string loadedLevelName { get; internal set; } = "";
 
-		public static int loadedLevel { get; internal set; } = -1;
-
 		/// <summary>Loads the level at the end of the current frame (at once outside a frame).</summary>
 		public static void LoadLevel(string name)
 		{
@@ -186,7 +177,6 @@ namespace UnityEngine
 		public static void OpenURL(string url)
 		{
 			Debug.Log("OpenURL: " + url);
-			Host.OpenedURLs.Add(url);
 		}
 	}
 
@@ -396,16 +386,6 @@ namespace UnityEngine
 		{
 			return Prefs.ContainsKey(key);
 		}
-
-		public static void DeleteKey(string key)
-		{
-			Prefs.Remove(key);
-		}
-
-		public static void DeleteAll()
-		{
-			Prefs.Clear();
-		}
 	}
 
 	/// <summary>Each frame is 1/60 s of game time (times timeScale) and of real time, so runs repeat exactly.</summary>
@@ -509,17 +489,12 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			SetResolution(1280, 720, true);
+			width = 1280;
+			height = 720;
 			dpi = 320f;
 			orientation = ScreenOrientation.LandscapeLeft;
 			sleepTimeout = SleepTimeout.SystemSetting;
 			autorotateToLandscapeLeft = autorotateToLandscapeRight = autorotateToPortrait = autorotateToPortraitUpsideDown = true;
-		}
-
-		public static void SetResolution(int width, int height, bool fullscreen)
-		{
-			Screen.width = width;
-			Screen.height = height;
 		}
 	}
 

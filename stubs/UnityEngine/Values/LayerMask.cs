@@ -30,10 +30,5 @@ namespace UnityEngine
 		{
 			return layerName == null ? -1 : System.Array.IndexOf(layerNames, layerName);
 		}
-
-		public static string LayerToName(int layer)
-		{
-			return layer >= 0 && layer < 32 ? layerNames[layer] ?? "" : "";
-		}
 	}
 }

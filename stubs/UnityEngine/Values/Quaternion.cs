@@ -104,18 +104,6 @@ namespace UnityEngine
 			return angle >= 360f || angle == 0f ? 0f : angle;
 		}
 
-		public static Quaternion AngleAxis(float angle, Vector3 axis)
-		{
-			Vector3 n = axis.normalized;
-			if (n.sqrMagnitude == 0f)
-			{
-				return identity;
-			}
-			float half = angle * Mathf.Deg2Rad * 0.5f;
-			float s = (float)Math.Sin(half);
-			return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-		}
-
 		public static Quaternion LookRotation(Vector3 forward)
 		{
 			return LookRotation(forward, Vector3.up);
@@ -193,11 +181,6 @@ namespace UnityEngine
 				return to;
 			}
 			return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-		}
-
-		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-		{
-			return SlerpUnclamped(a, b, Mathf.Clamp01(t));
 		}
 
 		public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)

@@ -30,9 +30,8 @@ namespace UnityEngine
 		{
 			get
 			{
-				Vector2 v = this;
-				v.Normalize();
-				return v;
+				float mag = magnitude;
+				return mag > kEpsilon ? this / mag : zero;
 			}
 		}
 
@@ -40,12 +39,6 @@ namespace UnityEngine
 		{
 			x = newX;
 			y = newY;
-		}
-
-		public void Normalize()
-		{
-			float mag = magnitude;
-			this = mag > kEpsilon ? this / mag : zero;
 		}
 
 		public static float Dot(Vector2 lhs, Vector2 rhs)

@@ -48,11 +48,6 @@ namespace UnityEngine
 			z = newZ;
 		}
 
-		public void Normalize()
-		{
-			this = Normalize(this);
-		}
-
 		public static Vector3 Normalize(Vector3 value)
 		{
 			float mag = value.magnitude;
@@ -126,17 +121,6 @@ namespace UnityEngine
 		public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
 		{
 			return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-		}
-
-		public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-		{
-			Vector3 diff = target - current;
-			float dist = diff.magnitude;
-			if (dist <= maxDistanceDelta || dist == 0f)
-			{
-				return target;
-			}
-			return current + diff / dist * maxDistanceDelta;
 		}
 
 		public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
