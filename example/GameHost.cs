@@ -116,10 +116,13 @@ public static partial class GameHost
 				case "frames": Host.RunFrames(int.Parse(args[++i])); break;
 				case "click": Click(args[++i], i + 1 < args.Count && !steps.Contains(args[i + 1]) ? args[++i] : null); break;
 				case "hold":
-					string button = args[++i];
-					Input.SetButton(button, true);
+					// BUTTON+BUTTON holds them together, as two thumbs would.
+					string[] buttons = args[++i].Split('+');
+					foreach (string button in buttons)
+						Input.SetButton(button, true);
 					Host.RunFrames(int.Parse(args[++i]));
-					Input.SetButton(button, false);
+					foreach (string button in buttons)
+						Input.SetButton(button, false);
 					Host.RunFrame();
 					break;
 				case "key":
@@ -137,13 +140,15 @@ public static partial class GameHost
 					Host.RunFrame();
 					break;
 				case "dump": Console.Write(Dump()); break;
+				// Every clip the audio stand-in has played so far, in order.
+				case "sounds": Console.WriteLine("sounds: " + string.Join(", ", AudioSource.played)); break;
 				default: Console.Error.WriteLine("unknown step " + args[i]); return false;
 			}
 		}
 		return true;
 	}
 
-	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump" };
+	static readonly string[] steps = { "frames", "click", "hold", "key", "type", "dump", "sounds" };
 
 	/// <summary>
 	/// Taps the active button whose handler is function (and whose arguments hold arg, or whose

@@ -37,7 +37,7 @@ public class AdsAnalyticsTests : IDisposable
 	}
 
 	/// <summary>Sets one resource (attribute, value, ...) on the analytics service and refreshes as the game does.</summary>
-	static void Remote(string resource, params string[] pairs)
+	internal static void Remote(string resource, params string[] pairs)
 	{
 		var attributes = new Dictionary<string, string>();
 		for (int i = 0; i < pairs.Length; i += 2)
@@ -47,7 +47,7 @@ public class AdsAnalyticsTests : IDisposable
 	}
 
 	/// <summary>Vungle then Chartboost, one enabled location, preloading every frame, one more ad allowed today; pairs override.</summary>
-	static void AdConfig(string location, params string[] pairs)
+	internal static void AdConfig(string location, params string[] pairs)
 	{
 		GamePrefs.GetNumAdsDuringDay(out int day, out int shownToday);
 		Remote("ads", new[] { "prio 1", "vungle", "prio 2", "chartboost", "rewarded video prio 1", "chartboost", location + " enabled", "true",
