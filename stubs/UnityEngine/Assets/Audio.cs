@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine's AudioClip, AudioSource and AudioListener (silent; keeps what is played and for how long).
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -16,6 +17,9 @@ namespace UnityEngine
 	/// <summary>Playback position runs with Time.time times pitch; a clip that is not looped ends after its length.</summary>
 	public class AudioSource : Behaviour
 	{
+		/// <summary>Names of the clips played, in order, by every source.</summary>
+		public static readonly List<string> played = new List<string>();
+
 		[SerializeField] AudioClip current;
 		bool playing;
 		float offset, startTime;
@@ -95,6 +99,7 @@ namespace UnityEngine
 			{
 				offset = 0f;
 			}
+			played.Add(current.name);
 			playing = true;
 			startTime = Time.time;
 		}

@@ -59,6 +59,7 @@ namespace UnityEngine
 	{
 		internal static void Reset()
 		{
+			AudioSource.played.Clear();
 			RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f, 1f);
 			RenderTexture.active = null;
 		}
