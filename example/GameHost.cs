@@ -147,7 +147,7 @@ public static partial class GameHost
 
 	/// <summary>
 	/// Taps the active button whose handler is function (and whose arguments hold arg, or whose
-	/// item, the button's parent, is named arg). The prefabs
+	/// item, the button's parent, is named arg), else the toggle named arg that runs it. The prefabs
 	/// here carry no buttons, so a click target that has the handler gets its button as the prefab
 	/// would hold it.
 	/// </summary>
@@ -158,11 +158,14 @@ public static partial class GameHost
 		var button = active.SelectMany(g => g.GetComponents(buttonType)).FirstOrDefault(b =>
 			"OnClick" + buttonType.GetField("functionName").GetValue(b) == function
 			&& (arg == null || ((List<string>)buttonType.GetField("arguments").GetValue(b)).Contains(arg) || b.transform.parent.name == arg));
+		var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+		// A toggle (named arg) whose change runs the handler.
+		button = button ?? active.SelectMany(g => g.GetComponents<UIToggle>()).FirstOrDefault(t => (arg == null || t.name == arg)
+			&& t.onChange.Any(d => (string)typeof(EventDelegate).GetField("mMethodName", flags).GetValue(d) == function));
 		if (button == null)
 		{
-			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 			var target = active.SelectMany(g => g.GetComponents<MonoBehaviour>()).FirstOrDefault(t => t.GetType().GetMethod(function, flags) != null);
-			if (target == null)
+			if (target == null || !function.StartsWith("OnClick"))
 			{
 				Console.WriteLine("no active button for " + function);
 				return false;
@@ -191,7 +194,7 @@ public static partial class GameHost
 		return tapped;
 	}
 
-	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite and the menu bikes.</summary>
+	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite, the menu bikes and the replayed runs.</summary>
 	public static string Dump()
 	{
 		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
@@ -215,6 +218,10 @@ public static partial class GameHost
 			var parts = new[] { BikePart.Bike, BikePart.Body, BikePart.FrontWheel, BikePart.RearWheel }.Where(p => bike.bikeNode[p] != null && bike.bikeNode[p].skinPart.colors != null);
 			text.Append("bike: " + string.Join(", ", parts.Select(p => p + " " + ColorUtil.ColorToHex(bike.bikeNode[p].skinPart.colors[0].color))) + ", plate " + bike.bikeNode.skin.numberPlateText + "\n");
 		}
+		// The recorded runs a race replays: whose each is and its finish time.
+		var race = UnityEngine.Object.FindObjectOfType<GameSystem>();
+		for (int i = 0; race != null && race.opponents != null && i < Math.Min(race.replayBikeCount, race.opponents.Length); i++)
+			text.Append("replay: " + race.opponents[i].name + " " + RaceTimeUtil.FormatTime(race.GetReplayBike(i).replay.opponentFinishTime, "-") + "\n");
 		return text.ToString();
 	}
 }
