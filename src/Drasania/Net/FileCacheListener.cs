@@ -1,10 +1,12 @@
+using System;
 using System.Collections.Generic;
 
 namespace Drasania.Net
 {
 	/// <summary>
 	/// Hears when the caches it was handed to (Refresh, RefreshNow) end a fetch. Poll drives those
-	/// caches, so polling the listener alone is enough; the callback runs inside Poll.
+	/// caches, so polling the listener alone is enough; the callback runs inside the listener's
+	/// Poll, after the caches' own polls (whoever polled the cache that heard the reply).
 	/// </summary>
 	public class FileCacheListener : Pollable
 	{
@@ -12,6 +14,7 @@ namespace Drasania.Net
 
 		readonly FileCacheDelegate callback;
 		readonly List<IFileCached> caches = new List<IFileCached>();
+		readonly List<Action> heard = new List<Action>();
 
 		public FileCacheListener(FileCacheDelegate callback)
 		{
@@ -35,7 +38,7 @@ namespace Drasania.Net
 		{
 			if (callback != null)
 			{
-				callback(fileStatus, status, errorMessage);
+				heard.Add(() => callback(fileStatus, status, errorMessage));
 			}
 		}
 
@@ -44,6 +47,12 @@ namespace Drasania.Net
 			foreach (IFileCached cache in caches.ToArray())
 			{
 				cache.Poll();
+			}
+			Action[] ready = heard.ToArray();
+			heard.Clear();
+			foreach (Action notify in ready)
+			{
+				notify();
 			}
 		}
 	}
