@@ -14,6 +14,8 @@ public class MainMenu : Menu
 
 	/// <summary>Set while a sign-in asked for by a button is going on.</summary>
 	private TurboNetLoginFlow login;
+	/// <summary>Set while the jam's current round is fetched before the jam opens.</summary>
+	private FileCacheListener jamRoundListener;
 
 	protected override void Start()
 	{
@@ -38,6 +40,10 @@ public class MainMenu : Menu
 		if (login != null)
 		{
 			login.Poll();
+		}
+		if (jamRoundListener != null)
+		{
+			jamRoundListener.Poll();
 		}
 		base.Update();
 	}
@@ -64,8 +70,9 @@ public class MainMenu : Menu
 	}
 
 	/// <summary>
-	/// The weekly jam; needs a signed-in player (the sign-in is offered first). The current event's
-	/// intro comes first while the player hasn't seen or opted into it.
+	/// The weekly jam; needs a signed-in player (the sign-in is offered first) and the current round
+	/// (fetched first when none is held). The current event's intro comes first while the player
+	/// hasn't seen or opted into it.
 	/// </summary>
 	public void OnClickJam()
 	{
@@ -75,6 +82,25 @@ public class MainMenu : Menu
 		{
 			login = new TurboNetLoginFlow(gameObject, "main_menu", () => { login = null; OnClickJam(); }, () => login = null, () => login = null);
 			login.Start();
+			return;
+		}
+		if (turboNet.jamManager.jamRound == null)
+		{
+			ActivityPopup.Show(Language.GetTranslatedText("CHALLENGECONTROLLER_LOADING"), popup => jamRoundListener = null);
+			jamRoundListener = new FileCacheListener((fileStatus, status, errorMessage) =>
+			{
+				jamRoundListener = null;
+				MonoSingleton<PopupSystem>.instance.Pop();
+				if (status == FileCacheStatus.Success)
+				{
+					OnClickJam();
+				}
+				else
+				{
+					Alert.ShowError(Language.GetTranslatedText("MAINMENU_COULDNOTLOADJAM"), errorMessage, Alert.Type.Ok);
+				}
+			});
+			turboNet.jamManager.cachedJamRound.RefreshNow(jamRoundListener);
 			return;
 		}
 
