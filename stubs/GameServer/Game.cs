@@ -29,7 +29,7 @@ class Reward
 }
 
 // Challenges between two players (rounds on one track, a clock per player, the lower time wins and earns more experience) and weekly jam rounds over the
-// levels listed in the files folder (levels/levels.json: {id, name, environment, laps}; track files levels/{id}).
+// levels listed in the files folder (levels/levels.json: {id, name, designer, environment, laps, gameMode}; track files levels/{id}).
 partial class Server
 {
 	const long xpForWin = 300, xpForLoss = 100;
@@ -42,6 +42,7 @@ partial class Server
 	readonly HashSet<string> transactions = new HashSet<string>();
 	readonly Dictionary<string, long> attempts = new Dictionary<string, long>();
 	readonly Dictionary<string, long> premiumRounds = new Dictionary<string, long>();
+	readonly HashSet<string> premiumRoundsSpent = new HashSet<string>();
 	readonly Dictionary<string, JsonObject> registrations = new Dictionary<string, JsonObject>();
 
 	JsonObject DispatchGame(string command, JsonObject p, Player caller)
@@ -337,10 +338,10 @@ partial class Server
 
 	// ---- jam rounds ----
 
-	// Adds premium jam rounds, once per purchase id; a gift code counts once.
+	// Adds premium jam rounds, once per purchase id; a gift code counts once for each player.
 	JsonObject SavePremium(JsonObject p, Player caller)
 	{
-		string giftCode = Str(p, "giftCode");
+		string giftCode = Str(p, "giftCode") == null ? null : caller.id + "/" + Str(p, "giftCode");
 		if (giftCode != null && transactions.Contains("gift:" + giftCode))
 			throw new ServerError("WRONG_PARAMETERS", "The gift code was used already");
 		if (transactions.Add("premium:" + Required(p, "purchaseId")))
@@ -382,7 +383,9 @@ partial class Server
 			["id"] = "round-" + number, ["name"] = "Round " + (number + 1), ["roundNumber"] = number, ["previousRoundId"] = "round-" + (number - 1),
 			["openTime"] = open.ToUnixTimeMilliseconds(), ["closeTime"] = (open + roundLength).ToUnixTimeMilliseconds(), ["boardId"] = "jam-" + number,
 			["levels"] = levels, ["attempts"] = levels.Sum(l => (long)l["attempts"]), ["userAttempts"] = levels.Sum(l => (long)l["userAttempts"]),
-			["players"] = racers.Count, ["premiumRoundsLeft"] = caller == null ? 0 : premiumRounds.GetValueOrDefault(caller.id),
+			["players"] = racers.Count,
+			// The rounds left count the round the player spent one on.
+			["premiumRoundsLeft"] = caller == null ? 0 : premiumRounds.GetValueOrDefault(caller.id) + (premiumRoundsSpent.Contains(caller.id + "/" + number) ? 1 : 0),
 			["starStreak"] = caller == null ? 0 : Enumerable.Range(1, (int)Math.Min(number, 52)).TakeWhile(k => Combined(number - k).ContainsKey(caller.id)).Count()
 		};
 	}
@@ -418,9 +421,11 @@ partial class Server
 		return reply;
 	}
 
-	// Adds race attempts, by board id.
+	// Adds race attempts, by board id; the first in a round spends one of the player's premium rounds.
 	JsonObject AddAttempts(JsonObject p, Player caller)
 	{
+		if (premiumRounds.GetValueOrDefault(caller.id) > 0 && premiumRoundsSpent.Add(caller.id + "/" + RoundNumber(p)))
+			premiumRounds[caller.id]--;
 		foreach (KeyValuePair<string, JsonNode> pair in p["attempts"] as JsonObject ?? new JsonObject())
 			attempts[pair.Key + "/" + caller.id] = attempts.GetValueOrDefault(pair.Key + "/" + caller.id) + pair.Value.GetValue<long>();
 		return null;
