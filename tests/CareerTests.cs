@@ -60,6 +60,19 @@ public class CareerTests
 	}
 
 	[Fact]
+	public void AWonRaceMarksTheTrackFinishedAndTheNextStartKeepsIt()
+	{
+		string data = Device.NewDataFolder();
+		string toTracks = "click OnClickCareer frames 30 click OnClickCareer frames 30 click OnClickDivision 0 frames 30";
+		string raced = Device.Start(data, (toTracks + " click OnClickTrack 0 frames 200 hold Accelerate 600 hold Accelerate+LeanRight 40"
+			+ " hold Accelerate 350 frames 120 dump frames 300 click OnClickExitToMenu frames 120 dump").Split(' '));
+		Assert.Contains("label lblResultText: You won!\n", raced);
+		Assert.Contains("label nameLabel: Novice 1\nsprite spriteFinished: finished\nlabel nameLabel: Novice 2\n", raced.Substring(raced.LastIndexOf("scene: ")));
+		string restarted = Device.Start(data, (toTracks + " dump").Split(' '));
+		Assert.Contains("label nameLabel: Novice 1\nsprite spriteFinished: finished\n", restarted);
+	}
+
+	[Fact]
 	public void WinningTheDivisionShowsTheUnlockedDivisionAndBike()
 	{
 		var divisions = Reload();
