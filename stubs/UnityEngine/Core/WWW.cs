@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's WWW (HTTP through HttpClient; file:// and jar:file://zip!/entry read locally).
+// Stand-in for the Unity engine's WWW (HTTP to this machine through HttpClient, other hosts unreachable; file:// and jar:file://zip!/entry read locally).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -132,6 +132,11 @@ namespace UnityEngine
 				else if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
 				{
 					r.data = File.ReadAllBytes(LocalPath(url));
+				}
+				else if (!new Uri(url).IsLoopback)
+				{
+					// The device has no network but this machine: outside hosts are unreachable, as offline.
+					r.error = "Could not resolve host: " + new Uri(url).Host;
 				}
 				else
 				{
