@@ -23,17 +23,17 @@ public static partial class GameHost
 		"MenuSystem", "PopupSystem", "LoadingScreen", "MainMenu", "GameMode", "DivisionSelect", "TrackSelect:UIPanel,TrackSelect", "TrackLeaderboard",
 		"JamMain", "JamTrack", "JamEventIntro", "AccountSettingsMenu", "AcedCongrats", "UnlockedDivision", "UnlockedBike", "RaceResults",
 		"RaceResultVS", "GameOver", "PVPMegaShowdown", "PVPPauseMenu", "PVPEndRace", "PVPChooseOpponent", "PVPCollect",
-		"PvPChallenges:PvPChallengesMenu", "Options:OptionsMenu", "Pause:PauseMenu", "Pits", "CustomizeCharacter:UIPanel,CustomizeCharacter",
+		"PvPChallenges:PvPChallengesMenu", "PvPChallengesItem", "Options:OptionsMenu", "Pause:PauseMenu", "Pits", "CustomizeCharacter:UIPanel,CustomizeCharacter",
 		"ActivityPopup", "BuyCustomizeItemPopup", "BuyTimePopup", "DownloadTrackPopup", "FindFriend", "JamDivisionUpdate", "LoginFlowAttach",
 		"LoginFlowFirst", "LoginFlowNation", "LoginFlowUsername", "PVPResultsPopup", "PVPShareTauntPopup", "PVPTrackSelect", "PVPUseOneClockPopup",
 		"PlayerProfilePopup", "PremiumJamPopup", "PremiumTrackPreviewNag", "SendToServerPopup", "SubscribePopup", "TrackEditorTrackOptionsPopup",
-		"TweetPopup", "BonusTrackLockedPopup", "PremiumJamNagTeaser", "BuyRockets:BuyRocketsPopup", "FindingOpponent:FindingOpponentPopup",
+		"TweetPopup", "BonusTrackLockedPopup", "PremiumJamNagTeaser", "BuyRockets:BuyRocketsPopup", "FindingOpponent:Animator,FindingOpponentPopup",
 		"GoldenFrameUnlocked:GoldenFrameUnlock", "JamTutorialPopup:TutorialPopup", "MessagePopup:MessagePopup,MenuAnimation",
 		"PVPCollectPopup:PVPCollect", "RedBullHelmetUnlocked:RedbullHelmetUnlock", "SelectLanguage:SelectLanguagePopup",
 		"TrackEditorFileSelectPopup:TrackEditorFileSelect", "InJamTutorial:LocalizedMultiMessagePopup", "LevelBadge", "PitsBikeItem",
 		"AchievementNotification:UnityEngine.Animation,AchievementNotification", "DailyRocketNotification:DailyRocket", "PushNotification", "TrackUserInfo",
 		"EquipAchievementItem", "Engine_4Stroke:Engine", "RenderPlate", "Atlases/mountain:UIAtlas", "Atlases/desert:UIAtlas", "Lights/MountainLight:UnityEngine.Light,TrackLight",
-		"Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
+		"Atlases/stadium:UIAtlas", "Stadium/TrackBlock:MeshRenderer,MeshFilter,TrackBlock", "Lights/DesertLight:UnityEngine.Light,TrackLight", "Lights/StadiumLight:UnityEngine.Light,TrackLight",
 	};
 
 	/// <summary>Registers the code that adds a prefab's named parts (see Host.PrefabParts).</summary>

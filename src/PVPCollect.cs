@@ -34,7 +34,7 @@ public class PVPCollect : Popup
 	{
 		titleLabel.text = Language.GetTranslatedText(reward.won ? "PVPCOLLECT_WON" : "PVPCOLLECT_REWARD");
 		experienceLabel.text = Language.GetTranslatedText("PVPCOLLECT_EXPERIENCE", reward.experience);
-		levelLabel.text = Language.GetTranslatedText("PVPCOLLECT_LEVEL", reward.newLevel);
+		levelLabel.text = Language.GetTranslatedText("PVPCOLLECT_LEVEL", reward.newLevel, Mathf.RoundToInt(reward.newLevelProgress * 100));
 		levelProgress.value = reward.newLevelProgress;
 		boostButton.SetActive(!boosted && reward.experience > 0 && MonoSingleton<AdManager>.instance.hasRewardedVideo);
 	}

@@ -39,10 +39,10 @@ public class PVPEndRace : Menu
 		SetText(playerNameLabel, player != null ? player.name : string.Empty);
 		SetText(playerTimeLabel, RaceTimeUtil.FormatTime(playerTime, "DNF"));
 		SetText(bestTimeLabel, bestTime.HasValue ? RaceTimeUtil.FormatTime(bestTime) : string.Empty);
-		SetText(opponentNameLabel, opponent != null ? opponent.name : "?");
-		SetText(opponentTimeLabel, opponent != null ? RaceTimeUtil.FormatTime(opponentTime, "DNF") : "-");
-		// A new challenge has no one to beat yet, so no result is shown.
-		SetText(resultLabel, isCreator && opponent == null ? string.Empty : Language.GetTranslatedText(won ? "RACERESULTVS_YOUWON" : "RACERESULTVS_YOULOST"));
+		SetText(opponentNameLabel, opponent != null ? opponent.name : "Random");
+		SetText(opponentTimeLabel, isCreator ? "-" : RaceTimeUtil.FormatTime(opponentTime, "DNF"));
+		// The creator races first, so there is no one to beat yet and no result is shown.
+		SetText(resultLabel, isCreator ? string.Empty : Language.GetTranslatedText(playerTime.HasValue && playerTime == opponentTime ? "PVPRESULTS_DRAW" : won ? "RACERESULTVS_YOUWON" : "RACERESULTVS_YOULOST"));
 	}
 
 	private static void SetText(UILabel label, string text)
@@ -53,9 +53,21 @@ public class PVPEndRace : Menu
 		}
 	}
 
+	/// <summary>
+	/// The run's score is kept once the level is finished, a few seconds after the finish line;
+	/// until then the buttons wait.
+	/// </summary>
+	private static bool ready
+	{
+		get { return MonoSingleton<LogicSystem>.instance.isLevelFinished; }
+	}
+
 	private void OnClickRestart()
 	{
-		RaceResults.RestartTrack();
+		if (ready)
+		{
+			RaceResults.RestartTrack();
+		}
 	}
 
 	/// <summary>
@@ -63,8 +75,12 @@ public class PVPEndRace : Menu
 	/// </summary>
 	private void OnClickSend()
 	{
+		if (!ready)
+		{
+			return;
+		}
 		ChallengeController controller = MonoSingleton<ChallengeController>.instance;
-		bool? result = isCreator && opponent == null ? (bool?)null : won;
+		bool? result = isCreator ? (bool?)null : won;
 		controller.TrackFinishResult(result, playerTime.HasValue);
 		string taunt = tauntInput != null ? tauntInput.value : string.Empty;
 		string timeDiff = playerTime.HasValue && opponentTime.HasValue ? RaceTimeUtil.FormatTime(Mathf.Abs(playerTime.Value - opponentTime.Value)) : string.Empty;

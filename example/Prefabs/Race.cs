@@ -127,7 +127,8 @@ public static partial class GameHost
 			"mountain_fence_near_00", "mountain_fence_far_00", "mountain_rock_back_00", "mountain_rock_back_01", "mountain_rock_back_02",
 			"mountain_rock_front_00", "mountain_rock_front_01")
 		&& Atlas("desert", "desert_side_back_00", "desert_side_back_01", "desert_side_front_00", "desert_side_front_01",
-			"desert_trackprops_bush_1", "desert_trackprops_bush_2", "desert_trackprops_rock_1", "desert_trackprops_rock_2");
+			"desert_trackprops_bush_1", "desert_trackprops_bush_2", "desert_trackprops_rock_1", "desert_trackprops_rock_2")
+		&& Atlas("stadium", "box_blue", "box_red", "cylinder_blue");
 
 	static bool Atlas(string environment, params string[] sprites)
 	{

@@ -94,10 +94,15 @@ partial class Server
 
 	// ---- challenges ----
 
+	// The caller's rounds but those deleted by the caller or continued; the opponent is invited once the creator has raced.
 	IEnumerable<Challenge> Mine(Player caller)
 	{
-		return challenges.Values.Where(c => (c.creatorId == caller.id || c.opponentId == caller.id) && !c.deletedBy.Contains(caller.id));
+		return challenges.Values.Where(c => (c.creatorId == caller.id || c.opponentId == caller.id && c.finished.Contains(c.creatorId)) && !c.deletedBy.Contains(caller.id)
+			&& !Continued(c));
 	}
+
+	// A round whose next round exists: the match goes on there.
+	bool Continued(Challenge c) => challenges.Values.Any(x => x.previousId == c.id);
 
 	Challenge Find(JsonObject p, Player caller)
 	{
@@ -184,19 +189,19 @@ partial class Server
 	JsonObject Continue(JsonObject p, Player caller)
 	{
 		Challenge previous = Find(p, caller);
-		if (!previous.isCompleted)
-			throw new ServerError("FAILED", "The round is not completed");
+		if (!previous.isCompleted || Continued(previous))
+			throw new ServerError("FAILED", "The round is not completed, or continued already");
 		return Create(caller, players[previous.Other(caller.id)], p, previous.id);
 	}
 
-	// Joins the waiting random match whose creator's level is nearest the caller's; with none waiting the caller should try again.
+	// Joins the waiting random match whose creator's level is nearest the caller's; with none waiting, no challenge (the caller creates one).
 	JsonObject FindRandom(JsonObject p, Player caller)
 	{
 		long level = Long(p, "playerLevel") ?? Level(caller.xp);
 		Challenge found = challenges.Values.Where(c => c.random && c.opponentId == null && c.creatorId != caller.id && c.finished.Contains(c.creatorId))
 			.OrderBy(c => Math.Abs(Level(players[c.creatorId].xp) - level)).FirstOrDefault();
 		if (found == null)
-			return new JsonObject { ["challenge"] = null, ["tryAgain"] = true };
+			return new JsonObject { ["challenge"] = null, ["tryAgain"] = false };
 		found.opponentId = caller.id;
 		found.initialTime = Number(p, "time") ?? found.initialTime;
 		Touch(found);
