@@ -12,13 +12,13 @@ public class OnlineTests
 		Device.StartServer();
 	}
 
-	static string NewId(string prefix)
+	internal static string NewId(string prefix)
 	{
 		return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 	}
 
 	/// <summary>Runs the start command signed in to Facebook as facebookUser.</summary>
-	static string Start(string facebookUser, string dataFolder, params string[] steps)
+	internal static string Start(string facebookUser, string dataFolder, params string[] steps)
 	{
 		Environment.SetEnvironmentVariable("FACEBOOK_USER", facebookUser);
 		try
@@ -32,7 +32,7 @@ public class OnlineTests
 	}
 
 	/// <summary>Account, Facebook, then (for a new player) the first region of the nation, the username and the attach popup.</summary>
-	static string[] SignIn(string username, params string[] more)
+	internal static string[] SignIn(string username, params string[] more)
 	{
 		var steps = "frames 5 click OnClickAccount frames 3 click OnClickFacebook frames 30".Split(' ').ToList();
 		if (username != null)
