@@ -3,7 +3,7 @@ using UnityEngine;
 
 public static partial class GameHost
 {
-	/// <summary>Each view's buttons call the handler their field names (playButton: OnClickPlay) and carry a caption; the waiting view says so.</summary>
+	/// <summary>Each view's buttons call the handler their field names (playButton: OnClickPlay) and carry a caption; the waiting and deleted views say so.</summary>
 	static readonly bool challengeRowParts = Parts("PvPChallengesItem", go =>
 	{
 		var row = go.GetComponent(Find("PvPChallengesItem"));
@@ -27,7 +27,8 @@ public static partial class GameHost
 				if (part.name == sprite.Split(':')[0])
 					(part.GetComponent<UISprite>() ?? part.gameObject.AddComponent<UISprite>()).spriteName = sprite.Split(':')[1];
 		}
-		Child(go.transform.Find("waiting/waitingNode").gameObject, "waitingLabel", "UILabel").GetComponent<UILabel>().text = "Waiting for the opponent";
+		Caption(Child(go.transform.Find("waiting/waitingNode").gameObject, "waitingLabel"), null, "Waiting for the opponent");
+		Caption(Child(go.transform.Find("deleted").gameObject, "deletedLabel"), null, "Deleted by the opponent");
 		Caption(go.transform.Find("inviteCategory/buttonLabel").gameObject, buttonType, "Invites");
 	});
 
