@@ -215,7 +215,7 @@ public static partial class GameHost
 		return tapped;
 	}
 
-	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite, the menu bikes and the replayed runs.</summary>
+	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite, the state of every shown toggle, the menu bikes and the replayed runs.</summary>
 	public static string Dump()
 	{
 		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
@@ -233,6 +233,8 @@ public static partial class GameHost
 			if (!string.IsNullOrEmpty(shown))
 				text.Append((widget is UILabel ? "label " : "sprite ") + widget.gameObject.name + ": " + shown + "\n");
 		}
+		foreach (var toggle in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UIToggle>()))
+			text.Append("toggle " + toggle.name + ": " + (toggle.value ? "on" : "off") + "\n");
 		// A bike shown in a menu: the first colour of its drawn parts and its plate.
 		foreach (var bike in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MenuBike>()))
 		{

@@ -4,6 +4,8 @@ static class Program
 	static int Main(string[] args)
 	{
 		GameHost.Boot();
-		return GameHost.Run(args) ? 0 : 2;
+		bool ran = GameHost.Run(args);
+		UnityEngine.Host.Quit();
+		return ran ? 0 : 2;
 	}
 }

@@ -26,7 +26,18 @@ public class StartTests
 	{
 		string output = Device.Start(Device.NewDataFolder(), "click", "OnClickOptions", "frames", "30", "click", "OnClickLanguage", "frames", "30", "dump", "click", "OnClickSelectFrench", "frames", "30", "dump");
 		Assert.Contains("PopupSystem: SelectLanguage\nlabel title: Select language", output);
-		Assert.EndsWith("label title: Choisir la langue\n", output);
+		Assert.Contains("label title: Choisir la langue\n", output.Substring(output.LastIndexOf("scene: ")));
+	}
+
+	[Fact]
+	public void OptionsAreKeptOnTheNextStart()
+	{
+		string data = Device.NewDataFolder();
+		Device.Start(data, "click", "OnClickOptions", "frames", "20", "click", "OnClickSound", "click", "OnClickInvertControls", "key", "Escape", "frames", "20");
+		string output = Device.Start(data, "click", "OnClickOptions", "frames", "20", "dump", "sounds");
+		Assert.Contains("toggle soundToggle: off\n", output);
+		Assert.Contains("toggle invertControlsToggle: on\n", output);
+		Assert.Contains("sounds: \n", output);
 	}
 
 	[Fact]

@@ -127,6 +127,13 @@ namespace UnityEngine
 			Engine.SendToAll("OnApplicationPause", paused);
 			Engine.SendToAll("OnApplicationFocus", !paused);
 		}
+
+		/// <summary>Quits the app as a device does: OnApplicationQuit, then PlayerPrefs are written.</summary>
+		public static void Quit()
+		{
+			Engine.SendToAll("OnApplicationQuit", null);
+			PlayerPrefs.Save();
+		}
 	}
 
 	public static class Application
