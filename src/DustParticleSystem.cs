@@ -25,11 +25,6 @@ public class DustParticleSystem : MonoBehaviour
 	private float rearDue;
 	private float frontDue;
 
-	private void Awake()
-	{
-		particles = GetComponent<ParticleSystem>();
-	}
-
 	public void SetHasCameraFocus(bool hasCameraFocus)
 	{
 		this.hasCameraFocus = hasCameraFocus;
@@ -61,6 +56,8 @@ public class DustParticleSystem : MonoBehaviour
 			// Dust rises from the ground under the wheel, not from its axle.
 			position.y = Mathf.Min(position.y, track.GetInterpolatedHeightAt(position.x) + 0.1f);
 		}
+		// Found on first use: a bike may emit before its dust object was ever active (and woken).
+		particles = particles ?? GetComponent<ParticleSystem>();
 		for (int i = 0; i < count; i++)
 		{
 			particles.Emit(position, throwVelocity + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), 0f) * throwSpeed * 0.3f, particleSize, lifetime, color);

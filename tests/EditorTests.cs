@@ -31,12 +31,16 @@ public class EditorTests
 	}
 
 	[Fact]
-	public void PlayRacesTheTrackAndComesBackWithTheRunAsAGhost()
+	public void PlayRacesTheTrackAndComesBackWithTheRunAsAGhostAndTheKeysWork()
 	{
-		string output = Device.Start(Device.NewDataFolder(), "frames 10 click OnClickEditor frames 30 key P frames 30 click OnClickButton OK frames 60 type Flat click OnClickPlay frames 200 hold Accelerate 4000 frames 600 dump".Split(' '));
+		string data = Device.NewDataFolder();
+		string output = Device.Start(data, ("frames 10 click OnClickEditor frames 30 drag 1279 1 1279 1 frames 100 click OnClickPaint drag 300 360 900 370 key P frames 30 click OnClickButton OK frames 60"
+			+ " type Slope click OnClickPlay frames 200 hold Accelerate 4000 frames 600 dump click OnClickSelection drag 300 360 500 360 key K").Split(' '));
 		Assert.Contains("scene: TrackEditor\n", output.Substring(output.LastIndexOf("scene: ")));
-		Assert.Contains("label Title: Flat\n", output);
+		Assert.Contains("label Title: Slope\n", output);
 		Assert.Matches(@"label timeLabelTemplate\(Clone\): #1 \d:\d\d\.\d{3}\n", output);
+		Assert.DoesNotContain("Exception", output);
+		Assert.Equal(1, new BinaryReader(File.OpenRead(Path.Combine(data, "persistent", "TrackEditor", "prefabs.bin"))).ReadInt32());
 	}
 
 	[Fact]
