@@ -215,7 +215,7 @@ public static partial class GameHost
 		return tapped;
 	}
 
-	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite, the state of every shown toggle, the menu bikes and the replayed runs.</summary>
+	/// <summary>The scene, the menu and popup stacks (bottom first), the text of every shown label, the name of every shown sprite, the size of every shown texture, the state of every shown toggle, the menu bikes and the replayed runs.</summary>
 	public static string Dump()
 	{
 		var text = new System.Text.StringBuilder("scene: " + Application.loadedLevelName + "\n");
@@ -229,9 +229,10 @@ public static partial class GameHost
 		}
 		foreach (var widget in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UIWidget>()).Where(w => w.enabled))
 		{
-			string shown = widget is UILabel ? ((UILabel)widget).text : widget is UISprite ? ((UISprite)widget).spriteName : null;
+			var picture = widget is UITexture ? ((UITexture)widget).mainTexture : null;
+			string shown = widget is UILabel ? ((UILabel)widget).text : widget is UISprite ? ((UISprite)widget).spriteName : picture != null ? picture.width + "x" + picture.height : null;
 			if (!string.IsNullOrEmpty(shown))
-				text.Append((widget is UILabel ? "label " : "sprite ") + widget.gameObject.name + ": " + shown + "\n");
+				text.Append((widget is UILabel ? "label " : widget is UISprite ? "sprite " : "texture ") + widget.gameObject.name + ": " + shown + "\n");
 		}
 		foreach (var toggle in Host.AllObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<UIToggle>()))
 			text.Append("toggle " + toggle.name + ": " + (toggle.value ? "on" : "off") + "\n");

@@ -58,17 +58,20 @@ public class OnlineTests
 	}
 
 	[Fact]
-	public void FindFriendFollowsASecondPlayerAndOpensTheirProfile()
+	public void FindFriendFollowsASecondPlayerAndOpensTheirProfileWithTheFacebookPictureTheyChose()
 	{
 		string friend = NewId("f");
-		Start(NewId("fb-"), Device.NewDataFolder(), SignIn(friend));
+		string chosen = Start(NewId("fb-"), Device.NewDataFolder(), SignIn(friend, "frames", "60", "click", "OnClickNextAvatar", "dump", "click", "OnClickBack", "frames", "60", "dump"));
+		Assert.Contains("texture avatar: 130x130\nsprite avatarIcon: facebook\n", chosen);
+		Assert.Contains("MenuSystem: MainMenu\n", chosen.Substring(chosen.LastIndexOf("scene:")));
 		string output = Start(NewId("fb-"), Device.NewDataFolder(), SignIn(NewId("r"),
 			"click", "OnClickFindFriend", "frames", "10", "type", friend + "\n", "frames", "30", "click", "OnClickFollow", "frames", "20", "dump",
 			"click", "OnClickProfile", "frames", "30", "dump"));
-		Assert.Contains("label followButtonLabel: Unfollow\nlabel usernameLabel: " + friend, output);
+		Assert.Contains("label followButtonLabel: Unfollow\nlabel usernameLabel: " + friend + "\ntexture imageSprite: 130x130\n", output);
 		string profile = output.Substring(output.LastIndexOf("scene:"));
 		Assert.Contains("PopupSystem: FindFriend > PlayerProfilePopup", profile);
-		Assert.Contains("label usernameLabel: " + friend + "\nlabel levelLabel: 1\n", profile);
+		Assert.Contains("label usernameLabel: " + friend + "\ntexture picture: 130x130\nlabel levelLabel: 1\n", profile);
+		Assert.DoesNotContain("Exception", chosen + output);
 	}
 
 	[Fact]

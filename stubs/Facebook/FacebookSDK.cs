@@ -1,5 +1,6 @@
-// Stand-in for the Facebook SDK wrapper: signs a local test identity in and out.
+// Stand-in for the Facebook SDK wrapper: signs a local test identity in and out, and answers Facebook's picture address on this machine.
 using System;
+using UnityEngine;
 
 public static class FacebookSDK
 {
@@ -24,6 +25,20 @@ public static class FacebookSDK
 	{
 		userId = null;
 		accessToken = null;
+	}
+
+	/// <summary>A player's picture (graph.facebook.com/.../ID/picture?width=W&amp;height=H) is a blank picture of the asked size; nothing else is answered.</summary>
+	[System.Runtime.CompilerServices.ModuleInitializer]
+	internal static void AnswerPictures()
+	{
+		WWW.standInHosts["graph.facebook.com"] = url =>
+		{
+			if (!url.AbsolutePath.EndsWith("/picture"))
+				return null;
+			var query = System.Web.HttpUtility.ParseQueryString(url.Query);
+			int width = int.Parse(query["width"] ?? "50"), height = int.Parse(query["height"] ?? "50");
+			return Png.Encode(new Color32[width * height], width, height);
+		};
 	}
 }
 

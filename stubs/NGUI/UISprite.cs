@@ -19,7 +19,8 @@ public class UISpriteData
 
 public class UIAtlas : MonoBehaviour
 {
-	public Material spriteMaterial { get; set; }
+	/// <summary>A blank material until one is set, as an atlas asset always has one.</summary>
+	public Material spriteMaterial { get; set; } = new Material(Shader.Find("Unlit/Transparent Colored"));
 	public List<UISpriteData> spriteList { get; set; } = new List<UISpriteData>();
 	public float pixelSize { get; set; } = 1f;
 
@@ -47,7 +48,7 @@ public class UIAtlas : MonoBehaviour
 
 public class UISprite : UIWidget
 {
-	UIAtlas mAtlas;
+	[SerializeField] UIAtlas mAtlas;
 	[SerializeField] string mSpriteName;
 	float mFillAmount = 1f;
 	bool mInvert = false;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's WWW (HTTP to this machine through HttpClient, other hosts unreachable; file:// and jar:file://zip!/entry read locally).
+// Stand-in for the Unity engine's WWW (HTTP to this machine through HttpClient, hosts a stand-in answers for here, other hosts unreachable; file:// and jar:file://zip!/entry read locally).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +19,9 @@ namespace UnityEngine
 		private readonly Task<Result> task;
 		private Result result;
 		private Texture2D tex;
+
+		/// <summary>Outside hosts that a stand-in answers for on this machine: the host name to its answer for a URL (null: not found).</summary>
+		internal static readonly Dictionary<string, Func<Uri, byte[]>> standInHosts = new Dictionary<string, Func<Uri, byte[]>>();
 
 		private sealed class Result
 		{
@@ -132,6 +135,13 @@ namespace UnityEngine
 				else if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
 				{
 					r.data = File.ReadAllBytes(LocalPath(url));
+				}
+				else if (standInHosts.TryGetValue(new Uri(url).Host, out Func<Uri, byte[]> answer))
+				{
+					byte[] answered = answer(new Uri(url));
+					r.error = answered == null ? "404 Not Found" : null;
+					r.data = answered ?? r.data;
+					r.headers["STATUS"] = "HTTP/1.1 " + (r.error ?? "200 OK");
 				}
 				else if (!new Uri(url).IsLoopback)
 				{
