@@ -109,6 +109,7 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		}
 		inputEnabled = false;
 		isTransitioning = true;
+		Whoosh(menus[menus.Length - 1]);
 		menuStack.Push(onPushFinished, menus);
 	}
 
@@ -121,7 +122,17 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		}
 		inputEnabled = false;
 		isTransitioning = true;
+		Whoosh(Peek());
 		menuStack.Pop(onPopFinished);
+	}
+
+	/// <summary>A menu that animates in or out whooshes once.</summary>
+	private static void Whoosh(Menu menu)
+	{
+		if (menu.enableMenuAnimations)
+		{
+			MonoSingleton<GameSoundManager>.instance.PlayMenuWoosh();
+		}
 	}
 
 	/// <summary>
@@ -140,6 +151,10 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		if (willPop && !found)
 		{
 			OnFinishedTransition();
+		}
+		else if (willPop)
+		{
+			Whoosh(Peek());
 		}
 		return found;
 	}

@@ -15,13 +15,13 @@ public class SoundTests
 	}
 
 	[Fact]
-	public void AWonRacePlaysTheClicksStartGateEngineAndWin()
+	public void AWonRacePlaysTheClicksWhooshesStartGateEngineAndWin()
 	{
 		string output = Device.Start(Device.NewDataFolder(), "click", "OnClickCareer", "frames", "30", "click", "OnClickCareer", "frames", "30",
 			"click", "OnClickDivision", "0", "frames", "30", "click", "OnClickTrack", "0", "frames", "200",
 			"hold", "Accelerate", "600", "hold", "Accelerate+LeanRight", "40", "hold", "Accelerate", "350", "frames", "120", "dump", "sounds");
 		Assert.Contains("label lblResultText: You won!\n", output);
-		Assert.Contains("sounds: menu_click, menu_click, menu_click, menu_click, engine_low, engine_low, amb_mountain, start_gate, engine_mid, engine_high, win\n", output);
+		Assert.Contains("sounds: menu_whoosh, menu_click, menu_whoosh, menu_click, menu_whoosh, menu_click, menu_whoosh, menu_click, engine_low, engine_low, amb_mountain, start_gate, engine_mid, engine_high, menu_whoosh, win\n", output);
 	}
 
 	[Fact]
