@@ -165,6 +165,58 @@ public class RaceTests : IClassFixture<RaceFixture>
 		Assert.Equal(new[] { false, false, false, true }, race.scoresKept);
 	}
 
+	/// <summary>
+	/// Novice 3 (two laps) on the throttle alone: the first lap's banner stays up for its clip's two
+	/// seconds; the bike crashes, and the restart button stays highlighted until the player is ahead
+	/// of the replay bike again.
+	/// </summary>
+	[Fact]
+	public void TheLapBannerStaysForItsClipAndACrashHighlightsRestartUntilTheReplayIsPassed()
+	{
+		Device.Boot();
+		GameSystem.StartLevel(GameSystem.GameMode.Career, Divisions.instance.divisions[0].tracks[2], new GameSystemSettings());
+		var banner = new List<float>();
+		while (banner.Count == 0 || Lap().enabled)
+		{
+			Host.RunFrame();
+			if (Lap() != null && Lap().enabled)
+				banner.Add(Time.time);
+		}
+		Assert.Equal("1 / 2", Lap().text);
+		Assert.Equal(2f, banner.Last() - banner.First() + Time.deltaTime, 3);
+
+		var game = MonoSingleton<GameSystem>.instance;
+		var restart = (Animator)typeof(HUD).GetField("restartAnimator", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.hud);
+		Input.SetButton("Accelerate", true);
+		try
+		{
+			while (!game.playerBike.hasCrashed)
+				Host.RunFrame();
+			Assert.True(restart.GetBool("crashed"));
+			Host.RunFrames(300);
+			Assert.True(restart.GetBool("crashed"));
+			Input.SetButton("Accelerate", false);
+			// Put back on the track well ahead of the replay: the highlight waits four seconds from the crash, then clears.
+			float ahead = game.replayBikes[0].bikePos.x + 300f;
+			MadSkillsPhysics.ResetBike(game.playerBike, ahead, game.track.GetInterpolatedHeightAt(ahead), false);
+			Host.RunFrames(60);
+			Assert.True(restart.GetBool("crashed"));
+			Host.RunFrames(240);
+			Assert.False(restart.GetBool("crashed"));
+		}
+		finally
+		{
+			Input.SetButton("Accelerate", false);
+			RaceResults.ExitToMenu();
+			Host.RunFrames(60);
+		}
+	}
+
+	static UILabel Lap()
+	{
+		return Host.AllObjects.LastOrDefault(g => g.name == "Lap2")?.GetComponent<UILabel>();
+	}
+
 	[Fact]
 	public void LapNumbersFollowTheLapLines()
 	{

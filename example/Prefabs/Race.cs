@@ -40,15 +40,26 @@ public static partial class GameHost
 			labels[i] = (UILabel)Node(hud, "Lap" + i, "UILabel");
 		var refs = System.Activator.CreateInstance(Find("LapStrip+References"));
 		foreach (var (field, value) in new (string, object)[] { ("lapLabel", labels[0]), ("lapShadowLabel", labels[1]), ("valueLabel", labels[2]),
-			("valueShadowLabel", labels[3]), ("stripSprite", Node(hud, "Strip", "UISprite")), ("stripAnimation", Node(hud, "StripAnimation", "UnityEngine.Animation")),
+			("valueShadowLabel", labels[3]), ("stripSprite", Node(hud, "Strip", "UISprite")), ("stripAnimation", StripAnimation(hud)),
 			("lapAnimation", Node(hud, "LapAnimation", "UnityEngine.Animation")), ("valueAnimation", Node(hud, "ValueAnimation", "UnityEngine.Animation")) })
 			refs.GetType().GetField(field).SetValue(refs, value);
 		foreach (var t in Types("UIRoot,HUD"))
 			hud.AddComponent(t);
+		// The restart button's animator highlights it after a crash.
+		var restartButton = Button(restart, "Restart").gameObject;
+		restartButton.AddComponent<Animator>();
 		return Setup(hud.GetComponent(Find("HUD")), "accelerateAndBrake", pedals, "accelerate", buttons[0].gameObject, "brake", buttons[1].gameObject,
 			"idle", buttons[2].gameObject, "lean", lean, "leanLeft", buttons[3].gameObject, "leanRight", buttons[4].gameObject, "rocket", rocket.gameObject,
-			"rocketButton", rocket, "restart", restart, "restartButton", Button(restart, "Restart").gameObject, "pauseIcon", Button(hud, "Pause").gameObject,
+			"rocketButton", rocket, "restart", restart, "restartButton", restartButton, "pauseIcon", Button(hud, "Pause").gameObject,
 			"bikeControlButtons", buttons, "stripLap", Node(hud, "LapStrip", "LapStrip", "refs", refs));
+	}
+
+	/// <summary>The lap banner's animation, whose clip keeps it up for two seconds.</summary>
+	static Animation StripAnimation(GameObject hud)
+	{
+		var animation = (Animation)Node(hud, "StripAnimation", "UnityEngine.Animation");
+		animation.clip = new AnimationClip { name = "LapStrip", length = 2f };
+		return animation;
 	}
 
 	/// <summary>A HUD button of that type: its collider, with the button's image as first child.</summary>
