@@ -36,7 +36,7 @@ public static class FacebookSDK
 			if (!url.AbsolutePath.EndsWith("/picture"))
 				return null;
 			var query = System.Web.HttpUtility.ParseQueryString(url.Query);
-			int width = int.Parse(query["width"] ?? "50"), height = int.Parse(query["height"] ?? "50");
+			int width = int.Parse(query["width"]), height = int.Parse(query["height"]);
 			return Png.Encode(new Color32[width * height], width, height);
 		};
 	}

@@ -128,10 +128,9 @@ namespace UnityEngine
 			Engine.SendToAll("OnApplicationFocus", !paused);
 		}
 
-		/// <summary>Quits the app as a device does: OnApplicationQuit, then PlayerPrefs are written.</summary>
+		/// <summary>Quits the app as a device does, which writes PlayerPrefs.</summary>
 		public static void Quit()
 		{
-			Engine.SendToAll("OnApplicationQuit", null);
 			PlayerPrefs.Save();
 		}
 	}
