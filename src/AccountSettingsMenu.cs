@@ -72,6 +72,7 @@ public class AccountSettingsMenu : Menu {
     private bool isConnectedToVendorSpecific;
     private TurboNetLoginFlow login;
     private ForcedSynchronization forcedSync;
+    private int logoutSyncId;
 
     private int numAddedAvatars;
     private int numAvatarsToAdd;
@@ -293,6 +294,20 @@ public class AccountSettingsMenu : Menu {
         avatarLoading.SetActive(false);
         avatarRetryButton.SetActive(false);
         
+        // Start on the current avatar, so leaving untouched saves nothing.
+        int currentIndex = -1;
+        for (int i = 0; i < availableAvatars.Count; ++i) {
+            if (availableAvatars.Values[i].texture == currentAvatarTexture) {
+                currentIndex = i;
+                break;
+            }
+        }
+        if (currentIndex < 0) {
+            availableAvatars[0] = new AvatarGroup(defaultAvatarTexture, null);
+            currentIndex = availableAvatars.IndexOfKey(0);
+        }
+        avatarIndex = currentIndex;
+        
         // The arrows and usage hint only make sense with more than one choice.
         bool multiple = availableAvatars.Count > 1;
         avatarNextArrow.gameObject.SetActive(multiple);
@@ -505,6 +520,8 @@ public class AccountSettingsMenu : Menu {
     /// appears.
     /// </summary>
     private void CancelPopup(ActivityPopup popup) {
+        // The running sync no longer reports back once the popup is cancelled.
+        ++logoutSyncId;
         OnLogoutSyncFailure(Drasania.Net.ResponseStatus.FAILED, "Cancelled");
     }
     
@@ -526,7 +543,19 @@ public class AccountSettingsMenu : Menu {
                 ActivityPopup.Show(Language.GetTranslatedText("INFOPOPUP_LOGOUTPROGRESS"), new ActivityPopup.CancelDelegate(CancelPopup));
                 {
                     bool force = false;
-                    MonoSingleton<Synchronizer>.instance.ForceSynchronization(force, OnLogoutSyncSuccess, OnLogoutSyncFailure);
+                    int syncId = ++logoutSyncId;
+                    MonoSingleton<Synchronizer>.instance.ForceSynchronization(force,
+                        delegate {
+                            if (syncId == logoutSyncId) {
+                                OnLogoutSyncSuccess();
+                            }
+                        },
+                        delegate(Drasania.Net.ResponseStatus status, string errorMessage) {
+                            if (syncId == logoutSyncId) {
+                                MonoSingleton<PopupSystem>.instance.Pop();
+                                OnLogoutSyncFailure(status, errorMessage);
+                            }
+                        });
                 }
                 break;
             case "cancel":
