@@ -714,8 +714,9 @@ public sealed class AdManager:MonoSingleton<AdManager>
 		rewardedVideoManagerShowingAd = null;
 		if (onFinishRewardedVideo != null)
 		{
-			onFinishRewardedVideo(success);
+			var f = onFinishRewardedVideo;
 			onFinishRewardedVideo = null;
+			f(success);
 		}
 	}
 	
