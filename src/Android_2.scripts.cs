@@ -524,6 +524,7 @@ public class AnalyticsMessageButtonListener : ISwrveCustomButtonListener {
 				{
 					var achievement = MonoSingleton<AchievementSystem>.instance.GetAchievement(name);
 					achievement.Unlock(Achievements.DisplayMode.None);
+					achievementsChanged = true;
 					actions.nextActions = "shop?item=" + name;
 				}
 			}
@@ -592,7 +593,7 @@ public class AnalyticsMessageButtonListener : ISwrveCustomButtonListener {
 			adMgr.ShowRewardedVideo(success => {
 				if(success) 
 				{
-					HandleActions(nextActions, messageName);
+					if(nextActions != null) HandleActions(nextActions, messageName);
 				}
 				else 
 				{
