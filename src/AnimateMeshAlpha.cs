@@ -29,9 +29,9 @@ public class AnimateMeshAlpha : MonoBehaviour
 			} 
 			else 
 			{
-				// Renderer.material makes a per-renderer copy, so only these targets fade;
-				// sharedMaterial changes every renderer using it.
-				meshMaterials.Add(targets[i].material);
+				// In play mode Renderer.material makes a per-renderer copy, so only these targets fade;
+				// sharedMaterial changes every renderer using it and is used in edit mode.
+				meshMaterials.Add(Application.isPlaying ? targets[i].material : targets[i].sharedMaterial);
 			}
 		}
 	}

@@ -148,6 +148,9 @@ namespace UnityEngine
 
 		public static bool isEditor { get { return false; } }
 
+		/// <summary>The game runs as the player does, never in the editor's edit mode.</summary>
+		public static bool isPlaying { get { return true; } }
+
 		/// <summary>The language of the host's culture (English for the invariant culture).</summary>
 		public static SystemLanguage systemLanguage
 		{
