@@ -239,8 +239,14 @@ public class AvatarManager : Pollable {
 		cache[key] = avatar;
 		avatar.positionInCache = cacheKeys.AddFirst(key);
 		if(cacheKeys.Count > maxCachedAvatars) {
-			cache.Remove(cacheKeys.Last.Value);
-			cacheKeys.RemoveLast();
+			LinkedListNode<string> last = cacheKeys.Last;
+			while(last != cacheKeys.First && cache[last.Value].state != AvatarDownload.State.Idle) {
+				last = last.Previous;
+			}
+			if(last != cacheKeys.First) {
+				cache.Remove(last.Value);
+				cacheKeys.Remove(last);
+			}
 		}
 	}
 
