@@ -40,9 +40,10 @@ public class BikeNode
 
 		Vector2 atlasOrigin;
 		// This centres the plate in the bike rect, then shifts it by the offset. For example, a
-		// rect 200 wide and a plate 80 wide give (200 - 80) / 2 = 60. Y is negated.
-		atlasOrigin.x = plateOffset.x * textureScale + (bikeInAtlas.width - plateTexture.width) / 2f;
-		atlasOrigin.y = -plateOffset.y * textureScale - (bikeInAtlas.height - plateTexture.height) / 2f;
+		// rect 200 wide and a plate 80 wide give (200 - 80) / 2 = 60. Y is negated, as the rect's y runs down from the
+		// atlas top while the texture's rows run up from its bottom.
+		atlasOrigin.x = bikeInAtlas.x + plateOffset.x * textureScale + (bikeInAtlas.width - plateTexture.width) / 2f;
+		atlasOrigin.y = bikeInAtlas.yMax - bikeTexture.height - plateOffset.y * textureScale - (bikeInAtlas.height - plateTexture.height) / 2f;
 
 		ColorUtil.AlphaBlend(
 			alpha: 1f,
