@@ -397,12 +397,35 @@ public class BikeSkin
 		}
 
 		MutableDictionary jsonParts = (MutableDictionary)skin["parts"];
+		MutableDictionary.Array jsonPartNames = (MutableDictionary.Array)skin["parts"];
 		if (jsonParts != null)
 		{
 			foreach (string partName in jsonParts.Keys)
 			{
 				MutableDictionary p = (MutableDictionary)jsonParts[partName];
 				SetupSkinPart(p, partName, bikeId, riderId);
+			}
+		}
+		else if (jsonPartNames != null)
+		{
+			// listed names are reloaded from the bike or rider settings
+			foreach (string partName in jsonPartNames)
+			{
+				BikePart part;
+				if (EnumTryParse(partName, out part))
+				{
+					string type = GetSkinTypeFromBikePart(part);
+					if (type != null)
+					{
+						MutableDictionary settings = LoadSettingsDictionary(type == "bike" ? bikeId : riderId, type);
+						MutableDictionary settingsParts = (MutableDictionary)settings["parts"];
+						MutableDictionary p = settingsParts == null ? null : (MutableDictionary)settingsParts[partName];
+						if (p != null)
+						{
+							SetupSkinPart(p, partName, bikeId, riderId);
+						}
+					}
+				}
 			}
 		}
 		else
