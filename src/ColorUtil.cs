@@ -32,9 +32,9 @@ public static class ColorUtil
 			{
 				continue;
 			}
-			baseData[i].r = (byte)((baseData[i].r * (255-alpha) + overlay[i].r * alpha) / alpha01);
-			baseData[i].g = (byte)((baseData[i].g * (255-alpha) + overlay[i].g * alpha) / alpha01);
-			baseData[i].b = (byte)((baseData[i].b * (255-alpha) + overlay[i].b * alpha) / alpha01);
+			baseData[i].r = (byte)((baseData[i].r * baseData[i].a * (255-alpha) + overlay[i].r * alpha * 255) / (baseData[i].a * (255-alpha) + alpha * 255));
+			baseData[i].g = (byte)((baseData[i].g * baseData[i].a * (255-alpha) + overlay[i].g * alpha * 255) / (baseData[i].a * (255-alpha) + alpha * 255));
+			baseData[i].b = (byte)((baseData[i].b * baseData[i].a * (255-alpha) + overlay[i].b * alpha * 255) / (baseData[i].a * (255-alpha) + alpha * 255));
 			baseData[i].a = (byte)alpha01;
 		}
 	}
@@ -67,16 +67,16 @@ public static class ColorUtil
 				}
 					
 				int localAlpha = (byte)(overlay[overlayIndex].a * alpha);
-				// localAlpha > 0 makes dst_alpha01 at least 1, so the division below is safe.
+				// localAlpha > 0 keeps the divisors below above 0.
 				if( localAlpha==0 )
 				{
 					continue;
 				}
 
 				int dst_alpha01 = (dst[dstIndex].a * (255-localAlpha) + localAlpha * 255) / 255;
-				dst[dstIndex].r = (byte)((dst[dstIndex].r * (255-localAlpha) + overlay[overlayIndex].r * localAlpha) / dst_alpha01);
-				dst[dstIndex].g = (byte)((dst[dstIndex].g * (255-localAlpha) + overlay[overlayIndex].g * localAlpha) / dst_alpha01);
-				dst[dstIndex].b = (byte)((dst[dstIndex].b * (255-localAlpha) + overlay[overlayIndex].b * localAlpha) / dst_alpha01);
+				dst[dstIndex].r = (byte)((dst[dstIndex].r * dst[dstIndex].a * (255-localAlpha) + overlay[overlayIndex].r * localAlpha * 255) / (dst[dstIndex].a * (255-localAlpha) + localAlpha * 255));
+				dst[dstIndex].g = (byte)((dst[dstIndex].g * dst[dstIndex].a * (255-localAlpha) + overlay[overlayIndex].g * localAlpha * 255) / (dst[dstIndex].a * (255-localAlpha) + localAlpha * 255));
+				dst[dstIndex].b = (byte)((dst[dstIndex].b * dst[dstIndex].a * (255-localAlpha) + overlay[overlayIndex].b * localAlpha * 255) / (dst[dstIndex].a * (255-localAlpha) + localAlpha * 255));
 				dst[dstIndex].a = (byte)dst_alpha01;
 			}
 		}
