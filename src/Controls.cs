@@ -175,6 +175,10 @@ public class Controls
 				currentT = Mathf.Clamp(currentT, -1, 1);
 				accelerometerController.lean.x = -currentT;
 			}
+			else
+			{
+				accelerometerController.lean.x = 0;
+			}
 		}
 		else
 		{
