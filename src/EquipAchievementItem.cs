@@ -127,7 +127,8 @@ public class EquipAchievementItem : PitsItem
             {
                 // A prefab named by iconPrefab replaces the graphics object; the default sprite is
                 // used only when no prefab loads.
-                GameObject newRewardObject = Instantiate(GameResources.LoadPrefab("PitsRewards/" + path) as GameObject);
+                GameObject rewardPrefab = GameResources.LoadPrefab("PitsRewards/" + path) as GameObject;
+                GameObject newRewardObject = rewardPrefab != null ? Instantiate(rewardPrefab) : null;
                 if (newRewardObject != null)
                 {
                     GameObjectTools.AddChild(this.graphics.transform.parent, newRewardObject);
