@@ -240,9 +240,16 @@ namespace FMOOD
             }
 
             // With fewer than two active sounds, the source not used last is silenced. When
-            // nothing is active the index is still 0, so source 1 is stopped. The % 2 assumes at
-            // most two sources.
-            if (count < 2 && audioSources.Count > 1)
+            // nothing is active, every source is stopped. The % 2 assumes at most two sources.
+            if (count == 0)
+            {
+                for (int i = 0; i < audioSources.Count; ++i)
+                {
+                    audioSources[i].Stop();
+                    audioSources[i].clip = null;
+                }
+            }
+            else if (count < 2 && audioSources.Count > 1)
             {
                 audioSources[(audioSourceIndex+1) % 2].Stop();
                 audioSources[(audioSourceIndex+1) % 2].clip = null;
