@@ -80,8 +80,8 @@ namespace FMOOD
                     {
                         switch (reader.Name)
                         {
-                            case "x": float.TryParse(ExtractXMLStringContent(reader), out x); break;
-                            case "y": float.TryParse(ExtractXMLStringContent(reader), out y); break;
+                            case "x": float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out x); break;
+                            case "y": float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out y); break;
                             default: reader.Skip(); break;
                         }
                     };

@@ -75,11 +75,11 @@ namespace FMOOD
                             break;
                         case "x":
                             // When parsing fails, TryParse leaves the field at 0. The text is
-                            // parsed with the current culture's number format.
-                            float.TryParse(ExtractXMLStringContent(reader), out startPosition);
+                            // parsed with the invariant culture's number format.
+                            float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out startPosition);
                             break;
                         case "width":
-                            float.TryParse(ExtractXMLStringContent(reader), out length);
+                            float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out length);
                             break;
                         case "loopmode":
                             int loopMode_;
@@ -99,15 +99,15 @@ namespace FMOOD
                             autoPitchEnabled = (enabled != 0);
                             break;
                         case "autopitchreference":
-                            float.TryParse(ExtractXMLStringContent(reader), out autopitchReference);
+                            float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out autopitchReference);
                             break;
                         case "autopitchatzero":
-                            float.TryParse(ExtractXMLStringContent(reader), out autopitchAtMin);
+                            float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out autopitchAtMin);
                             break;
                         case "volume":
                             // When this element is missing, volume stays 0, and the layer
                             // multiplies by it, so the sound is silent.
-                            float.TryParse(ExtractXMLStringContent(reader), out volume);
+                            float.TryParse(ExtractXMLStringContent(reader), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out volume);
                             break;
                         default: reader.Skip(); break;
                     }
