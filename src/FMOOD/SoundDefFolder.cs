@@ -26,6 +26,10 @@ namespace FMOOD
                             SoundDef sounddef = ReadElement<SoundDef>(reader, project);
                             soundDefs.Add(sounddef.name, sounddef);
                             break;
+                        case "sounddeffolder":
+                            SoundDefFolder folder = ReadElement<SoundDefFolder>(reader, project);
+                            soundDefFolders.Add(folder.name, folder);
+                            break;
                         default: reader.Skip(); break;
                     }
 
