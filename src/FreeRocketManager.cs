@@ -58,9 +58,8 @@ public static class FreeRocketManager {
                 writer.Write(json);
                 writer.Flush();
                 mem.Seek(0, SeekOrigin.Begin);
-                // OpenWrite does not truncate, so a shorter archive leaves old trailing bytes in
-                // the file.
-                using (var outfile = File.OpenWrite( zipPath ))
+                // Create truncates, so a shorter archive leaves no old trailing bytes in the file.
+                using (var outfile = File.Create( zipPath ))
                 {
                     if (!ZipUtil.PackFile(fileName, mem, outfile))
                     {
