@@ -544,9 +544,6 @@ public class GameSystem : MonoSingleton<GameSystem>
 		string loadingText = string.Format("{0}\n{1}", gameMessage, Language.GetTranslatedText("LOADINGSCREEN_LAPS", trackDesc.laps));
 		TrackStartLevel (gameMode, trackDesc, settings);
 		
-		if(gameMode == GameMode.Jam || gameMode == GameMode.GumblerJam) {
-			MonoSingleton<TurboNet>.instance.jamEventManager.ClearOldCachedEvents(null);
-		}
 		var cachedEvent = settings.evnt;
 		if(gameMode == GameMode.Jam || gameMode == GameMode.GumblerJam) {
 			string[] safeEvent = null;
@@ -1714,11 +1711,15 @@ public class GameSystem : MonoSingleton<GameSystem>
         MenuSystem menuSystem = MonoSingleton<MenuSystem>.instance;
         // After the end menus close, a new set of menus is preloaded for the next race and the HUD
         // is shown.
-        menuSystem.onBecomeEmptyDelegate += () => {
-            PreloadRaceResults(currentTrackDescriptor);
-            ShowHUD (true);
-        };
+        menuSystem.onBecomeEmptyDelegate -= EndRaceMenusDisappeared;
+        menuSystem.onBecomeEmptyDelegate += EndRaceMenusDisappeared;
     }
+
+	private void EndRaceMenusDisappeared() {
+		MonoSingleton<MenuSystem>.instance.onBecomeEmptyDelegate -= EndRaceMenusDisappeared;
+		PreloadRaceResults(currentTrackDescriptor);
+		ShowHUD (true);
+	}
 	
 	public void ShowChallengeEndRace() {
 		LogicSystem logic = MonoSingleton<LogicSystem>.instance;
@@ -1821,7 +1822,7 @@ public class GameSystem : MonoSingleton<GameSystem>
 				float time = replayBike.replay.opponentFinishTime;
 				scores.Add(new RaceResultVS.Score() { name = opp.name, time = time, profile = opp.profile });
 			}
-			scores.Sort((a,b) => a.time.Value.CompareTo(b.time.Value));
+			scores.Sort((a,b) => (a.time ?? float.MaxValue).CompareTo(b.time ?? float.MaxValue));
 			
 			int playerIndex = 0;
 			for(int i = 0; i < scores.Count; ++i) {
