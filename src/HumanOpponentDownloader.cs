@@ -24,6 +24,7 @@ public class HumanOpponentDownloader
 
     public HumanOpponentDownloader(Client client)
     {
+        replayDownloadClient = client;
         if (!DebugSettings.instance.useRawUserFiles)
         {
             if (PopupDialog.instance == null)
