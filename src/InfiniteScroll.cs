@@ -279,7 +279,7 @@ public class InfiniteScroll : MonoBehaviour {
 			(currentVisiblePage < maxPage || isEmpty)
 			) {
 			{ int iterations = 0;
-				while (lastIndex < totalNumberOfItems &&
+				while ((isEmpty || lastIndex < totalNumberOfItems) &&
 					currentVisiblePage > currentPage && momentum > 0 && iterations < 50) {
 					var first = pages.First();
 					int count = populateItems(lastIndex, itemsPerPage, first);
