@@ -211,6 +211,11 @@ public class InstallAssets : MonoBehaviour
                         if (!string.IsNullOrEmpty(www.error))
                         {
                             UnityEngine.Debug.LogError("Error installing asset: " + www.error);
+                            dotifyString = false;
+                            label.text = Language.GetTranslatedText("INSTALLASSETS_FAILED_TO_INSTALL");
+                            errorLabel.text = string.Empty + www.error;
+                            progressBar.fill = 0f;
+                            yield break;
                         }
 
                         try
