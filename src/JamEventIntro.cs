@@ -313,7 +313,8 @@ public class JamEventIntro : Menu
         string emailAddress = emailInputField.value.Trim();
         string smsNumber = FilterSmsDigits();
         string countryCode = MonoSingleton<CountryDetection>.instance.countryCode;
-        string nationId = PublicProfile.GetMe().nation.id;
+        Drasania.Net.Nation nation = PublicProfile.GetMe().nation;
+        string nationId = nation == null ? null : nation.id;
         // Kept so Update can poll it every frame.
         registerEmailPoll = MonoSingleton<TurboNet>.instance.jamManager.RegisterEmail(emailAddress, smsNumber, countryCode, nationId, subscribeToSponsor, // subscribe sponsor to email list
             // On success, continue
