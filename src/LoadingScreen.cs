@@ -79,6 +79,7 @@ public class LoadingScreen : MonoBehaviour
 
 		if (scene == Scenes.gameScene)
 		{
+			this.background.SetActive(true);
 			bool isBlackLoadingTime = false;
 			if (isBlackLoadingTime)
 			{
