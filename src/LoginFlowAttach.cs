@@ -178,9 +178,7 @@ public class LoginFlowAttach : Popup
             activityPopup.Hide();
             User user = MonoSingleton<TurboNet>.instance.user;
             bool rocketsGiven = false;
-            // Only the first linked credential in this order is considered. For example, with
-            // Facebook linked and its bonus already taken, a Twitter bonus is not granted in this
-            // pass.
+            // Each linked credential is considered in turn, and each grants its bonus only once.
             if (user.IsLoggedIn<FacebookCredentials>())
             {
                 if (!profile.gotFacebookRockets)
@@ -193,7 +191,7 @@ public class LoginFlowAttach : Popup
                     rocketsGiven = true;
                 }
             }
-            else if (user.IsLoggedIn<TwitterCredentials>())
+            if (user.IsLoggedIn<TwitterCredentials>())
             {
                 if (!profile.gotTwitterRockets)
                 {
@@ -204,7 +202,7 @@ public class LoginFlowAttach : Popup
                     rocketsGiven = true;
                 }
             }
-            else if (user.IsLoggedIn<GameCenterCredentials>())
+            if (user.IsLoggedIn<GameCenterCredentials>())
             {
                 if (!profile.gotGameCenterRockets)
                 {
@@ -215,7 +213,7 @@ public class LoginFlowAttach : Popup
                     rocketsGiven = true;
                 }
             }
-            else if (user.IsLoggedIn<GooglePlayCredentials>())
+            if (user.IsLoggedIn<GooglePlayCredentials>())
             {
                 if (!profile.gotGooglePlayRockets)
                 {
@@ -226,7 +224,7 @@ public class LoginFlowAttach : Popup
                     rocketsGiven = true;
                 }
             }
-            else if (user.IsLoggedIn<GameCircleCredentials>() && !MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets)
+            if (user.IsLoggedIn<GameCircleCredentials>() && !MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets)
             {
                 MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets = true;
                 MonoSingleton<PrivateProfile>.instance.UpdateModificationDateAndSave();
