@@ -11,7 +11,7 @@ public class PlayerSkin {
 	Dictionary<BikePart, int> partOverrides = new Dictionary<BikePart, int>();
 	Dictionary<BikePart, SkinColors> colorOverrides = new Dictionary<BikePart, SkinColors>();
 
-	public PlayerSkin(PlayerSkin other, BikeSkin overrideSkin) {
+	public PlayerSkin(PlayerSkin other, BikeSkin overrideSkin) : this() {
 		this.m_bikeId = other.bikeId;
 		this.m_riderId = other.riderId;
 		this.m_plateText = other.plateText;
