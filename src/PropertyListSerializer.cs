@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Xml;
+using System.Globalization;
  
 using System.Collections.Generic; 
 
@@ -128,7 +129,7 @@ public class PropertyListSerializer : MonoBehaviour {
 			value_.val = Int32.Parse (node.InnerText);
 		} else if (node.Name == "real") {
 			// Reals always load as float, whatever numeric type was saved.
-			value_.val = float.Parse (node.InnerText);
+			value_.val = float.Parse (node.InnerText, CultureInfo.InvariantCulture);
 		} else if (node.Name == "date") {
 			value_.val = DateTime.Parse (node.InnerText);
 		} else if (node.Name == "data") {
@@ -257,6 +258,9 @@ public class PropertyListSerializer : MonoBehaviour {
     		valNode = node.OwnerDocument.CreateElement ("integer");
     	} else if (IsDecimal (value_)) {
     		valNode = node.OwnerDocument.CreateElement ("real");
+    		valNode.InnerText = ((IFormattable)value_).ToString (null, CultureInfo.InvariantCulture);
+    		node.AppendChild (valNode);
+    		return;
     	} else if (value_ is DateTime) {
     		valNode = node.OwnerDocument.CreateElement ("date");
     		// The "o" format keeps the UTC marker, so DateTime.Parse on load returns the same
