@@ -72,6 +72,7 @@ public class PvPChallengesItem : MonoBehaviour
                     deleted.InitBadge();
                     deleted.levelBadge.Set(challenge.opponent.level, challenge.opponent.paragon, challenge.opponent.levelProgress, GameObjectLayers.Menu);
                     deleted.profileButton.SetArgument(0, challenge.opponent.userId);
+                    deleted.profileButton.enabled = true;
                 }
                 else
                 {
@@ -90,6 +91,7 @@ public class PvPChallengesItem : MonoBehaviour
                     waiting.InitBadge();
                     waiting.levelBadge.Set(challenge.opponent.level, challenge.opponent.paragon, challenge.opponent.levelProgress, GameObjectLayers.Menu);
                     waiting.profileButton.SetArgument(0, challenge.opponent.userId);
+                    waiting.profileButton.enabled = true;
                 }
                 else
                 {
@@ -111,6 +113,7 @@ public class PvPChallengesItem : MonoBehaviour
                         collect.InitBadge();
                         collect.levelBadge.Set(challenge.opponent.level, challenge.opponent.paragon, challenge.opponent.levelProgress, GameObjectLayers.Menu);
                         collect.profileButton.SetArgument(0, challenge.opponent.userId);
+                        collect.profileButton.enabled = true;
                     }
                     else
                     {
@@ -128,6 +131,7 @@ public class PvPChallengesItem : MonoBehaviour
                         play.InitBadge();
                         play.levelBadge.Set(challenge.opponent.level, challenge.opponent.paragon, challenge.opponent.levelProgress, GameObjectLayers.Menu);
                         play.profileButton.SetArgument(0, challenge.opponent.userId);
+                        play.profileButton.enabled = true;
                     }
                     else
                     {
@@ -145,6 +149,7 @@ public class PvPChallengesItem : MonoBehaviour
                     invite.InitBadge();
                     invite.levelBadge.Set(challenge.opponent.level, challenge.opponent.paragon, challenge.opponent.levelProgress, GameObjectLayers.Menu);
                     invite.profileButton.SetArgument(0, challenge.opponent.userId);
+                    invite.profileButton.enabled = true;
                 }
                 else
                 {
