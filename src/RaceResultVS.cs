@@ -325,7 +325,11 @@ public class RaceResultVS : Menu
         SetupSmacktalk();
         // The share bubble can show only for three or fewer entries. It also needs a win, as
         // checked in the four-argument overload.
-        SetSpeechBubbleText(scores.Length <= 3);
+        LogicSystem instance = MonoSingleton<LogicSystem>.weakInstance;
+        if (instance && instance.playerTime != null)
+        {
+            SetSpeechBubbleText(scores.Length <= 3);
+        }
     }
 
     private void SetupSmacktalk()
