@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -78,8 +79,8 @@ public class SVGHandler
 	private Vector2 ParseSVG_XY(string xy)
 	{
 		string[] values = xy.Split(new char[]{','});
-		float x = float.Parse(values[0]);
-		float y = float.Parse(values[1]);
+		float x = float.Parse(values[0], CultureInfo.InvariantCulture);
+		float y = float.Parse(values[1], CultureInfo.InvariantCulture);
 		return new Vector2(x,y);
 	}
 
@@ -93,22 +94,20 @@ public class SVGHandler
 		string transform =reader["transform"];
 		
 		// sodipodi:cx="4.6623046" sodipodi:cy="24.838867" sodipodi:rx="1.1171306" sodipodi:ry="1.1171306" 
-		float cx = float.Parse(reader["sodipodi:cx"]);
-		float cy = float.Parse(reader["sodipodi:cy"]);
-		float rx = float.Parse(reader["sodipodi:rx"]);
-		float ry = float.Parse(reader["sodipodi:ry"]);
+		float cx = float.Parse(reader["sodipodi:cx"], CultureInfo.InvariantCulture);
+		float cy = float.Parse(reader["sodipodi:cy"], CultureInfo.InvariantCulture);
+		float rx = float.Parse(reader["sodipodi:rx"], CultureInfo.InvariantCulture);
+		float ry = float.Parse(reader["sodipodi:ry"], CultureInfo.InvariantCulture);
 		
 		if(!string.IsNullOrEmpty(transform)){
 			char[] sep = new char[]{'(',' ',',',')'};
 			// "translate(3,4)" splits into ["translate","3","4"], so tokens 1 and 2 are the
 			// offsets.
 			string[] tokens = transform.Split(sep, StringSplitOptions.RemoveEmptyEntries);
-			float x = float.Parse(tokens[1]);
-			float y = float.Parse(tokens[2]);
+			float x = float.Parse(tokens[1], CultureInfo.InvariantCulture);
+			float y = float.Parse(tokens[2], CultureInfo.InvariantCulture);
 			cx += x;
 			cy += y;
-			rx += x;
-			ry += y;
 		}
 		
 		// Correct the x and y locations according to the inkscape origin (anchor)
@@ -125,7 +124,7 @@ public class SVGHandler
 		
 		// Commands and coordinates must be separated by whitespace, with each "x,y" pair forming
 		// one token.
-		string[] tokens = data.Split(null); //split on white space character
+		string[] tokens = data.Split((char[])null, StringSplitOptions.RemoveEmptyEntries); //split on white space character
 		Vector2 prevVec = Vector2.zero;
 		
 		List<Vector2> points = new List<Vector2>();
@@ -181,19 +180,19 @@ public class SVGHandler
 							points.Add(prevVec);
 							break;
 						case "H":
-							prevVec.x = float.Parse(tokens[i]);
+							prevVec.x = float.Parse(tokens[i], CultureInfo.InvariantCulture);
 							points.Add(prevVec);
 							break;
 						case "h":
-							prevVec.x += float.Parse(tokens[i]);
+							prevVec.x += float.Parse(tokens[i], CultureInfo.InvariantCulture);
 							points.Add(prevVec);
 							break;
 						case "V":
-							prevVec.y = float.Parse(tokens[i]);
+							prevVec.y = float.Parse(tokens[i], CultureInfo.InvariantCulture);
 							points.Add(prevVec);
 							break;
 						case "v":
-							prevVec.y += float.Parse(tokens[i]);
+							prevVec.y += float.Parse(tokens[i], CultureInfo.InvariantCulture);
 							points.Add(prevVec);
 							break;
 						default:
@@ -279,9 +278,9 @@ public class SVGHandler
 		{
 			// Applied before any child is handled, so documentSize is set before paths use it.
 			if(width != null)
-				documentSize = new Vector2(float.Parse(width), documentSize.y);
+				documentSize = new Vector2(float.Parse(width, CultureInfo.InvariantCulture), documentSize.y);
 			if(height != null)
-				documentSize = new Vector2(documentSize.x, float.Parse(height));
+				documentSize = new Vector2(documentSize.x, float.Parse(height, CultureInfo.InvariantCulture));
 			
 			if( reader.NodeType == XmlNodeType.Element )
 			{
