@@ -135,7 +135,7 @@ public class TrackBlock : MonoBehaviour {
 					}
 					// Checks every height column under the doodad's footprint; any column farther
 					// from the placement plane than maxHeightDiff rejects this doodad.
-					var firstDoodadPoint = Mathf.RoundToInt(x / track.scale.x) - doodads[i].extentPoints;
+					var firstDoodadPoint = Mathf.RoundToInt(requestedPos.x / track.scale.x) - doodads[i].extentPoints;
 					var lastDoodadPoint = firstDoodadPoint + 2*doodads[i].extentPoints;
 					var maxHeightDiff = 0f;
 					bool tooSteep = false;
