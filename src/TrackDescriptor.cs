@@ -61,6 +61,7 @@ using UnityEngine;
 			status = original.status;
       boardId = original.boardId;
       isDownloadableTrack = original.isDownloadableTrack;
+      division = original.division;
 		}
 
     /// <summary>
@@ -199,8 +200,8 @@ using UnityEngine;
       int divisionIndex = trackIndex / 12;
       int trackIndexInDivision = trackIndex % 12;
 
-      // This changes the shared instance held by Divisions, not a copy.
-      TrackDescriptor td = Divisions.instance.divisions[divisionIndex].tracks[trackIndexInDivision];
+      // This changes a copy, not the shared instance held by Divisions.
+      TrackDescriptor td = new TrackDescriptor(Divisions.instance.divisions[divisionIndex].tracks[trackIndexInDivision]);
       td.allowRockets = false; // tracks picked at random without a career profile should not have rockets
       return td;
     }
