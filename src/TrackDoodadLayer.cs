@@ -161,8 +161,23 @@ public class TrackDoodadLayer : MonoBehaviour {
         TrackDoodad d1 = doodadsLayer[numDoodads - firstLapDoodads];
         TrackDoodad d2 = doodadsLayer[numDoodads++];
 
-        d2 = d1;
+        d2.sprite = d1.sprite;
+        d2.pos = d1.pos;
+        d2.color = d1.color;
+        d2.scale = d1.scale;
+        d2.type = d1.type;
         d2.pos.x += lapLength;
+
+        TrackDoodadDescriptor repeatDesc = desc.doodadDescriptors[d2.type];
+        float repeatSz = d2.scale * repeatDesc.size;
+        float repeatSzY = repeatSz * ((float)d2.sprite.height / (float)d2.sprite.width);
+        Sprite repeatSprite = Sprite.Create(desc.atlas, d2.sprite);
+        repeatSprite.GetComponent<Renderer>().sharedMaterial = sharedMaterial;
+        repeatSprite.anchorPoint = Vector2.zero;
+        repeatSprite.transform.parent = transform;
+        repeatSprite.transform.position = d2.pos;
+        repeatSprite.size = new Vector2(repeatSz, repeatSzY);
+        repeatSprite.ReMesh();
 
         // A repeat lap is finished once the total count is a multiple of firstLapDoodads.
         if ((numDoodads % firstLapDoodads) == 0) {
@@ -252,7 +267,7 @@ public class TrackDoodadLayer : MonoBehaviour {
         // This switches to lap repetition only once, after the first lap has been filled in the
         // normal way.
         if (endlessMode && lapsRepeated == 0 && pos > trackLapEnd) {
-          useEndlessMode = true;
+          useEndlessMode = numDoodads > 0;
           firstLapDoodads = numDoodads;
           lapsRepeated++;
         }
