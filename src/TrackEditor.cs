@@ -318,11 +318,14 @@ public class TrackEditor : MonoBehaviour {
 			} else { // Track failed to load
 				trackMesh = oldTrackMesh;
 				Alert.Show("Failed to load Track", Alert.Type.Ok);
+				if (trackMesh == null) {
+					return;
+				}
 			}
 		}
 
-		// Runs even when loading failed, so the previous mesh must exist. With no earlier track,
-		// trackMesh is null here and this throws.
+		// Runs even when loading failed, using the previous mesh. With no earlier track, the
+		// method has already returned.
 		trackLayer.SetCameraViewSize(camera);
 
 		plane = new Plane(Vector3.back, new Vector3(0f, 0f, -trackMesh.driveAreaWidth * 0.5f));
@@ -641,11 +644,11 @@ public class TrackEditor : MonoBehaviour {
 
 	/// <summary>
 	/// Stores heights relative to the point just left of the selection, e.g. heights 10, 12, 15
-	/// after 8 become 2, 4, 7. Reads index leftIndex - 1, so leftIndex must be at least 1.
+	/// after 8 become 2, 4, 7. At leftIndex 0 the first selected height serves as the reference.
 	/// </summary>
 	void CopySelectionToClipboard() {
 		TrackEditorClipboard.instance.clipboard = new int[selection.length];
-		int before = trackMesh.hmap.heightData[selection.leftIndex - 1];
+		int before = trackMesh.hmap.heightData[Mathf.Max(0, selection.leftIndex - 1)];
 		for (int i = 0; i < selection.length; i++) {
 			TrackEditorClipboard.instance.clipboard[i] = trackMesh.hmap.heightData[selection.leftIndex + i] - before;
 		}
