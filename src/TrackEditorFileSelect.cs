@@ -51,7 +51,17 @@ public class TrackEditorFileSelect : Popup
 				var track = tracks[i];
 				var item = itemList[k].GetComponentInChildren<TrackEditorFileSelectEntry>();
 				item.Init(track, i);
-				items.Add(item);
+				var previous = items.IndexOf(item);
+				if (previous >= 0)
+				{
+					items[previous] = null;
+				}
+				while (items.Count <= i)
+				{
+					items.Add(null);
+				}
+				items[i] = item;
+				item.SetHighlighted(track == selectedTrack);
 			}
 
 			return k;
@@ -106,7 +116,10 @@ public class TrackEditorFileSelect : Popup
 
 		for (int i = 0; i < items.Count; ++i)
 		{
-			items[i].SetHighlighted(i == index);
+			if (items[i] != null)
+			{
+				items[i].SetHighlighted(i == index);
+			}
 		}
 
 		selectedTrack = tracks[index];
