@@ -170,7 +170,7 @@ public class TrackLayer : MonoBehaviour {
 		}
 		else {
 			using(Stream stream = trackDesc.stream ?? File.OpenRead(trackDesc.dataPath)) {
-				string[] extensions = {".trk",".itrack"};
+				string[] extensions = {".itrack",".trk"};
 				for(int i=0;i<extensions.Length;i++) {
 					string ext = extensions[i];
 					
@@ -190,6 +190,7 @@ public class TrackLayer : MonoBehaviour {
 						TrackData data = TrackLoader.LoadStream(memStream, ext);
 						
 						track = LoadTrack(environmentInfo, trackDesc, data, seed, false, evnt);
+						break;
 					}
 				}
 			}
