@@ -106,6 +106,7 @@ public class TrackLeaderboard : Menu
     UIToggle[] leftToggleButtons;
     List<Profile> selectedOpponentProfiles = new List<Profile>();
     AuthenticatedClient deleteClient;
+    bool resultsInputArmed;
 
     void Awake()
     {
@@ -1088,12 +1089,21 @@ public class TrackLeaderboard : Menu
         // Keys are ignored during menu transitions.
         if (isRaceResults && !MonoSingleton<MenuSystem>.instance.IsTransitioning())
         {
-            if (Drasania.Input.GetButton("Restart"))
+            bool restartHeld = Drasania.Input.GetButton("Restart");
+            bool accelerateHeld = Drasania.Input.GetButton("Accelerate");
+            if (!resultsInputArmed)
             {
+                // Both keys must be released before a new press acts.
+                resultsInputArmed = !restartHeld && !accelerateHeld;
+            }
+            else if (restartHeld)
+            {
+                resultsInputArmed = false;
                 OnClickRestart();
             }
-            if (Drasania.Input.GetButton("Accelerate"))
+            else if (accelerateHeld)
             {
+                resultsInputArmed = false;
                 OnClickContinue();
             }
         }
