@@ -91,6 +91,7 @@ public class TrackMesh : Track
 
             // Copy all the relevant triangles to renderTriangles
             Array.Copy(driveAreaIndices, newFirstTriangle * numTrianglesPerStrip, visibleTriangleIndices, 0, actualNumberOfTriangles);
+            Array.Clear(visibleTriangleIndices, actualNumberOfTriangles, visibleTriangleIndices.Length - actualNumberOfTriangles);
 
             // Set mesh indices to renderTriangles
             mesh.triangles = visibleTriangleIndices;
@@ -188,6 +189,8 @@ public class TrackMesh : Track
         Texture2D texture = GameResources.LoadTexture(trackTexture);
         texture.wrapMode = TextureWrapMode.Repeat;
         GetComponent<Renderer>().material.mainTexture = texture;
+        GetComponent<Renderer>().material.mainTextureScale = trackTextureScale;
+        GetComponent<Renderer>().material.mainTextureOffset = trackTextureOffset;
         BuildDriveAreaVertices();
         CalculateLighting();
         ReMesh();
@@ -280,10 +283,8 @@ public class TrackMesh : Track
         int[] heightMap = hmap.heightData;
         driveAreaVertices[i] = new Vector3(x * scale.x, heightMap[x] * scale.y, -driveAreaWidth);
         driveAreaVertices[i + 1] = new Vector3(x * scale.x, heightMap[x] * scale.y, 0);
-        // These texture coordinates use the column index, not the slope length used by
-        // BuildDriveAreaVertices.
-        driveAreaTexCoords[i] = new Vector2(x, 0);
-        driveAreaTexCoords[i + 1] = new Vector2(x + 1, 1);
+        // These texture coordinates follow the slope length used by BuildDriveAreaVertices.
+        UpdateTexCoords(x, x);
         driveAreaColors[i] = Color.white;
         driveAreaColors[i + 1] = Color.white;
 
@@ -383,6 +384,34 @@ public class TrackMesh : Track
         for (int pos = start; pos <= end; pos++)
         {
             BuildBit(pos);
+        }
+        UpdateTexCoords(end + 1, hmap.xsize - 1);
+    }
+
+    private void UpdateTexCoords(int first, int last)
+    {
+        float fraction = 1f / driveAreaWidth;
+        int[] heightMap = hmap.heightData;
+        for (int w = first; w <= last; w++)
+        {
+            float texX = 0f;
+            if (w > 0)
+            {
+                int v = w - 1;
+                float step;
+                if (v < leftSideWall.Length)
+                {
+                    step = 1f / leftSideWall.Length;
+                }
+                else
+                {
+                    float deltaY = heightMap[v] * scale.y - heightMap[v - 1] * scale.y;
+                    step = Mathf.Sqrt(scale.x * scale.x + deltaY * deltaY);
+                }
+                texX = driveAreaTexCoords[2 * v].x + step * fraction;
+            }
+            driveAreaTexCoords[2 * w] = new Vector2(texX, 0);
+            driveAreaTexCoords[2 * w + 1] = new Vector2(texX, 1);
         }
     }
 
