@@ -189,7 +189,7 @@ public class TrackPreview : MonoBehaviour
 		
 		trackLayer.SetCameraViewSize(camera);
 		
-		float wheelZoomDelta = Input.GetAxis("Mouse ScrollWheel")*0.001f;
+		float wheelZoomDelta = Input.GetAxis("Mouse ScrollWheel");
 		if(Mathf.Abs(wheelZoomDelta) > 0.01f)
 		{
 			zoomSpeed = -wheelZoomDelta / zoomSpeedModifier;
