@@ -79,9 +79,12 @@ public class TrkFormat_v2 : TrackFormat {
             Debug.LogError("TrkFormat_v2: Header size doesn't match, new format or invalid file");
         } else {
             byte[] headerData = reader.ReadBytes(headerSize);
-            // BitConverter uses the machine's byte order, not the reader's, so laps is not swapped
-            // for files read in the other order.
-            data.laps = BitConverter.ToInt32(headerData, 0);
+            // The header bytes are read in the same byte order as the rest of the file.
+            MemoryStream headerStream = new MemoryStream(headerData);
+            BinaryReader headerReader = isLittleEndian ?
+                new LittleEndianBinaryReader(headerStream) :
+                new BinaryReader(headerStream);
+            data.laps = headerReader.ReadInt32();
         }
 
         dataLength = reader.ReadInt32();
