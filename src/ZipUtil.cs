@@ -18,7 +18,7 @@ public static class ZipUtil
 	{        
 		try {
 			using (FileStream input = File.OpenRead(inputFilePath))
-			using (FileStream output = File.Open(outputFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+			using (FileStream output = File.Open(outputFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
 			{
 				return PackFile(Path.GetFileName(inputFilePath), input, output);
 			}
@@ -61,6 +61,7 @@ public static class ZipUtil
 		// Rebuilds the archive in a temp file. Every file entry except fileName is copied, then
 		// input is added last as fileName, so an existing entry of that name is replaced. Level 0
 		// stores the entries uncompressed.
+		bool decrypted = false;
 		try {
 			byte[] buffer = new byte[4096];        
 			var tmpZip = Paths.CreateTempFile();
@@ -74,6 +75,7 @@ public static class ZipUtil
 					// The archive file is decrypted where it lies before ZipFile reads it. It is
 					// replaced below, so it is not re-encrypted here.
 					SecurityUtil.FastDecrypt (zipPath);
+					decrypted = true;
 					using (FileStream oldZipStream = File.OpenRead (zipPath)) {
 						var zf = new ZipFile (oldZipStream);
 						// The using block owns oldZipStream, so ZipFile must not close it.
@@ -115,11 +117,15 @@ public static class ZipUtil
 			// File.Move throws if the target exists, so delete first. Delete does nothing when
 			// zipPath is absent.
 			File.Delete(zipPath);
+			decrypted = false;
 			File.Move(tmpZip, zipPath);
 			SecurityUtil.FastEncrypt (zipPath);
 			return true;
 		} catch (System.Exception e) {
 			Debug.LogException(e);
+			if (decrypted) {
+				SecurityUtil.FastEncrypt (zipPath);
+			}
 			return false;
 		}
 	}
@@ -189,7 +195,7 @@ public static class ZipUtil
 	{
 		try {
 			using (FileStream input = File.OpenRead(inputFilePath))
-			using (FileStream output = File.OpenWrite(outputFilePath))
+			using (FileStream output = File.Create(outputFilePath))
 			{
 				return UnpackFile(packedFileName, input, output, false);
 			}
@@ -289,7 +295,7 @@ public static class ZipUtil
 					bool writeFile = true;
 					if (existingEntry != null) {
 						// Equal times still count as stale and rewrite the entry.
-						if (existingEntry.DateTime > finalWriteTimeUtc) {
+						if (existingEntry.DateTime.ToUniversalTime() > finalWriteTimeUtc) {
 							writeFile = false;
 						} else {
 							mustDelete = true;
@@ -315,7 +321,7 @@ public static class ZipUtil
 			}  
 			ms.Position = 0;
 			if (mustWriteChanges) {
-				using (var fsOut = File.Open(zipFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)) {
+				using (var fsOut = File.Open(zipFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) {
 					SecurityUtil.FastEncrypt(ms, fsOut);
 				}
 			}
