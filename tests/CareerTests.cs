@@ -73,6 +73,16 @@ public class CareerTests
 	}
 
 	[Fact]
+	public void AThrottleHeldPastTheFinishLeavesTheResultsUpUntilItIsPressedAgain()
+	{
+		string raced = Device.Start(Device.NewDataFolder(), ("click OnClickCareer frames 30 click OnClickCareer frames 30 click OnClickDivision 0 frames 30"
+			+ " click OnClickTrack 0 frames 200 hold Accelerate 600 hold Accelerate+LeanRight 40 hold Accelerate 1000 dump hold Accelerate 2 frames 200 dump").Split(' '));
+		string[] dumps = raced.Split("scene: ");
+		Assert.Contains("MenuSystem: TrackLeaderboard\n", dumps[dumps.Length - 2]);
+		Assert.Contains("MenuSystem: -\n", dumps[dumps.Length - 1]);
+	}
+
+	[Fact]
 	public void WinningTheDivisionShowsTheUnlockedDivisionAndBike()
 	{
 		var divisions = Reload();
