@@ -194,8 +194,8 @@ public class JamTrack : JamMenu
 	private void UpdateAttempts()
 	{
 		// Negative server counts are treated as 0 before local attempts are added.
-		long globalAttempts = (this.level.attempts >= (long)0 ? this.level.attempts : (long)0);
-		long userAttempts = (this.level.userAttempts >= (long)0 ? this.level.userAttempts : (long)0);
+		long globalAttempts = (this.level.attempts >= 0 ? this.level.attempts : 0);
+		long userAttempts = (this.level.userAttempts >= 0 ? this.level.userAttempts : 0);
 		TrackDescriptor trackDescriptor = this.level.CreateTrackDescriptor();
 		long notUploaded = MonoSingleton<PrivateProfile>.instance.attempts.GetNotUploadedAttempts(trackDescriptor);
 		long notDownloaded = MonoSingleton<PrivateProfile>.instance.attempts.GetNotDownloadedAttempts(trackDescriptor);
@@ -206,8 +206,8 @@ public class JamTrack : JamMenu
 		// A zero total stores null, and SetTrackInfoTexts skips null values, so the row is hidden
 		// instead of showing 0. The n0 format adds group separators, e.g. 12345 becomes "12,345"
 		// in an English culture.
-		this.trackInfo[Language.GetTranslatedText("JAMTRACK_INFO_GLOBALATTEMPTS")] = (globalAttempts > (long)0 ? string.Format("{0:n0}", globalAttempts) : null);
-		this.trackInfo[Language.GetTranslatedText("JAMTRACK_INFO_YOURATTEMPTS")] = (userAttempts > (long)0 ? string.Format("{0:n0}", userAttempts) : null);
+		this.trackInfo[Language.GetTranslatedText("JAMTRACK_INFO_GLOBALATTEMPTS")] = (globalAttempts > 0 ? string.Format("{0:n0}", globalAttempts) : null);
+		this.trackInfo[Language.GetTranslatedText("JAMTRACK_INFO_YOURATTEMPTS")] = (userAttempts > 0 ? string.Format("{0:n0}", userAttempts) : null);
 		this.trackInfo[Language.GetTranslatedText("JAMTRACK_INFO_YOURTIME")] = RaceTimeUtil.FormatScore(this.level.GetScore(), "N/A");
 	}
 
@@ -232,15 +232,15 @@ public class JamTrack : JamMenu
 		TrackDescriptor trackDescriptor = this.level.CreateTrackDescriptor();
 		if (this.isCurrentRound)
 		{
-			string str = trackDescriptor.ToTrackNumberName();
-			MonoSingleton<Analytics>.instance.TrackOnlySwrve(string.Concat("feature.jam.open_leaderboard.", str), null);
+			string trackNumberName = trackDescriptor.ToTrackNumberName();
+			MonoSingleton<Analytics>.instance.TrackOnlySwrve(string.Concat("feature.jam.open_leaderboard.", trackNumberName), null);
 		}
 		CachedJamEvent @event = JamMenu.GetEvent(this.jamRound, this.isCurrentRound);
-		bool flag = false;
+		bool isRaceResults = false;
 		// True only for the current round while it is not closed.
-		bool flag1 = (!this.isCurrentRound ? false : !this.jamRound.isClosed);
+		bool enablePlay = (!this.isCurrentRound ? false : !this.jamRound.isClosed);
 		TrackLeaderboard trackLeaderboard = MonoSingleton<MenuSystem>.instance.CreateMenu<TrackLeaderboard>("TrackLeaderboard", null);
-		trackLeaderboard.Init(trackDescriptor, flag, flag1, @event);
+		trackLeaderboard.Init(trackDescriptor, isRaceResults, enablePlay, @event);
 		MonoSingleton<MenuSystem>.instance.Push(new Menu[] { trackLeaderboard });
 	}
 
@@ -363,9 +363,9 @@ public class JamTrack : JamMenu
 		this.jamRoundPhase = phase;
 		// Play and opponent-cycle buttons show only for the current round while its phase is OPEN;
 		// otherwise the background shows instead.
-		bool flag = (!this.isCurrentRound ? false : phase == JamRound.Phase.OPEN);
-		this.UpdatePlayButtons(flag);
-		this.cycleOpponentCountButton.gameObject.SetActive(flag);
+		bool isOpen = (!this.isCurrentRound ? false : phase == JamRound.Phase.OPEN);
+		this.UpdatePlayButtons(isOpen);
+		this.cycleOpponentCountButton.gameObject.SetActive(isOpen);
 	}
 
 	public override void OnEnter()
@@ -385,10 +385,10 @@ public class JamTrack : JamMenu
 	public void Play(TrackDescriptor track, bool isGumblerJam = false)
 	{
 		JamRound jamRound = MonoSingleton<TurboNet>.instance.jamManager.jamRound;
-		int num = this.opponentCount;
+		int numOpponents = this.opponentCount;
 		// Share of the opponents meant to come from better scores; the rest come from worse
 		// scores.
-		float single = 0.5f;
+		float betterShare = 0.5f;
 		GameSystem.GameMode gameMode = GameSystem.GameMode.Jam;
 		// Stays a null board for a Gumbler race; only a normal race uses the track's board.
 		BoardId boardId = new BoardId(null);
@@ -402,11 +402,11 @@ public class JamTrack : JamMenu
 			{
 				this.currentOpponentIndex = 0;
 			}
-			if (num != 1)
+			if (numOpponents != 1)
 			{
 				MonoSingleton<Analytics>.instance.TrackOnlySwrve("feature.jam.multi_opponents.race.start", null);
 				ActivityPopup.Show(Language.GetTranslatedText("JAMTRACK_FINDINGOPPONENTS"), (ActivityPopup popup) => this.fileCacheListener = null);
-				CachedMultipleHighscores multipleHighscore = MonoSingleton<TurboNet>.instance.jamManager.GetCachedMultipleHighscore(boardId.id, num, num * 2);
+				CachedMultipleHighscores multipleHighscore = MonoSingleton<TurboNet>.instance.jamManager.GetCachedMultipleHighscore(boardId.id, numOpponents, numOpponents * 2);
 				this.fileCacheListener = new FileCacheListener((FileCacheFileStatus fileStatus, FileCacheStatus status, string errorMessage) => {
 					this.fileCacheListener = null;
 					MonoSingleton<PopupSystem>.instance.Pop(null);
@@ -430,35 +430,35 @@ public class JamTrack : JamMenu
 					else
 					{
 						List<Profile> profiles = new List<Profile>();
-						int num1 = multipleHighscores.betterScores.Count;
-						int num2 = multipleHighscores.worseScores.Count;
-						// Worked split for num = 5 with 1 better and 10 worse scores: num3 =
-						// floor(2.5) = 2 better wanted and num4 = 3 worse, plus the 1 better slot
-						// that cannot be filled, so 4 worse are taken.
-						int num3 = Mathf.FloorToInt((float)num * single);
-						int num4 = num - num3;
-						num4 = num4 + Mathf.Max(0, num3 - num1);
-						for (int i = 0; i < num4 && i < num2; i++)
+						int numBetter = multipleHighscores.betterScores.Count;
+						int numWorse = multipleHighscores.worseScores.Count;
+						// Worked split for numOpponents = 5 with 1 better and 10 worse scores:
+						// numBetterWanted = floor(2.5) = 2 and numWorseWanted = 3, plus the 1 better
+						// slot that cannot be filled, so 4 worse are taken.
+						int numBetterWanted = Mathf.FloorToInt(numOpponents * betterShare);
+						int numWorseWanted = numOpponents - numBetterWanted;
+						numWorseWanted = numWorseWanted + Mathf.Max(0, numBetterWanted - numBetter);
+						for (int i = 0; i < numWorseWanted && i < numWorse; i++)
 						{
 							// Worse scores are read from the end of their list backwards.
-							profiles.Add(multipleHighscores.worseScores[num2 - 1 - i].ToProfile());
+							profiles.Add(multipleHighscores.worseScores[numWorse - 1 - i].ToProfile());
 						}
 						// Slots still open after the worse pass go to better scores, taken from
-						// the start of that list. With 2 worse and 1 better for num = 5, only 3
-						// opponents race.
-						num3 = Mathf.Max(0, num - profiles.Count);
-						for (int j = 0; j < num3 && j < num1; j++)
+						// the start of that list. With 2 worse and 1 better for numOpponents = 5, only
+						// 3 opponents race.
+						numBetterWanted = Mathf.Max(0, numOpponents - profiles.Count);
+						for (int j = 0; j < numBetterWanted && j < numBetter; j++)
 						{
 							profiles.Add(multipleHighscores.betterScores[j].ToProfile());
 						}
-						foreach (Profile profile1 in profiles)
+						foreach (Profile opponentProfile in profiles)
 						{
 							// Every opponent gets level 0, and a blank name gets a placeholder so
 							// no racer is shown without a label.
-							profile1.level = (long)0;
-							if (string.IsNullOrEmpty(profile1.name))
+							opponentProfile.level = 0;
+							if (string.IsNullOrEmpty(opponentProfile.name))
 							{
-								profile1.name = Language.GetTranslatedText("JAMTRACK_MISSINGNICKNAME");
+								opponentProfile.name = Language.GetTranslatedText("JAMTRACK_MISSINGNICKNAME");
 							}
 						}
 						// Orders by a random key per profile, so the opponents come in a different
@@ -489,7 +489,7 @@ public class JamTrack : JamMenu
 					Profile opponent;
 					// No usable better score (null, no user id, or a score of 0) means racing the
 					// player's own replay.
-					if (betterHighscore == null || betterHighscore.userId == null || betterHighscore.score == (long)0)
+					if (betterHighscore == null || betterHighscore.userId == null || betterHighscore.score == 0)
 					{
 						gameSystemSetting.isPlayingAgainstMyself = true;
 						this.replayDownloader.alertPlayAgainstMyself = null;
@@ -507,7 +507,7 @@ public class JamTrack : JamMenu
 							twitterHandle = betterHighscore.twitterHandle,
 							isFriend = false
 						};
-						opponent.level = (long)0;
+						opponent.level = 0;
 						if (string.IsNullOrEmpty(opponent.name))
 						{
 							opponent.name = Language.GetTranslatedText("JAMTRACK_MISSINGNICKNAME");
@@ -585,15 +585,15 @@ public class JamTrack : JamMenu
 					this.leaderboardSummary.MarkOutOfDate();
 				}
 				CachedJamEvent @event = JamMenu.GetEvent(this.jamRound, this.isCurrentRound);
-				bool flag = true;
+				bool isLoaded = true;
 				// The spinner shows while the leaderboard, or an existing event's data, is still
 				// loading, and never while the no-connection view is visible.
-				flag &= this.leaderboardSummary.IsUpToDate();
+				isLoaded &= this.leaderboardSummary.IsUpToDate();
 				if (@event != null && @event.HasItem() && @event.Get().exists)
 				{
-					flag = flag & MonoSingleton<TurboNet>.instance.jamEventManager.IsAllEventDataLoaded(@event.Get());
+					isLoaded = isLoaded & MonoSingleton<TurboNet>.instance.jamEventManager.IsAllEventDataLoaded(@event.Get());
 				}
-				this.trackActivityIndicator.SetActive(!flag && !this.noConnection.isVisible);
+				this.trackActivityIndicator.SetActive(!isLoaded && !this.noConnection.isVisible);
 			}
 			// Labels are rebuilt only when trackInfo differs from the last shown copy; the Count
 			// check is a cheap test before the pairwise compare.
@@ -607,27 +607,26 @@ public class JamTrack : JamMenu
 
 	private void SetTrackInfoTexts(Dictionary<string, string> texts)
 	{
-		string empty = string.Empty;
-		foreach (string strs in texts.Keys)
+		string text = string.Empty;
+		foreach (string key in texts.Keys)
 		{
-			string item = texts[strs];
+			string item = texts[key];
 			if (item == null)
 			{
 				continue;
 			}
 			// Newlines go only between shown entries, never before the first.
-			if (empty != string.Empty)
+			if (text != string.Empty)
 			{
-				empty = string.Concat(empty, "\n");
+				text = string.Concat(text, "\n");
 			}
-			string highlightColor = empty;
 			// Each line reads "key: value", with the value wrapped in NGUI color markup that [-]
 			// closes.
-			empty = string.Concat(new string[] { highlightColor, strs, ": ", this.highlightColor, item, "[-]" });
+			text = string.Concat(new string[] { text, key, ": ", this.highlightColor, item, "[-]" });
 		}
-		this.lblTrackInfoText.text = empty;
-		this.lblPlayTrackInfoText.text = empty;
-		this.lblCompressedTrackInfoText.text = empty;
+		this.lblTrackInfoText.text = text;
+		this.lblPlayTrackInfoText.text = text;
+		this.lblCompressedTrackInfoText.text = text;
 		// Stores a copy rather than the same instance, so later edits to trackInfo still show up
 		// as different in Update.
 		this.latestDisplayedTrackInfo = new Dictionary<string, string>(texts);
@@ -635,16 +634,16 @@ public class JamTrack : JamMenu
 
 	private void UpdatePlayButtons(bool showButtons)
 	{
-		// With flag false, only the main play button can show; the compressed and Gumbler buttons
-		// stay hidden.
-		bool flag = false;
-		if (flag)
+		// With useGumblerButtons false, only the main play button can show; the compressed and
+		// Gumbler buttons stay hidden.
+		bool useGumblerButtons = false;
+		if (useGumblerButtons)
 		{
 			MonoSingleton<Analytics>.instance.TrackOnlySwrve("gumbler.jam.button_shown", null);
 		}
-		this.playButton.gameObject.SetActive(showButtons && !flag);
-		this.playButtonCompressed.gameObject.SetActive(showButtons && flag);
-		this.playButtonGumbler.gameObject.SetActive(showButtons && flag);
+		this.playButton.gameObject.SetActive(showButtons && !useGumblerButtons);
+		this.playButtonCompressed.gameObject.SetActive(showButtons && useGumblerButtons);
+		this.playButtonGumbler.gameObject.SetActive(showButtons && useGumblerButtons);
 		this.background.gameObject.SetActive(!showButtons);
 	}
 
