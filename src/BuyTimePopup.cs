@@ -126,23 +126,20 @@ public class BuyTimePopup : Popup
 	{
 		try
 		{
-			float num = Convert.ToSingle(this.prices[0]);
-			float num2 = num / (float)this.timeExtenderButtons[0].pack.numTimeExtenders;
+			float smallPackPrice = Convert.ToSingle(this.prices[0]);
+			float basePricePerUnit = smallPackPrice / this.timeExtenderButtons[0].pack.numTimeExtenders;
 			for (int i = 1; i < this.timeExtenderButtons.Length; i++)
 			{
-				float num3 = Convert.ToSingle(this.prices[i]);
-				float num4 = num2 * (float)this.timeExtenderButtons[i].pack.numTimeExtenders;
-				float f = (num4 - num3) / num4 * 100f;
+				float purchaseCost = Convert.ToSingle(this.prices[i]);
+				float oldCost = basePricePerUnit * this.timeExtenderButtons[i].pack.numTimeExtenders;
+				float percentSaved = (oldCost - purchaseCost) / oldCost * 100f;
 				// A zero small-pack price or zero unit count gives NaN or infinity; throwing sends
 				// control to the catch, which hides every savings badge.
-				if (float.IsNaN(f) || float.IsInfinity(f))
+				if (float.IsNaN(percentSaved) || float.IsInfinity(percentSaved))
 				{
 					throw new Exception("There's no such thing as free time");
 				}
-				this.timeExtenderButtons[i].discountLabel.text = Language.GetTranslatedText("BUYTIMEPOPUP_SAVE", new object[]
-				{
-					Mathf.RoundToInt(f)
-				});
+				this.timeExtenderButtons[i].discountLabel.text = Language.GetTranslatedText("BUYTIMEPOPUP_SAVE", Mathf.RoundToInt(percentSaved));
 				this.timeExtenderButtons[i].discountLabel.transform.parent.gameObject.SetActive(true);
 			}
 		}

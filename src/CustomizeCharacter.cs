@@ -667,8 +667,8 @@ public partial class CustomizeCharacter : Menu
 	
 	private void OnClickEmojiEquip(MenuButton.ClickEvent e)
 	{
-		int num = StringUtil.ToInt(e.arguments[0]);
-		Category.Item item = currentCategory.items[num];
+		int index = StringUtil.ToInt(e.arguments[0]);
+		Category.Item item = currentCategory.items[index];
 		Category.Emoji emoji = item as Category.Emoji;
 		
 		// The old highlight is cleared before the new one is set, so only one emoji shows as
@@ -679,7 +679,7 @@ public partial class CustomizeCharacter : Menu
 			unselectEmoji.item.selected.SetActive(false);
 		}
 		
-		currentSelectedEmoji = num;
+		currentSelectedEmoji = index;
 		emoji.item.selected.SetActive(true);
 		
 		PublicProfile pub = PublicProfile.GetMe();

@@ -31,17 +31,17 @@ public class PremiumButton : MenuButton
 		{
 			return;
 		}
-		long num = MonoSingleton<TurboNet>.instance.jamManager.jamRound.premiumRoundsLeft;
+		long roundsLeft = MonoSingleton<TurboNet>.instance.jamManager.jamRound.premiumRoundsLeft;
 		// Widgets are only touched when the count changes; an unchanged value skips the label text
 		// rebuild.
-		if (premiumRoundsLeft == num)
+		if (premiumRoundsLeft == roundsLeft)
 		{
 			return;
 		}
-		if (num > 0)
+		if (roundsLeft > 0)
 		{
 			lblNumPremiumLeft.enabled = true;
-			lblNumPremiumLeft.text = $"{num}";
+			lblNumPremiumLeft.text = $"{roundsLeft}";
 			iconWhenNotZero.enabled = true;
 			iconWhenZero.enabled = false;
 		}
@@ -51,6 +51,6 @@ public class PremiumButton : MenuButton
 			iconWhenNotZero.enabled = false;
 			iconWhenZero.enabled = true;
 		}
-		premiumRoundsLeft = num;
+		premiumRoundsLeft = roundsLeft;
 	}
 }
