@@ -67,27 +67,27 @@ public class JamDivisionUpdate : Popup
 
 	private void OnClickOK()
 	{
-		AchievementSystem instance = MonoSingleton<AchievementSystem>.instance;
-		Achievements.Achievement achievement = instance.GetAchievement("redbull_helmet");
-		PopupSystem instance2 = MonoSingleton<PopupSystem>.instance;
+		AchievementSystem achievementSystem = MonoSingleton<AchievementSystem>.instance;
+		Achievements.Achievement achievement = achievementSystem.GetAchievement("redbull_helmet");
+		PopupSystem popupSystem = MonoSingleton<PopupSystem>.instance;
 		// This popup is popped before the helmet popup is pushed, so the helmet popup does not
 		// stack on top of it.
-		instance2.Pop(null);
+		popupSystem.Pop(null);
 		if (achievement.unlocked)
 		{
 			string key = "did_show_redbull_helmet";
-			bool variable = instance.GetVariable<bool>(key, false);
+			bool alreadyShown = achievementSystem.GetVariable<bool>(key, false);
 			// The helmet popup is skipped if it was shown before or the helmet is already
 			// equipped.
-			variable |= PvPRewards.IsEquipped(achievement);
-			if (!variable)
+			alreadyShown |= PvPRewards.IsEquipped(achievement);
+			if (!alreadyShown)
 			{
-				instance.SetVariable<bool>(key, true);
+				achievementSystem.SetVariable<bool>(key, true);
 				// Max merge keeps the flag true when saves are merged.
-				instance.MarkVariableAsPersisting(key, Achievements.MergeOperator.Max);
-				instance.Save();
-				RedbullHelmetUnlock popup = instance2.CreatePopup<RedbullHelmetUnlock>("RedBullHelmetUnlocked");
-				instance2.Push(new Popup[]
+				achievementSystem.MarkVariableAsPersisting(key, Achievements.MergeOperator.Max);
+				achievementSystem.Save();
+				RedbullHelmetUnlock popup = popupSystem.CreatePopup<RedbullHelmetUnlock>("RedBullHelmetUnlocked");
+				popupSystem.Push(new Popup[]
 				{
 					popup
 				});

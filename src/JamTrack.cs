@@ -154,8 +154,8 @@ public class JamTrack : JamMenu
 		this.lblCompressedTrackName.text = this.level.name;
 		this.lblGumblerTrackName.text = this.level.name;
 		string translatedText = Language.GetTranslatedText("JAMTRACK_INFO_DESIGNER");
-		string str = this.level.designer;
-		this.trackInfo[translatedText] = str;
+		string designer = this.level.designer;
+		this.trackInfo[translatedText] = designer;
 		JamManager jamManager = MonoSingleton<TurboNet>.instance.jamManager;
 		JamDivision jamDivision = jamManager.jamDivision;
 		this.divisionNumber = jamDivision.division;
@@ -322,8 +322,8 @@ public class JamTrack : JamMenu
 				if (this.isCurrentRound)
 				{
 					int index = this.level.index + 1;
-					string str = string.Concat("track", index);
-					MonoSingleton<Analytics>.instance.TrackOnlySwrve(string.Concat("feature.jam.preview_track.open.", str), null);
+					string trackName = string.Concat("track", index);
+					MonoSingleton<Analytics>.instance.TrackOnlySwrve(string.Concat("feature.jam.preview_track.open.", trackName), null);
 				}
 				TrackPreview.PreviewTrack(this.level.CreateTrackDescriptor(), GameSystem.GameMode.Jam);
 			}
