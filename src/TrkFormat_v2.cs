@@ -78,13 +78,9 @@ public class TrkFormat_v2 : TrackFormat {
             inputStream.Seek(headerSize, SeekOrigin.Current);
             Debug.LogError("TrkFormat_v2: Header size doesn't match, new format or invalid file");
         } else {
-            byte[] headerData = reader.ReadBytes(headerSize);
-            // The header bytes are read in the same byte order as the rest of the file.
-            MemoryStream headerStream = new MemoryStream(headerData);
-            BinaryReader headerReader = isLittleEndian ?
-                new LittleEndianBinaryReader(headerStream) :
-                new BinaryReader(headerStream);
-            data.laps = headerReader.ReadInt32();
+            // Laps leads the header and is read in the file's byte order; the rest is skipped.
+            data.laps = reader.ReadInt32();
+            reader.ReadBytes(headerSize - sizeof(int));
         }
 
         dataLength = reader.ReadInt32();
