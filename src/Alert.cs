@@ -259,15 +259,18 @@ public static class Alert {
 	/// </summary>
 	public static MessagePopup ShowError(string caption, string message, string errorDetails, Type type = Type.Ok, Delegate onFinished = null) {
 		// With non-empty details the alert is always OkDetails, and a Details press opens a second
-		// Ok alert captioned with the translated problem details text over the first one.
+		// Ok alert captioned with the translated problem details text over the first one. Any
+		// other press goes to onFinished.
 		if (!string.IsNullOrEmpty(errorDetails)) {
-			return Show(message, Type.OkDetails, delegate(MessagePopup popup, string action) {
+			return Show(caption, message, Type.OkDetails, delegate(MessagePopup popup, string action) {
 				if (action == ActionDetails) {
 					Show(
 						Language.GetTranslatedText("ALERT_PROBLEMDETAILS"), 
 						errorDetails, 
 						Type.Ok
 					);
+				} else if (onFinished != null) {
+					onFinished.Run(popup, action);
 				}
 			});
 		} else {

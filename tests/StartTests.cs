@@ -64,6 +64,13 @@ public class StartTests
 		Host.RunFrames(30);
 		Assert.Equal("No", chosen);
 		Assert.True(MonoSingleton<PopupSystem>.instance.IsEmpty());
+		// An error with details keeps its caption and still reports the button.
+		Alert.ShowError("Caption", "Message", "Details", Alert.Type.Ok, (MessagePopup popup, string action) => chosen = action);
+		Host.RunFrames(30);
+		Assert.Equal("Caption", Object.FindObjectOfType<MessagePopup>().caption);
+		Assert.True(GameHost.Click("OnClickButton", "OK"));
+		Host.RunFrames(30);
+		Assert.Equal("OK", chosen);
 	}
 
 	[Fact]
