@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 /// <summary>
 /// Reads a CSV file line by line into a caller-supplied array; dispose it to close the file.
@@ -35,43 +36,48 @@ public class CSVReader : IDisposable
 	}
 
 	/// <summary>
-	/// A quote starts the field again just after itself, so quote characters are never copied.
+	/// An opening quote starts the field again just after itself, and inside quotes a doubled
+	/// quote gives one quote character; no other quote character is copied.
 	/// Commas inside quotes stay in the text. Example: a,"b,c" gives a and b,c.
 	/// </summary>
 	private static void SplitPosts(string text,string[] posts)
 	{
 		bool insideQuotes = false;
-		int numCharsInPost = 0;
+		StringBuilder post = new StringBuilder();
 		int postsCount = 0;
-		int postStart = 0;
 
 		for(int i = 0;i < text.Length;i++)
 		{
 			if(text[i] == ',' && !insideQuotes)
 			{
-				posts[postsCount] = text.Substring(postStart,numCharsInPost);
+				posts[postsCount] = post.ToString();
 				postsCount++;
 
-				postStart = i + 1;
-				numCharsInPost = 0;
+				post.Length = 0;
 			}
 			else if( text[i] == '"' )
 			{
+				if( insideQuotes && i + 1 < text.Length && text[i + 1] == '"' )
+				{
+					post.Append('"');
+					i++;
+					continue;
+				}
+
 				if( !insideQuotes )
 				{
-					postStart = i + 1;
-					numCharsInPost = 0;
+					post.Length = 0;
 				}
 
 				insideQuotes = !insideQuotes;
 			}
 			else
 			{
-				numCharsInPost++;
+				post.Append(text[i]);
 			}
 		}
 
-		posts[postsCount] = text.Substring(postStart,numCharsInPost);
+		posts[postsCount] = post.ToString();
 		postsCount++;
 	}
 

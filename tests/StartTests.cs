@@ -74,6 +74,17 @@ public class StartTests
 	}
 
 	[Fact]
+	public void TheTranslationTableKeepsQuotedCommasAndDoubledQuotes()
+	{
+		string path = Path.GetTempFileName();
+		File.WriteAllText(path, "KEY,\"Say \"\"hi\"\", then go\",\"a\"b\n");
+		var posts = new string[3];
+		using (var reader = new CSVReader(path))
+			Assert.True(reader.ReadNextLine(posts));
+		Assert.Equal(new[] { "KEY", "Say \"hi\", then go", "ab" }, posts);
+	}
+
+	[Fact]
 	public void TheTutorialPagesStepToTheLastThenExitShows()
 	{
 		Device.Boot();
