@@ -610,9 +610,9 @@ public class TrackEditorMenu : Menu {
         prefab.heights = new int[trackEditor.selection.length];
         // Heights are stored relative to the point just left of the selection, so a piece applied
         // elsewhere keeps its shape but follows the local ground. E.g. left neighbour 40 and
-        // selected heights 42, 45, 41 give 2, 5, 1. This reads leftIndex - 1, so the selection
-        // must not start at index 0.
-        int firstHeight = trackEditor.trackMesh.hmap.heightData[trackEditor.selection.leftIndex - 1];
+        // selected heights 42, 45, 41 give 2, 5, 1. At leftIndex 0 the first selected height
+        // serves as the reference.
+        int firstHeight = trackEditor.trackMesh.hmap.heightData[Mathf.Max(0, trackEditor.selection.leftIndex - 1)];
         for (int i = 0; i < trackEditor.selection.length; i++) {
             prefab.heights[i] = trackEditor.trackMesh.hmap.heightData[trackEditor.selection.leftIndex + i] - firstHeight;
         }

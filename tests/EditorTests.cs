@@ -160,6 +160,10 @@ public class EditorTests
 		Assert.DoesNotContain(EventHistory.instance.eventsHistory, e => e is DeleteSelectionEditEvent);
 		GameHost.Click("OnClickTrackPrefabDeleteItem", "0");
 		Assert.Equal(new[] { 1, 4, 40, 42, 45, 41 }, Enumerable.Range(0, 6).Select(i => System.BitConverter.ToInt32(File.ReadAllBytes(TrackEditorMenu.prefabPath), i * 4)));
+		// A piece from the very first height is kept relative to that height.
+		editor.selection = Select(0, 2);
+		GameHost.Run("key K".Split(' '));
+		Assert.Equal(new[] { 2, 3, 0 }, new[] { 0, 6, 7 }.Select(i => System.BitConverter.ToInt32(File.ReadAllBytes(TrackEditorMenu.prefabPath), i * 4)));
 	}
 
 	/// <summary>Taps Save; the alert's message, after tapping the answer, or null when none came.</summary>
