@@ -135,12 +135,6 @@ public class TrackDownloader : Pollable
 
     if(wwwTrack.isDone)
     {
-      // The file needs to be deleted first ...
-      if(File.Exists(trackDesc.pathRemoteContent))
-      {
-        File.Delete(trackDesc.pathRemoteContent);
-      }
-
       using(MemoryStream trackZipStream = new MemoryStream(wwwTrack.bytes)) {
         if(!VerifyZip(trackZipStream)) {
           if(onFailure != null) {
@@ -149,6 +143,12 @@ public class TrackDownloader : Pollable
           wwwTrack = null;
           return;
         }
+      }
+
+      // The file needs to be deleted first ...
+      if(File.Exists(trackDesc.pathRemoteContent))
+      {
+        File.Delete(trackDesc.pathRemoteContent);
       }
 
       // then we can writeout the new file
