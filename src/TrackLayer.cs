@@ -291,9 +291,14 @@ public class TrackLayer : MonoBehaviour {
 			return false;
 		}
 		
-		// The atlas is null here. That is tolerated only because rocks are never built for
-		// editable tracks.
-		CreateTrackSides(environmentInfo, null, seed, track);
+		if((string)environmentInfo["environment"] == "stadium") {
+			CreateStadiumTrackSides(environmentInfo, seed, track);
+		}
+		else {
+			// The atlas is null here. That is tolerated only because rocks are never built for
+			// editable tracks.
+			CreateTrackSides(environmentInfo, null, seed, track);
+		}
 		
 		CreateFinishLine(environmentInfo);
 		
